@@ -1,0 +1,42 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Input;
+
+
+namespace garvafen.ViewModel
+{
+    [DebuggerStepThrough]
+    public class RelayCommand<T> : ICommand
+    {
+        readonly Action<T> execute;
+        readonly Predicate<T> canExecute;
+
+        public RelayCommand(Action<T> execute, Predicate<T> canExecute = null)
+        {
+            if (execute == null)
+                throw new ArgumentNullException("execute");
+
+            this.execute = execute;
+            this.canExecute = canExecute;
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            if (parameter == null)
+                return true;
+
+            return canExecute == null || canExecute((T)parameter);
+        }
+
+        public void Execute(object parameter)
+        {
+            execute((T)parameter);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Windows.Media;
+
+namespace garvafen.ViewModel
+{
+    public class ScreenList
+    {
+        public ImageSource ScreenThumb { get; set; }
+        public string ScreenName { get; set; }
+        public IntPtr ScreenHWND { get; set; } //Screen HWND
+    }
+}
