@@ -1,7 +1,7 @@
 /*
  * Installer component run by the setup's install step; once the installation is committed, it
- * starts the installed program. Commit first lets the base class finish, then launches ASTROS
- * app.exe from the folder of the AssemblyPath context parameter.
+ * starts the installed program. Commit first lets the base class finish, then launches BELVEFEN
+ * App.exe from the folder of the AssemblyPath context parameter.
  */
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -33,9 +33,9 @@ namespace garvafen
         public override void Commit(System.Collections.IDictionary savedState)
         {
             base.Commit(savedState);
-            // AssemblyPath holds the installed assembly's full path. Its directory plus \ASTROS
-            // app.exe names the file started, so both must sit in the same folder.
-            System.Diagnostics.Process.Start(Path.GetDirectoryName(Context.Parameters["AssemblyPath"])+"\\ASTROS app.exe");
+            // AssemblyPath holds the installed assembly's full path. Its directory plus \BELVEFEN
+            // App.exe names the file started, so both must sit in the same folder.
+            System.Diagnostics.Process.Start(Path.GetDirectoryName(Context.Parameters["AssemblyPath"])+"\\BELVEFEN App.exe");
         }
 
         #region Component Designer generated code

@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.Windows.Threading;
 using Newtonsoft.Json;
+using garvafen.Model;
 
 namespace garvafen.ViewModel
 {
@@ -135,7 +136,7 @@ namespace garvafen.ViewModel
         string _loginCodeWinStatus = string.Empty;
 
         // ManagedConnect reason
-        private BeamOp.ManagedResults _fail_reason = BeamOp.ManagedResults.eResultsNothing;
+        private BeamOp.ManagedResults _fail_reason = BeamOp.ManagedResults.eResult_None;
 
         // Connect Client Fail Reason updated
         private bool _is_fail_reason_updated = false;
@@ -1349,7 +1350,7 @@ namespace garvafen.ViewModel
                     hostname = Model.GetAccountFullName.GetUserNameFromWTS();
                 }
 
-                FailReason = ManagedResults.eResultsNothing;
+                FailReason = ManagedResults.eResult_None;
                 _is_fail_reason_updated = false;
                 ConnectResult = 0;
                 ClientStatus = "Connecting";
@@ -1501,7 +1502,7 @@ namespace garvafen.ViewModel
                     hostname = Model.GetAccountFullName.GetUserNameFromWTS();
                 }
 
-                FailReason = ManagedResults.eResultsNothing;
+                FailReason = ManagedResults.eResult_None;
                 _is_fail_reason_updated = false;
                 ConnectResult = 0;
                 ClientStatus = "Connecting";
@@ -1528,7 +1529,7 @@ namespace garvafen.ViewModel
                 IsStartButtonVisible = false;
                 this.ClientStatus = "Disconnecting";
                 this.StatusUpdate = TryParseResource(this.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "Connect_Execute");
-                FailReason = ManagedResults.eResultsNothing;
+                FailReason = ManagedResults.eResult_None;
 
                 // Disconnect to close paired stream in advance
                 if (Model.AppSettings.Instance.RemoteViewContentID.cid == this.ClientID)
@@ -1545,7 +1546,7 @@ namespace garvafen.ViewModel
                 int iRet = mybeamopclient.ManagedStopSource(CID.sid);
                 WinHandle = Model.User32.GetDesktopWindow();
                 mybeamopclient.ManagedChangeTargetWindow(WinHandle, CID.sid);
-                StreamSource = ManagedStreamSourceType.eAllScreen;
+                StreamSource = ManagedStreamSourceType.Screen_Sharing;
 
                 _disconnecting_fail = false;
                 mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_DISCONNECT);
@@ -1643,7 +1644,7 @@ namespace garvafen.ViewModel
                     if (IsPaused)
                     {
 
-                        if (NumofView == 1 || Position == ManagedPresentationPositon.ePresentationFullScreen)
+                        if (NumofView == 1 || Position == ManagedPresentationPositon.eStreamLayoutPositionFullScreen)
                         {
                             // resume action from full screen to full screen
                             mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_RESUME);
@@ -1679,7 +1680,7 @@ namespace garvafen.ViewModel
                         if (!IsSourceChanged)
                         {
                             // Resume Stream
-                            if (NumofView == 1 || Position == ManagedPresentationPositon.ePresentationFullScreen)
+                            if (NumofView == 1 || Position == ManagedPresentationPositon.eStreamLayoutPositionFullScreen)
                             {
                                 mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_RESUME);
                                 await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, 2));
@@ -1710,7 +1711,7 @@ namespace garvafen.ViewModel
                             }
                             else
                             {
-                                if (NumofView == 1 || Position == ManagedPresentationPositon.ePresentationFullScreen)
+                                if (NumofView == 1 || Position == ManagedPresentationPositon.eStreamLayoutPositionFullScreen)
                                 {
                                     // resume action from full screen to full screen
                                     mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_RESUME);
@@ -1784,7 +1785,7 @@ namespace garvafen.ViewModel
             {
                 if (IsStarted)
                 {
-                    if (Position != ManagedPresentationPositon.ePresentationFullScreen)
+                    if (Position != ManagedPresentationPositon.eStreamLayoutPositionFullScreen)
                     {
                         mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_FULLSCREEN);
                         await Task.FromResult(mybeamopclient.ManagedSetStreamFullScreen(CID.cid, CID.sid));
@@ -1906,13 +1907,13 @@ namespace garvafen.ViewModel
                             }
                             else
                             {
-                                StreamSource = ManagedStreamSourceType.eAllScreen;
+                                StreamSource = ManagedStreamSourceType.Screen_Sharing;
                                 CreateStream("SCREEN", true);
                             }
                         }
                         else
                         {
-                            StreamSource = ManagedStreamSourceType.eWindow;
+                            StreamSource = ManagedStreamSourceType.Window_Sharing;
                             WindowCaptureProperty winprop = new WindowCaptureProperty();
                             winprop.hwnd = WinHandle;
                             WindowCaptureProperty winprop2 = new WindowCaptureProperty();
@@ -2091,7 +2092,7 @@ namespace garvafen.ViewModel
                 _loginCodeWinStatus = string.Empty;
                 _is_fail_reason_updated = false;
                 this.IsStartButtonVisible = false;
-                FailReason = ManagedResults.eResultsNothing;
+                FailReason = ManagedResults.eResult_None;
 
                 if (mybeamopclient != null)
                 {
@@ -2406,7 +2407,7 @@ namespace garvafen.ViewModel
                     }
                     else
                     {
-                        Position = ManagedPresentationPositon.ePresentationShare;
+                        Position = ManagedPresentationPositon.eStreamLayoutPositionAuto;
                         StartButtonActiveImageSource = PlayButtonActiveSource;
                         StartButtonClickImageSource = PlayButtonClickSource;
                         FullScreenButtonActiveImageSource = FScreenButtonActiveSource;
@@ -2463,7 +2464,7 @@ namespace garvafen.ViewModel
                     _is_fail_reason_updated = true;
                     if (tmp.NewValue != null)
                     {
-                        if ((ManagedResults)tmp.NewValue != ManagedResults.eResultsNothing)
+                        if ((ManagedResults)tmp.NewValue != ManagedResults.eResult_None)
                         {
                             ClientStatus = "Standby";
                             StatusUpdate = TryParseResource(this.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "OnClientControlViewModelPropertyChanged");
@@ -2506,7 +2507,7 @@ namespace garvafen.ViewModel
                 case "Position":
                     {
                         ManagedPresentationPositon pos = (ManagedPresentationPositon)propertyValue;
-                        if (pos == ManagedPresentationPositon.ePresentationFullScreen)
+                        if (pos == ManagedPresentationPositon.eStreamLayoutPositionFullScreen)
                         {
                             FullScreenButtonActiveImageSource = UFScreenButtonActiveSource;
                             FullScreenButtonClickImageSource  = UFScreenButtonClickSource;
@@ -2616,16 +2617,16 @@ namespace garvafen.ViewModel
 
         private int CreateWindowSharingStream(string name, WindowCaptureProperty prop, bool IsScreen)
         {
-            int iRet = mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eOutgoing, WinHandle, prop.widthInPixels, prop.heightInPixels);
+            int iRet = mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_Out, WinHandle, prop.widthInPixels, prop.heightInPixels);
             return iRet;
         }
 
         private int CreateStream(string name, bool IsScreen)
         {
-            ManagedStreamDirection direction = ManagedStreamDirection.eOutgoing;
+            ManagedStreamDirection direction = ManagedStreamDirection.eDirection_Out;
             if (IsScreen)
             {
-                direction = ManagedStreamDirection.eOutgoing;
+                direction = ManagedStreamDirection.eDirection_Out;
             }
 
             int iRet = mybeamopclient.ManagedCreateStream(ClientID, name, direction, WinHandle, null, null);
@@ -2635,7 +2636,7 @@ namespace garvafen.ViewModel
         private int ManagedCreateRemoteStream(string name)
         {
             IntPtr hwnd = new IntPtr(0);
-            int iRet = mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eIncoming, hwnd, 1920, 1080);
+            int iRet = mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_In, hwnd, 1920, 1080);
             return iRet;
         }
 
@@ -2643,7 +2644,7 @@ namespace garvafen.ViewModel
         {
             IntPtr hwnd = new IntPtr(0);
 
-            int iRet = await Task.FromResult((mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eIncoming, hwnd, null, null)));
+            int iRet = await Task.FromResult((mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_In, hwnd, null, null)));
             return iRet;
         }
 
@@ -2699,7 +2700,7 @@ namespace garvafen.ViewModel
             bool succeeded = false;
             while (succeeded == false)
             {
-                if (IsLoginCodeWindowEnable || IsConnected || (FailReason != ManagedResults.eResultsNothing))
+                if (IsLoginCodeWindowEnable || IsConnected || (FailReason != ManagedResults.eResult_None))
                     succeeded = true;
                 else
                     await Task.Delay(20);
@@ -3148,9 +3149,9 @@ namespace garvafen.ViewModel
                                 // for generic on device case
                                 switch (tmp.PinCodeConfig.pinCodeType)
                                 {
-                                    case ManagedPinCodeType.ePincodeTypeOnDevice:
-                                    case ManagedPinCodeType.ePincodeTypeDynamic:
-                                    case ManagedPinCodeType.ePincodeTypeFingerprint:
+                                    case ManagedPinCodeType.ePinCodeTypeNumeric:
+                                    case ManagedPinCodeType.ePinCodeTypeAlphabet:
+                                    case ManagedPinCodeType.ePinCodeTypeNumericAndAlphabet:
                                         {
                                             Console.WriteLine(string.Format("OnLoginFailed ErrorCode = eErrorCodeTimeout(-992) type is ({0})",tmp.PinCodeConfig.pinCodeType));
                                             ShowWarningWindow(Model.WarningMsgWinType.Error, TryParseResource("LOGIN_TIMEOUT", "OnBeamOpModelPropertyChanged"));
@@ -3200,7 +3201,7 @@ namespace garvafen.ViewModel
                             break;
                         }
 
-                        if (this.State > (byte)ManagedDeviceState.eDeviceStateConnective)
+                        if (this.State > (byte)ManagedDeviceState.eDeviceStateConnecting)
                         {
                             mybeamopclient.ManagedLog((int)Model.LogMsgHandler.Error, "OnWillConnectTo: State > eDeviceStateConnecting");
                             break;
@@ -3248,7 +3249,7 @@ namespace garvafen.ViewModel
                             break;
                         }
 
-                        if (State != (byte)ManagedDeviceState.eDeviceStateConnective)
+                        if (State != (byte)ManagedDeviceState.eDeviceStateConnecting)
                         {
                             break;
                         }
@@ -3403,7 +3404,7 @@ namespace garvafen.ViewModel
                             break;
                         }
 
-                        if (tmp.PinCodeConfig.pinCodeType == ManagedPinCodeType.ePincodeTypeOnScreen)
+                        if (tmp.PinCodeConfig.pinCodeType == ManagedPinCodeType.ePinCodeTypeNone)
                         {
                             string hostname = Properties.Settings.Default.displayedname;
                             if (string.IsNullOrEmpty(hostname))
@@ -3475,7 +3476,7 @@ namespace garvafen.ViewModel
                         break;
                     case "OnDeviceNameChanged":
 
-                        if (this.ClientID == tmp.ContentID.cid)
+                        if (this.ClientControlUID == tmp.ClientUID)
                         {
                             DeviceName = tmp.ReplaceString;
                         }
@@ -3545,7 +3546,7 @@ namespace garvafen.ViewModel
                             break;
                         }
 
-                        if (tmp.StreamDir == ManagedStreamDirection.eOutgoing)
+                        if (tmp.StreamDir == ManagedStreamDirection.eDirection_Out)
                         {
                             // device stream
                             if (ClientStatus != "Connected")
@@ -3577,7 +3578,7 @@ namespace garvafen.ViewModel
                                 }
                             }
                         }
-                        else if (tmp.StreamDir == ManagedStreamDirection.eIncoming)
+                        else if (tmp.StreamDir == ManagedStreamDirection.eDirection_In)
                         {
                             RVID = tmp.ContentID;
                             Model.AppSettings.Instance.RemoteViewContentID = RVID;
@@ -3617,12 +3618,12 @@ namespace garvafen.ViewModel
                                 if (StreamMap.ContainsKey(tmp.ContentID.sid))
                                 {
                                     ManagedStreamDirection dir = StreamMap[tmp.ContentID.sid];
-                                    if (dir == ManagedStreamDirection.eIncoming)
+                                    if (dir == ManagedStreamDirection.eDirection_In)
                                     {
                                         Model.AppSettings.Instance.RemoteViewContentID = tmp.ContentID;
                                         RVID = tmp.ContentID;
                                     }
-                                    else if (dir == ManagedStreamDirection.eOutgoing)
+                                    else if (dir == ManagedStreamDirection.eDirection_Out)
                                     {
                                         IsStarted = true;
                                         if (IsMuted)
@@ -3654,7 +3655,7 @@ namespace garvafen.ViewModel
                                 if (StreamMap.ContainsKey(tmp.ContentID.sid))
                                 {
                                     ManagedStreamDirection dir = StreamMap[tmp.ContentID.sid];
-                                    if (dir == ManagedStreamDirection.eIncoming)
+                                    if (dir == ManagedStreamDirection.eDirection_In)
                                     {
                                         if (mybeamopclient != null)
                                         {
@@ -3666,7 +3667,7 @@ namespace garvafen.ViewModel
                                             }
                                         }
                                     }
-                                    else if (dir == ManagedStreamDirection.eOutgoing)
+                                    else if (dir == ManagedStreamDirection.eDirection_Out)
                                     {
                                         IsStarted = false;
                                     }
@@ -3728,9 +3729,9 @@ namespace garvafen.ViewModel
                         // Number, Position are enum
                         uint numofview = tmp.ReturnNumofView;  // view size
                         BeamOp.ManagedPresentationPositon p = tmp.ReturnPosition;  // view index
-                        if (numofview == 1 && p != ManagedPresentationPositon.ePresentationHide)
+                        if (numofview == 1 && p != ManagedPresentationPositon.eStreamLayoutPositionHide)
                         {
-                            Position = ManagedPresentationPositon.ePresentationShare;
+                            Position = ManagedPresentationPositon.eStreamLayoutPositionAuto;
                         }
                         else
                         {
@@ -3749,7 +3750,7 @@ namespace garvafen.ViewModel
                         }
 
                         // Close menu button, and the content sharing is displayed across the entire screen area.
-                        if (Position == ManagedPresentationPositon.ePresentationHide)
+                        if (Position == ManagedPresentationPositon.eStreamLayoutPositionHide)
                         {
                             mybeamopclient.ManagedPauseSource(CID.sid);
                             IsHide = true;
@@ -3811,7 +3812,7 @@ namespace garvafen.ViewModel
                             if (StreamMap.ContainsKey(tmp.ContentID.sid))
                             {
                                 ManagedStreamDirection dir = StreamMap[tmp.ContentID.sid];
-                                if (dir == ManagedStreamDirection.eOutgoing)
+                                if (dir == ManagedStreamDirection.eDirection_Out)
                                 {
                                     IsStarted = false;
                                 }
@@ -4114,12 +4115,12 @@ namespace garvafen.ViewModel
                     else if (!IsCreated)
                     {
                         /// is window capture, simple scan way
-                        StreamSource = ManagedStreamSourceType.eAllScreen;
+                        StreamSource = ManagedStreamSourceType.Screen_Sharing;
                         WinHandle = HWND;
                         CreateWindowSharingStream("WINDOW", winprop, false);
 
                     }
-                    StreamSource = ManagedStreamSourceType.eWindow;
+                    StreamSource = ManagedStreamSourceType.Window_Sharing;
                     WinHandle = HWND;
                     IsSourceChanged = true;
                     if (IsStarted)
@@ -4213,13 +4214,13 @@ namespace garvafen.ViewModel
                 else if (!IsCreated)
                 {
                     /// screen capture, simple scan way
-                    StreamSource = ManagedStreamSourceType.eAllScreen;
+                    StreamSource = ManagedStreamSourceType.Screen_Sharing;
                     WinHandle = HWND;
                     CreateStream("SCREEN", true);
                 }
 
                 // normally execute here.
-                StreamSource = ManagedStreamSourceType.eAllScreen;
+                StreamSource = ManagedStreamSourceType.Screen_Sharing;
                 WinHandle = HWND;
                 IsSourceChanged = true;
             }
@@ -4256,7 +4257,7 @@ namespace garvafen.ViewModel
                     {
                         break;
                     }
-                    if (NumofView == 1 || Position == ManagedPresentationPositon.ePresentationFullScreen)
+                    if (NumofView == 1 || Position == ManagedPresentationPositon.eStreamLayoutPositionFullScreen)
                     {
                         // resume action from full screen to full screen
                         mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_RESUME);
@@ -4327,7 +4328,7 @@ namespace garvafen.ViewModel
                         foreach (uint id in StreamIdList)
                         {
                             ManagedStreamDirection dir = StreamMap[id];
-                            if (dir == ManagedStreamDirection.eOutgoing)
+                            if (dir == ManagedStreamDirection.eDirection_Out)
                             {
                                 mybeamopclient.ManagedPauseSource(id);
                                 mybeamopclient.ManagedResumeSource(id);

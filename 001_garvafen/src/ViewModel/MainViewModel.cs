@@ -781,7 +781,7 @@ namespace garvafen.ViewModel
                                 {
                                     displayName = Properties.Settings.Default.displayedname;
                                     if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                                    mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                                    mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                                     existingbottomcontrol.IpAddrv4 = ipaddr;
                                     int result = mybeamopclient.ManagedConnect(existingbottomcontrol.IpAddrv4, existingbottomcontrol.Port, displayName, existingbottomcontrol.ClientControlUID);
                                     if (result == -1)
@@ -1020,6 +1020,15 @@ namespace garvafen.ViewModel
 
         public void OnClosingCommand(CancelEventArgs e)
         {
+            // With "close to tray" on, the window only hides and the app stays in the tray, whose
+            // Open brings the window back.
+            if (Properties.Settings.Default.closetotray)
+            {
+                e.Cancel = true;
+                IsMainUIVisible = false;
+                Application.Current.MainWindow.Hide();
+                return;
+            }
             WindowClosing_Execute();
         }
 
@@ -1911,10 +1920,10 @@ namespace garvafen.ViewModel
                     }
                 }
 
-                if (device.STATE == (byte)BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_CONNECTED)
+                if (device.STATE == (byte)BeamOp.ManagedDeviceState.eDeviceStateConnected)
                 {
                 }
-                else if (device.STATE == (byte)BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY)
+                else if (device.STATE == (byte)BeamOp.ManagedDeviceState.eDeviceStateStandby)
                 {
                     // Set the ClientControl's Client Status to Standby
                     control.ClientStatus = "Standby";
@@ -2017,7 +2026,7 @@ namespace garvafen.ViewModel
                     _manualConnectIP = string.Empty;
                     string displayName = Properties.Settings.Default.displayedname;
                     if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                    mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                    mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                     mybeamopclient.ManagedConnect(device.IP, device.PORT, displayName, device.IP);
                     SendNotificationMessage(device.UID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
                 }
@@ -2028,7 +2037,7 @@ namespace garvafen.ViewModel
                 _manualConnectIP = string.Empty;
                 string displayName = Properties.Settings.Default.displayedname;
                 if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                 mybeamopclient.ManagedConnect(device.IP, device.PORT, displayName, device.UID);
                 SendNotificationMessage(device.UID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
             }
@@ -2038,19 +2047,19 @@ namespace garvafen.ViewModel
         {
             switch ((BeamOp.ManagedDeviceState)state)
             {
-                case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_CONNECTED:
+                case BeamOp.ManagedDeviceState.eDeviceStateConnected:
                     break;
-                case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_CONNECTING:
+                case BeamOp.ManagedDeviceState.eDeviceStateConnecting:
                     break;
-                case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY:
+                case BeamOp.ManagedDeviceState.eDeviceStateStandby:
                     break;
-                case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_DISCONNECTING:
+                case BeamOp.ManagedDeviceState.eDeviceStateDisconnecting:
                     break;
-                case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_BUSY:
+                case BeamOp.ManagedDeviceState.eDeviceStateProjecting:
                     break;
-                case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_UNKNOWN:
+                case BeamOp.ManagedDeviceState.eDeviceStateOffline:
                     break;
-                case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_UNSUPPORTED:
+                case BeamOp.ManagedDeviceState.eDeviceStateTotal:
                     break;
             }
         }
@@ -2064,7 +2073,7 @@ namespace garvafen.ViewModel
                 if (!isStandby && !isConnected)
                 {
                     // It already connected the remote
-                    if (control.ClientID > 0 && control.State > (byte)ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY)
+                    if (control.ClientID > 0 && control.State > (byte)ManagedDeviceState.eDeviceStateStandby)
                     {
                         // To see if the uid was changed by server side
                         if (MyBeamOpClient.IPandUIDMap != null)
@@ -2079,7 +2088,7 @@ namespace garvafen.ViewModel
                                     existingbottomcontrol.SetValue(ClientControl.ClientIDProperty, control.ClientID);
                                     existingbottomcontrol.SetValue(ClientControl.StateProperty, control.State);
                                     control.SetValue(ClientControl.ClientIDProperty, (uint)0);
-                                    control.SetValue(ClientControl.StateProperty, (byte)ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY);
+                                    control.SetValue(ClientControl.StateProperty, (byte)ManagedDeviceState.eDeviceStateStandby);
 
                                     // Notify all user control to update the information
                                     SendNotificationMessage(newuid, "UpdateConnected", NotificationMessage.eMsgType.eString);
@@ -2187,10 +2196,10 @@ namespace garvafen.ViewModel
                                             }
                                         }
 
-                                        if (d.STATE == (byte)BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_CONNECTED)
+                                        if (d.STATE == (byte)BeamOp.ManagedDeviceState.eDeviceStateConnected)
                                         {
                                         }
-                                        else if (d.STATE == (byte)BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY)
+                                        else if (d.STATE == (byte)BeamOp.ManagedDeviceState.eDeviceStateStandby)
                                         {
                                             // Set the ClientControl's Client Status to Standby
                                             existingControl.ClientStatus = "Standby";
@@ -2206,19 +2215,19 @@ namespace garvafen.ViewModel
 
                                     switch ((BeamOp.ManagedDeviceState)d.STATE)
                                     {
-                                        case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_CONNECTED:
+                                        case BeamOp.ManagedDeviceState.eDeviceStateConnected:
                                             break;
-                                        case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_CONNECTING:
+                                        case BeamOp.ManagedDeviceState.eDeviceStateConnecting:
                                             break;
-                                        case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY:
+                                        case BeamOp.ManagedDeviceState.eDeviceStateStandby:
                                             break;
-                                        case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_UNKNOWN:
+                                        case BeamOp.ManagedDeviceState.eDeviceStateOffline:
                                             break;
-                                        case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_BUSY:
+                                        case BeamOp.ManagedDeviceState.eDeviceStateProjecting:
                                             break;
-                                        case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_DISCONNECTING:
+                                        case BeamOp.ManagedDeviceState.eDeviceStateDisconnecting:
                                             break;
-                                        case BeamOp.ManagedDeviceState.MANAGED_DEVICE_STATE_UNSUPPORTED:
+                                        case BeamOp.ManagedDeviceState.eDeviceStateTotal:
                                             break;
                                     }
                                 }
@@ -2299,7 +2308,7 @@ namespace garvafen.ViewModel
                                             _manualConnectIP = string.Empty;
                                             string displayName = Properties.Settings.Default.displayedname;
                                             if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                                            mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                                            mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                                             mybeamopclient.ManagedConnect(d.IP, d.PORT, displayName, d.IP);
                                             SendNotificationMessage(d.UID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
                                         }
@@ -2311,7 +2320,7 @@ namespace garvafen.ViewModel
                                     _manualConnectIP = string.Empty;
                                     string displayName = Properties.Settings.Default.displayedname;
                                     if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                                    mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                                    mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                                     mybeamopclient.ManagedConnect(d.IP, d.PORT, displayName, d.UID);
                                     SendNotificationMessage(d.UID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
                                 }
@@ -2329,7 +2338,7 @@ namespace garvafen.ViewModel
                                 if (ExistdeviceInStandby == null && ExistdeviceInConnected == null)
                                 {
                                     // It already connected the remote
-                                    if (cc.ClientID > 0 && cc.State > (byte)ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY)
+                                    if (cc.ClientID > 0 && cc.State > (byte)ManagedDeviceState.eDeviceStateStandby)
                                     {
                                         // To see if the uid was changed by server side
                                         if (MyBeamOpClient.IPandUIDMap != null)
@@ -2345,7 +2354,7 @@ namespace garvafen.ViewModel
                                                     existingtopcontrol.SetValue(ClientControl.ClientIDProperty, cc.ClientID);
                                                     existingtopcontrol.SetValue(ClientControl.StateProperty, cc.State);
                                                     cc.SetValue(ClientControl.ClientIDProperty, (uint)0);
-                                                    cc.SetValue(ClientControl.StateProperty, (byte)ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY);
+                                                    cc.SetValue(ClientControl.StateProperty, (byte)ManagedDeviceState.eDeviceStateStandby);
 
                                                     // Notify all user control to update the information
                                                     SendNotificationMessage(newuid, "UpdateConnected", NotificationMessage.eMsgType.eString);
@@ -2747,13 +2756,13 @@ namespace garvafen.ViewModel
                                         {
                                             cc.ClientControlUID = existConnectedDevice.UID;
                                             cc.MacAddr = existConnectedDevice.MAC;
-                                            cc.State = (byte)ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY;
+                                            cc.State = (byte)ManagedDeviceState.eDeviceStateStandby;
                                         }
                                         else if (existStandbyDevice != null)
                                         {
                                             if (existStandbyDevice.BOOKMARKED)
                                             {
-                                                if (isabnormal == "True" || existStandbyDevice.STATE == (byte)ManagedDeviceState.MANAGED_DEVICE_STATE_CONNECTED)
+                                                if (isabnormal == "True" || existStandbyDevice.STATE == (byte)ManagedDeviceState.eDeviceStateConnected)
                                                 {
                                                     cc.ClientStatus = "Offline";
                                                     cc.Status.Text = TryParseResource(cc.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "MoveClientControlToBottom");
@@ -2762,7 +2771,7 @@ namespace garvafen.ViewModel
                                                     cc.Devicename.Inlines.Clear();
                                                     cc.Devicename.Inlines.Add(new Run(labelpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
                                                 }
-                                                else if (existStandbyDevice.STATE == (byte)ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY)
+                                                else if (existStandbyDevice.STATE == (byte)ManagedDeviceState.eDeviceStateStandby)
                                                 {
                                                     cc.ClientStatus = "Standby"; //update status text to standby
                                                     cc.Status.Text = TryParseResource(cc.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "MoveClientControlToBottom");
@@ -2774,7 +2783,7 @@ namespace garvafen.ViewModel
                                             }
                                             cc.ClientControlUID = existStandbyDevice.UID;
                                             cc.MacAddr = existStandbyDevice.MAC;
-                                            cc.State = (byte)ManagedDeviceState.MANAGED_DEVICE_STATE_STANDBY;
+                                            cc.State = (byte)ManagedDeviceState.eDeviceStateStandby;
 
                                         }
                                         break;
@@ -3203,7 +3212,7 @@ namespace garvafen.ViewModel
                                 {
                                     string displayName = Properties.Settings.Default.displayedname;
                                     if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                                    mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                                    mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                                     mybeamopclient.ManagedConnect(existingupper.IpAddrv4, existingupper.Port, displayName, existingupper.ClientControlUID);
                                     SendNotificationMessage(existingupper.ClientControlUID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
                                 }
@@ -3260,7 +3269,7 @@ namespace garvafen.ViewModel
                                 {
                                     string displayName = Properties.Settings.Default.displayedname;
                                     if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                                    mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                                    mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                                     mybeamopclient.ManagedConnect(existingupper.IpAddrv4, existingupper.Port, displayName, existingupper.ClientControlUID);
                                     SendNotificationMessage(existingupper.ClientControlUID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
                                 }
@@ -3364,7 +3373,7 @@ namespace garvafen.ViewModel
                                     ClientControl existingupper = copiedupper.Where(x => string.Equals(x.DeviceName, found_name[0].DeviceName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                                     if (existingupper != null)
                                     {
-                                        ClientControl[] copiedbottom = ConnectedDeviceUserControl.ToArray();
+                                        copiedbottom = ConnectedDeviceUserControl.ToArray();
                                         if (copiedbottom.Count() == AppSettings.MaxConnectCount)
                                         {
                                             ShowWarningWindow(WarningMsgWinType.Warning, TryParseResource("ONE2MANY_MAXIMUM_ERROR", "CheckSearchBoxthenConnect"));
@@ -3378,7 +3387,7 @@ namespace garvafen.ViewModel
                                         {
                                             string displayName = Properties.Settings.Default.displayedname;
                                             if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                                            mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                                            mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                                             mybeamopclient.ManagedConnect(existingupper.IpAddrv4, existingupper.Port, displayName, existingupper.ClientControlUID);
                                             SendNotificationMessage(existingupper.ClientControlUID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
                                             return;
@@ -3417,7 +3426,7 @@ namespace garvafen.ViewModel
                                     {
                                         string displayName = Properties.Settings.Default.displayedname;
                                         if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                                        mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                                        mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                                         mybeamopclient.ManagedConnect(existingupper.IpAddrv4, existingupper.Port, displayName, existingupper.ClientControlUID);
                                         SendNotificationMessage(existingupper.ClientControlUID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
                                         return;
@@ -3461,7 +3470,7 @@ namespace garvafen.ViewModel
                                     {
                                         string displayName = Properties.Settings.Default.displayedname;
                                         if (string.IsNullOrEmpty(displayName)) displayName = GetAccountFullName.GetUserNameFromWTS();
-                                        mybeamopclient.ManagedLogOp((int)BeamOp.Operation.Connect);
+                                        mybeamopclient.ManagedLogOp((int)BeamOp.ManagedLoggerOp.eOPConnect);
                                         mybeamopclient.ManagedConnect(existingupper.IpAddrv4, existingupper.Port, displayName, existingupper.ClientControlUID);
                                         SendNotificationMessage(existingupper.ClientControlUID, "UpdateManualDeviceConnecting", NotificationMessage.eMsgType.eString);
                                     }

@@ -191,13 +191,13 @@ namespace garvafen.ViewModel
       string sourceUriNext = warningIconSource;
       switch ((ManagedDeviceState)state)
       {
-        case ManagedDeviceState.Ready:
+        case ManagedDeviceState.eDeviceStateConnected:
           sourceUriNext = playIconSource;
           break;
-        case ManagedDeviceState.Paused:
+        case ManagedDeviceState.eDeviceStatePaused:
           sourceUriNext = playIconSource;
           break;
-        case ManagedDeviceState.Playing:
+        case ManagedDeviceState.eDeviceStateProjecting:
           sourceUriNext = pauseIconSource;
           break;
         default:
@@ -211,7 +211,7 @@ namespace garvafen.ViewModel
       string sourceUri = warningIconSource;
       switch ((ManagedDeviceState)state)
       {
-        case ManagedDeviceState.Ready:
+        case ManagedDeviceState.eDeviceStateConnected:
           if (!muted)
           {
             sourceUri = traystopwithunmuteIconSource;
@@ -221,7 +221,7 @@ namespace garvafen.ViewModel
             sourceUri = traystopwithmuteIconSource;
           }
           break;
-        case ManagedDeviceState.Paused:
+        case ManagedDeviceState.eDeviceStatePaused:
           if (!muted)
           {
             sourceUri = traypausewithunmuteIconSource;
@@ -231,7 +231,7 @@ namespace garvafen.ViewModel
             sourceUri = traypausewithmuteIconSource;
           }
           break;
-        case ManagedDeviceState.Playing:
+        case ManagedDeviceState.eDeviceStateProjecting:
           if (!muted)
           {
             sourceUri = trayplaywithunmuteIconSource;
@@ -524,11 +524,11 @@ namespace garvafen.ViewModel
         {
           if (clickedItemTag.Item2 == playIconSource)
           {
-            if (tmpTarget.STATE == (int)ManagedDeviceState.Ready)
+            if (tmpTarget.STATE == (int)ManagedDeviceState.eDeviceStateConnected)
             {
               SendNotificationMessage(tmpTarget.UID, "TrayPlay", NotificationMessage.eMsgType.eString);
             }
-            else if (tmpTarget.STATE == (int)ManagedDeviceState.Paused)
+            else if (tmpTarget.STATE == (int)ManagedDeviceState.eDeviceStatePaused)
             {
               SendNotificationMessage(tmpTarget.UID, "TrayResume", NotificationMessage.eMsgType.eString);
             }
@@ -553,11 +553,11 @@ namespace garvafen.ViewModel
         {
           if (clickedItemTag.Item2 == stopIconSource)
           {
-            if (tmpTarget.STATE == (int)ManagedDeviceState.Playing)
+            if (tmpTarget.STATE == (int)ManagedDeviceState.eDeviceStateProjecting)
             {
               SendNotificationMessage(tmpTarget.UID, "TrayStop", NotificationMessage.eMsgType.eString);
             }
-            else if (tmpTarget.STATE == (int)ManagedDeviceState.Paused)
+            else if (tmpTarget.STATE == (int)ManagedDeviceState.eDeviceStatePaused)
             {
               SendNotificationMessage(tmpTarget.UID, "TrayStop", NotificationMessage.eMsgType.eString);
             }

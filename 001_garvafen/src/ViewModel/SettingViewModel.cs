@@ -67,8 +67,8 @@ namespace garvafen.ViewModel
         private bool? _dialogResult = null;
         private bool IsOTAAvilible = false;
         private SettingTabColor _tab_color = SettingTabColor.Tab_General;
-        private static readonly string CheckUpdateButtonActiveSource = "/ASTROS App;component/Resources/setting_tab_about_check_update.png";
-        private static readonly string CheckUpdateButtonClickSource = "/ASTROS App;component/Resources/setting_tab_about_check_update_click.png";
+        private static readonly string CheckUpdateButtonActiveSource = "/BELVEFEN App;component/Resources/setting_tab_about_check_update.png";
+        private static readonly string CheckUpdateButtonClickSource = "/BELVEFEN App;component/Resources/setting_tab_about_check_update_click.png";
         private string _chkUpdateActiveImageSource = CheckUpdateButtonActiveSource;
         private string _chkUpdateClickImageSource = CheckUpdateButtonClickSource;
         private bool _isNormalInstalledVersion = true;
@@ -88,9 +88,9 @@ namespace garvafen.ViewModel
         private string downloadVCUri = "https://downloads.vendor.example/APPandDriver/Windows+ASTROS+BYOM+Driver.msi";
         private string downloadVCFileName = "\\AstrosBYOMDriver.msi";
 
-        private static string msg_dlg_warn = "/ASTROS App;component/Resources/msg_dlg_warn.png";
-        private static string msg_dlg_ok = "/ASTROS App;component/Resources/msg_dlg_ok.png";
-        private static string msg_dlg_error = "/ASTROS App;component/Resources/msg_dlg_err.png";
+        private static string msg_dlg_warn = "/BELVEFEN App;component/Resources/msg_dlg_warn.png";
+        private static string msg_dlg_ok = "/BELVEFEN App;component/Resources/msg_dlg_ok.png";
+        private static string msg_dlg_error = "/BELVEFEN App;component/Resources/msg_dlg_err.png";
         public SettingViewModel()
         {
             PropertyChanged += OnSettingViewModelPropertyChanged;

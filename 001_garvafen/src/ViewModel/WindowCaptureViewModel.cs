@@ -1096,7 +1096,7 @@ namespace garvafen.ViewModel
         {
             // Use SendMessage with ICON_BIG to request the icon from the window
             KRN32.CopyDataStruct dummy = new KRN32.CopyDataStruct();
-            IntPtr hIcon = User32.SendMessage(hwnd, 0x007F, 1, ref dummy);
+            IntPtr hIcon = (IntPtr)User32.SendMessage(hwnd, 0x007F, 1, ref dummy);
 
             // If the window didn't return an icon, use the window class icon instead
             if (hIcon == IntPtr.Zero)

@@ -443,13 +443,12 @@ namespace garvafen.Views
             Closing -= RVClosing;
             SourceInitialized -= Window_SourceInitialized;
 
-            // Invoke runs on the window's dispatcher and waits for the delegate to finish. It
-            // clears the outer event's Cancel flag, then closes.
-            this.Dispatcher.Invoke(() =>
+            // WPF refuses Close while the window is still closing, so the outer close stays
+            // cancelled and the real close is queued on the window's dispatcher to run after it.
+            this.Dispatcher.BeginInvoke((Action)(() =>
             {
-                e.Cancel = false;
                 this.Close();
-            });
+            }));
         }
 
         private void OnCopy(object obj, RoutedEventArgs e)

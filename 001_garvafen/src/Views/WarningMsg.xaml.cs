@@ -49,7 +49,7 @@ namespace garvafen.Views
       // raised to sit close together.
       if (type == WarningMsgWinType.OK)
       {
-        ImagePath = "/ASTROS App;component/Resources/msg_dlg_ok.png";
+        ImagePath = "/BELVEFEN App;component/Resources/msg_dlg_ok.png";
         MsgContent.Visibility = Visibility.Hidden;
         Height = 122;
         MsgTypeImg.Margin = new Thickness { Left = 123, Top = 23, Right = 122, Bottom = 76 };
@@ -57,11 +57,11 @@ namespace garvafen.Views
       }
       else if (type == WarningMsgWinType.Error)
       {
-        ImagePath = "/ASTROS App;component/Resources/msg_dlg_err.png";
+        ImagePath = "/BELVEFEN App;component/Resources/msg_dlg_err.png";
       }
       else
       {
-        ImagePath = "/ASTROS App;component/Resources/msg_dlg_warn.png";
+        ImagePath = "/BELVEFEN App;component/Resources/msg_dlg_warn.png";
       }
       // The relative pack path refers to a resource compiled into the named assembly.
       var imageUri = new Uri(ImagePath, UriKind.Relative);

@@ -49,15 +49,15 @@ namespace garvafen.Views
       // In the compact OK layout only the window height and the image margin change.
       if (type == WarningMsgWinType.OK)
       {
-        ImagePath = "/ASTROS App;component/Resources/msg_dlg_ok.png";
+        ImagePath = "/BELVEFEN App;component/Resources/msg_dlg_ok.png";
         MsgContent.Visibility = Visibility.Hidden;
         Height = 122;
         MsgTypeImg.Margin = new Thickness { Left = 123, Top = 23, Right = 122, Bottom = 76 };
       } else if (type == WarningMsgWinType.Error)
       {
-        ImagePath = "/ASTROS App;component/Resources/msg_dlg_err.png";
+        ImagePath = "/BELVEFEN App;component/Resources/msg_dlg_err.png";
       } else {
-        ImagePath = "/ASTROS App;component/Resources/msg_dlg_warn.png";
+        ImagePath = "/BELVEFEN App;component/Resources/msg_dlg_warn.png";
       }
       var imageUri = new Uri(ImagePath, UriKind.Relative);
       MsgTypeImg.Source = new BitmapImage(imageUri);

@@ -1,6 +1,5 @@
-using garvafen.Commons;
 using garvafen.Model;
-using garvafen.Model.StateChangedMessage;
+using static garvafen.Model.StateChangedMessage;
 using MVVMLight.Messaging;
 using Newtonsoft.Json;
 using System;
@@ -25,7 +24,7 @@ namespace garvafen.Views
             Owner = owner;
 
             InitializeComponent();
-            this.SetBinding(SettingWindow.UpgradeStateProperty, new Binding(nameof(ViewModel.SettingWindowVM.UpgradeState)) { Mode = BindingMode.TwoWay });
+            this.SetBinding(SettingWindow.UpgradeStateProperty, new Binding(nameof(ViewModel.SettingViewModel.UpgradeState)) { Mode = BindingMode.TwoWay });
 
             
             Messenger.Default.Send(new SettingPageOpenMessage(true));
