@@ -1,0 +1,196 @@
+/*
+ * The jobs that talk to a receiver, through MyBeamOpClient.Instance as the app calls it and read
+ * from what its PropertyChanged publishes; the receivers are the BeamOp stand-in's, named by its
+ * settings on this machine's loopback addresses.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Linq;
+using BeamOp;
+using garvafen.Model;
+using Xunit;
+
+namespace garvafen.Tests
+{
+    public class ReceiverTests : IDisposable
+    {
+        private const string Code = "4711";
+        private readonly MyBeamOpClient client = MyBeamOpClient.Instance;
+        private readonly BlockingCollection<BeamOpProperty> published = new BlockingCollection<BeamOpProperty>();
+        private uint cid;
+        private string uid;
+        private string ip;
+
+        public ReceiverTests()
+        {
+            client.PropertyChanged += OnPropertyChanged;
+        }
+
+        public void Dispose()
+        {
+            client.PropertyChanged -= OnPropertyChanged;
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_TIMEOUT", null);
+        }
+
+        private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            published.Add(client.NotifyBeamOpPropertyChange);
+        }
+
+        /// <summary>
+        /// Waits for the next callback of that name, passing over the others.
+        /// </summary>
+        private BeamOpProperty Next(string name)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (published.TryTake(out BeamOpProperty p, end - DateTime.Now > TimeSpan.Zero ? end - DateTime.Now : TimeSpan.Zero))
+            {
+                if (p.PropertyName == name)
+                    return p;
+            }
+            throw new TimeoutException("no " + name);
+        }
+
+        /// <summary>
+        /// Waits for the device list update that shows the receiver in that list in that state;
+        /// updates of earlier changes may still come before it.
+        /// </summary>
+        private DeviceInfo NextList(bool connected, ManagedDeviceState state)
+        {
+            while (true)
+            {
+                Next("OnUpdateDeviceList");
+                DeviceInfo device = (connected ? MyBeamOpClient.Connected.ConnectedList : MyBeamOpClient.Standby.StandbyList)
+                    .FirstOrDefault(d => d.IP == ip && d.STATE == (byte)state);
+                if (device != null)
+                    return device;
+            }
+        }
+
+        /// <summary>
+        /// Discovers the receiver at that address and connects to it, as MainViewModel does, up to
+        /// the receiver asking for its code.
+        /// </summary>
+        private BeamOpProperty Connect(string address)
+        {
+            ip = address;
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_RECEIVERS", "Room=" + ip);
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_CODE", Code);
+            client.ManagedInitDeviceManager("1.0.0.0", false, false, false, false);
+            DeviceInfo device = NextList(false, ManagedDeviceState.eDeviceStateStandby);
+            uid = device.UID;
+
+            Assert.Equal(0, client.ManagedConnect(device.IP, device.PORT, "PC", device.UID));
+            BeamOpProperty willConnect = Next("OnWillConnectTo");
+            Assert.Equal(ip, willConnect.IpAddress);
+            cid = willConnect.ClientID;
+            Assert.NotEqual(0u, cid);
+            Assert.Equal(uid, Next("OnConnected").ClientUID);
+            return Next("OnSetPinCodeConfig");
+        }
+
+        private void LogIn(string address)
+        {
+            Connect(address);
+            client.ManagedLogIn(uid, "PC", Code, (ushort)Code.Length);
+            Next("OnLoggedIn");
+        }
+
+        /// <summary>
+        /// Ends the session and waits until the receiver is back on standby, so that nothing of it
+        /// reaches the next test.
+        /// </summary>
+        private void Disconnect()
+        {
+            client.ManagedDisconnect(uid, cid);
+            NextList(false, ManagedDeviceState.eDeviceStateStandby);
+        }
+
+        private ManagedContentID OpenStream(ManagedStreamDirection direction)
+        {
+            Assert.Equal(0, client.ManagedCreateStream(cid, "PC", direction, IntPtr.Zero, 1920, 1080));
+            BeamOpProperty opened = Next("OnStreamOpened");
+            Assert.Equal(direction, opened.StreamDir);
+            return opened.ContentID;
+        }
+
+        [Fact]
+        public void ConnectingWithTheShownCodeLogsIn()
+        {
+            BeamOpProperty ask = Connect("127.0.0.21");
+            Assert.Equal(ManagedPinCodeType.ePinCodeTypeNumeric, ask.PinCodeConfig.pinCodeType);
+
+            client.ManagedLogIn(uid, "PC", Code, (ushort)Code.Length);
+
+            Assert.Equal(cid, Next("OnLoggedIn").ClientID);
+            Assert.Equal(uid, NextList(true, ManagedDeviceState.eDeviceStateConnected).UID);
+            Disconnect();
+        }
+
+        [Fact]
+        public void WrongOrMissingCodeIsRefused()
+        {
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_TIMEOUT", "1000");
+            Connect("127.0.0.22");
+
+            client.ManagedLogIn(uid, "PC", "0000", 4);
+            Assert.Equal((int)ManagedErrorCode.eErrorCodeInvalid, Next("OnLoginFailed").ErrorCode);
+            Assert.Equal(cid, Next("OnSetPinCodeConfig").ClientID);
+
+            // No code within the timeout: the receiver gives up and the session ends.
+            Assert.Equal((int)ManagedErrorCode.eErrorCodeTimeout, Next("OnLoginFailed").ErrorCode);
+            Assert.Equal(uid, Next("OnDisconnected").ClientUID);
+            NextList(false, ManagedDeviceState.eDeviceStateStandby);
+        }
+
+        [Fact]
+        public void SharingTheScreenStartsPausesAndStops()
+        {
+            LogIn("127.0.0.23");
+            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_Out);
+
+            client.ManagedStartStream(1, id);
+            Assert.Equal(id.sid, Next("OnStreamStarted").ContentID.sid);
+            NextList(true, ManagedDeviceState.eDeviceStateProjecting);
+
+            client.ManagedPauseStream(id);
+            Next("OnStreamPaused");
+            client.ManagedStopStream(id);
+            Assert.Equal(id.sid, Next("OnStreamStopped").ContentID.sid);
+            Disconnect();
+        }
+
+        [Fact]
+        public void RemoteViewSendsFullHdFrames()
+        {
+            LogIn("127.0.0.24");
+            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_In);
+
+            client.ManagedStartStream(1, id);
+
+            BeamOpProperty frame = Next("OnReceivedRemoteViewBufferPtr");
+            Assert.Equal(id.sid, frame.StreamID);
+            Assert.Equal(1920 * 1080 * 3, frame.DataSize);
+            Assert.NotEqual(IntPtr.Zero, frame.RvBufferPtr);
+            client.ManagedCloseStream(id);
+            Disconnect();
+        }
+
+        [Fact]
+        public void DisconnectingPutsTheReceiverBackOnStandby()
+        {
+            LogIn("127.0.0.25");
+            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_Out);
+            client.ManagedStartStream(1, id);
+            Next("OnStreamStarted");
+
+            Assert.Equal(0, client.ManagedDisconnect(uid, cid));
+
+            Assert.Equal(id.sid, Next("OnStreamClosed").ContentID.sid);
+            Assert.Equal(uid, Next("OnDisconnected").ClientUID);
+            NextList(false, ManagedDeviceState.eDeviceStateStandby);
+            Assert.DoesNotContain(MyBeamOpClient.Connected.ConnectedList, d => d.UID == uid);
+        }
+    }
+}
