@@ -12,6 +12,9 @@
  *   BEAMOP_STANDIN_CODE       the login code every receiver shows on its screen (4 digits); when unset, each
  *                             connection draws one at random and writes it to the log
  *   BEAMOP_STANDIN_TIMEOUT    how long a receiver waits for the login code, in milliseconds (default 60000)
+ *   BEAMOP_STANDIN_SENDERS    how many other senders project on each receiver (default 0); full screen and auto layout
+ *                             are offered only while more than one does
+ *   BEAMOP_STANDIN_KICK       when set, the receiver kicks the sender out this many milliseconds after its login
  * The log is BeamOp.log in the folder that ManagedSetLogPath names.
  * A receiver's MAC is made from its address (02:00 and the address bytes); its UID is that MAC, except for one
  * added by address, whose UID is the address until it is connected to.
@@ -104,13 +107,21 @@ namespace BeamOp
         }
 
         /// <summary>
-        /// The device list as it is now, for OnUpdateDeviceList: logged-in receivers are connected, the others on standby.
+        /// The device list as it is when the answer is sent, for OnUpdateDeviceList: logged-in receivers are connected,
+        /// the others on standby.
         /// </summary>
         private Action List()
         {
-            string connected = JsonConvert.SerializeObject(new { ConnectedList = receivers.Where(r => r.LoggedIn).Select(Info) });
-            string standby = JsonConvert.SerializeObject(new { StandbyList = receivers.Where(r => !r.LoggedIn).Select(Info) });
-            return () => OnUpdateDeviceList(connected, standby);
+            return () =>
+            {
+                string connected, standby;
+                lock (gate)
+                {
+                    connected = JsonConvert.SerializeObject(new { ConnectedList = receivers.Where(r => r.LoggedIn).Select(Info) });
+                    standby = JsonConvert.SerializeObject(new { StandbyList = receivers.Where(r => !r.LoggedIn).Select(Info) });
+                }
+                OnUpdateDeviceList(connected, standby);
+            };
         }
 
         private static object Info(Receiver r)
@@ -125,7 +136,7 @@ namespace BeamOp
             {
                 r.Name, r.IP, PORT = Port, r.MAC, r.UID, MANUAL = r.Manual, BOOKMARKED = r.Bookmarked,
                 MUTED = s != null && s.Muted, LOCKED = false, STATE = (byte)state,
-                STREAM_LAYOUT_POSITION = on ? (int)s.Position : 0, NUM_OF_PROJECTINGS = on ? 1 : 0
+                STREAM_LAYOUT_POSITION = on ? (int)s.Position : 0, NUM_OF_PROJECTINGS = on ? (int)Projectings : 0
             };
         }
         #endregion
@@ -135,6 +146,11 @@ namespace BeamOp
         {
             return Environment.GetEnvironmentVariable("BEAMOP_STANDIN_" + name);
         }
+
+        /// <summary>
+        /// How many senders a receiver shows while this one projects: this one and the others it has.
+        /// </summary>
+        private static uint Projectings => 1 + uint.Parse(Setting("SENDERS") ?? "0");
 
         private static IEnumerable<string[]> Configured()
         {
@@ -335,6 +351,11 @@ namespace BeamOp
                 }
                 r.LoggedIn = true;
                 Post(() => OnLoggedIn(cid));
+                if (Setting("KICK") != null)
+                {
+                    // The receiver's own user sends this sender away; the app then disconnects.
+                    Later(int.Parse(Setting("KICK")), () => Post(() => OnKickOut(cid, (int)ManagedReasons.eReasonKickOut)));
+                }
                 Post(List());
                 Post(() => OnRemoteViewEnabled(cid, true));
                 Post(() => onModeratorEnabled(cid, false));
@@ -421,7 +442,7 @@ namespace BeamOp
         private void Layout(ManagedContentID id, Stream s, ManagedStreamLayoutPosition position)
         {
             s.Position = position;
-            Post(() => OnStreamLayoutChanged(id.cid, id.sid, position, Screen, 1));
+            Post(() => OnStreamLayoutChanged(id.cid, id.sid, position, Screen, Projectings));
         }
 
         public int ManagedStartStream(int op, ManagedContentID id)
@@ -615,8 +636,8 @@ namespace BeamOp
         [DllImport("user32.dll")]
         private static extern bool IsWindowVisible(IntPtr hwnd);
 
-        [DllImport("user32.dll")]
-        private static extern int GetWindowTextLength(IntPtr hwnd);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int GetWindowText(IntPtr hwnd, System.Text.StringBuilder text, int count);
 
         [DllImport("user32.dll")]
         private static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
@@ -630,7 +651,7 @@ namespace BeamOp
         {
             List<IntPtr> windows = new List<IntPtr>();
             if (HasDesktop)
-                EnumWindows((hwnd, param) => { if (IsWindowVisible(hwnd) && GetWindowTextLength(hwnd) > 0) windows.Add(hwnd); return true; }, IntPtr.Zero);
+                EnumWindows((hwnd, param) => { if (IsWindowVisible(hwnd) && GetWindowText(hwnd, new System.Text.StringBuilder(2), 2) > 0) windows.Add(hwnd); return true; }, IntPtr.Zero);
             return windows;
         }
 

@@ -31,6 +31,8 @@ namespace garvafen.Tests
         {
             client.PropertyChanged -= OnPropertyChanged;
             Environment.SetEnvironmentVariable("BEAMOP_STANDIN_TIMEOUT", null);
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_SENDERS", null);
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_KICK", null);
         }
 
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -69,10 +71,9 @@ namespace garvafen.Tests
         }
 
         /// <summary>
-        /// Discovers the receiver at that address and connects to it, as MainViewModel does, up to
-        /// the receiver asking for its code.
+        /// Discovers the receiver at that address, as MainViewModel does at start.
         /// </summary>
-        private BeamOpProperty Connect(string address)
+        private DeviceInfo Discover(string address)
         {
             ip = address;
             Environment.SetEnvironmentVariable("BEAMOP_STANDIN_RECEIVERS", "Room=" + ip);
@@ -80,6 +81,15 @@ namespace garvafen.Tests
             client.ManagedInitDeviceManager("1.0.0.0", false, false, false, false);
             DeviceInfo device = NextList(false, ManagedDeviceState.eDeviceStateStandby);
             uid = device.UID;
+            return device;
+        }
+
+        /// <summary>
+        /// Connects to the receiver at that address, up to the receiver asking for its code.
+        /// </summary>
+        private BeamOpProperty Connect(string address)
+        {
+            DeviceInfo device = Discover(address);
 
             Assert.Equal(0, client.ManagedConnect(device.IP, device.PORT, "PC", device.UID));
             BeamOpProperty willConnect = Next("OnWillConnectTo");
@@ -158,6 +168,62 @@ namespace garvafen.Tests
             Next("OnStreamPaused");
             client.ManagedStopStream(id);
             Assert.Equal(id.sid, Next("OnStreamStopped").ContentID.sid);
+            Disconnect();
+        }
+
+        [Fact]
+        public void MutingTheShareMutesItOnTheReceiver()
+        {
+            LogIn("127.0.0.26");
+            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_Out);
+            client.ManagedStartStream(1, id);
+            Next("OnStreamStarted");
+
+            client.ManagedMuteStream(id);
+
+            Assert.Equal(id.sid, Next("OnStreamMuted").ContentID.sid);
+            Assert.True(NextList(true, ManagedDeviceState.eDeviceStateProjecting).MUTED);
+            client.ManagedUnmuteStream(id);
+            Next("OnStreamUnmuted");
+            Disconnect();
+        }
+
+        [Fact]
+        public void FullScreenAndBackWhileOthersProject()
+        {
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_SENDERS", "1");
+            LogIn("127.0.0.27");
+            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_Out);
+            client.ManagedStartStream(1, id);
+            Assert.Equal(2u, Next("OnStreamLayoutChanged").ReturnNumofView);
+
+            client.ManagedSetStreamFullScreen(id.cid, id.sid);
+            Assert.Equal(ManagedPresentationPositon.eStreamLayoutPositionFullScreen, Next("OnStreamLayoutChanged").ReturnPosition);
+            client.ManagedSetStreamAutoLayout(id.cid, id.sid);
+            Assert.Equal(ManagedPresentationPositon.eStreamLayoutPositionAuto, Next("OnStreamLayoutChanged").ReturnPosition);
+            Disconnect();
+        }
+
+        [Fact]
+        public void FavouriteIsMarkedInTheDeviceList()
+        {
+            Discover("127.0.0.28");
+
+            client.ManagedBookmark(uid);
+            while (!MyBeamOpClient.Standby.StandbyList.Exists(d => d.UID == uid && d.BOOKMARKED))
+                Next("OnUpdateDeviceList");
+            client.ManagedUnBookmark(uid);
+            while (MyBeamOpClient.Standby.StandbyList.Exists(d => d.UID == uid && d.BOOKMARKED))
+                Next("OnUpdateDeviceList");
+        }
+
+        [Fact]
+        public void KickOutByTheReceiverReachesTheApp()
+        {
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_KICK", "200");
+            LogIn("127.0.0.29");
+
+            Assert.Equal((int)ManagedReasons.eReasonKickOut, Next("OnKickOut").Reason);
             Disconnect();
         }
 

@@ -1767,6 +1767,7 @@ namespace garvafen.ViewModel
             catch (Exception ex)
             {
                 myVCClient.Dispose();
+                ChkVCUpdateEnabled = true;
 
                 Tab_Conferencing_Title = TryParseResource("SETTINGS_TAB_BYOM_TITLE", "VCDownloadDataCompleted");
                 Tab_Conferencing_Download_Install = TryParseResource("SETTINGS_TAB_BYOM_DOWNLOAD", "VCDownloadDataCompleted");
