@@ -305,9 +305,9 @@ namespace BeamOp
                 Post(() => OnSetCapabilities(id, caps, "{\"APP_VC_END\":\"2020-01-01\"}"));
                 if (r.UID != r.MAC)
                 {
-                    // A receiver added by address is known by its MAC from now on.
-                    r.UID = r.MAC;
-                    Post(() => OnDeviceUIDChanged(id, r.MAC));
+                    // A receiver added by address is known by its MAC once it says so; the list follows.
+                    Post(() => { lock (gate) r.UID = r.MAC; OnDeviceUIDChanged(id, r.MAC); });
+                    Post(List());
                 }
                 Ask(r);
                 return 0;

@@ -139,6 +139,29 @@ namespace garvafen.Tests
         }
 
         [Fact]
+        public void ReceiverAddedByAddressConnectsUnderItsMac()
+        {
+            ip = "127.0.0.30";
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_CODE", Code);
+            client.ManagedAddManualDevice(ip);
+            DeviceInfo added = NextList(false, ManagedDeviceState.eDeviceStateStandby);
+            Assert.True(added.MANUAL);
+            Assert.Equal(ip, added.UID);
+
+            client.ManagedConnect(ip, added.PORT, "PC", ip);
+            cid = Next("OnWillConnectTo").ClientID;
+            Assert.Equal(ip, Next("OnConnected").ClientUID);
+            BeamOpProperty changed = Next("OnDeviceUIDChanged");
+            Assert.Equal(ip, changed.ClientUID);
+            uid = changed.ReplaceString;
+            Assert.Equal(added.MAC, uid);
+
+            client.ManagedLogIn(uid, "PC", Code, (ushort)Code.Length);
+            Assert.Equal(uid, NextList(true, ManagedDeviceState.eDeviceStateConnected).UID);
+            Disconnect();
+        }
+
+        [Fact]
         public void WrongOrMissingCodeIsRefused()
         {
             Environment.SetEnvironmentVariable("BEAMOP_STANDIN_TIMEOUT", "1000");
