@@ -17,7 +17,7 @@ namespace Microsoft.Xaml.Behaviors
 {
     /// <summary>
     /// Base of a behavior that adds logic to one element of type T. Attach sets AssociatedObject and
-    /// calls OnAttached; Detach calls OnDetaching and clears it.
+    /// calls OnAttached.
     /// </summary>
     public abstract class Behavior<T> where T : DependencyObject
     {
@@ -29,17 +29,7 @@ namespace Microsoft.Xaml.Behaviors
             OnAttached();
         }
 
-        public void Detach()
-        {
-            OnDetaching();
-            AssociatedObject = null;
-        }
-
         protected virtual void OnAttached()
-        {
-        }
-
-        protected virtual void OnDetaching()
         {
         }
     }
@@ -66,8 +56,7 @@ namespace Microsoft.Xaml.Behaviors
     }
 
     /// <summary>
-    /// The triggers of one element: each trigger added is hooked to the element, each removed one is
-    /// unhooked.
+    /// The triggers of one element: each trigger added is hooked to the element.
     /// </summary>
     public class TriggerCollection : FreezableCollection<EventTrigger>
     {
@@ -81,13 +70,6 @@ namespace Microsoft.Xaml.Behaviors
 
         private void OnTriggersChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (e.OldItems != null)
-            {
-                foreach (EventTrigger trigger in e.OldItems)
-                {
-                    trigger.Detach();
-                }
-            }
             if (e.NewItems != null)
             {
                 foreach (EventTrigger trigger in e.NewItems)
@@ -111,7 +93,6 @@ namespace Microsoft.Xaml.Behaviors
 
         private string _eventName;
         private DependencyObject _source;
-        private EventInfo _event;
         private Delegate _handler;
 
         public EventTrigger()
@@ -149,26 +130,15 @@ namespace Microsoft.Xaml.Behaviors
             if (_source == null || _eventName == null || _handler != null)
                 return;
 
-            _event = _source.GetType().GetEvent(_eventName);
-            if (_event == null)
+            EventInfo evt = _source.GetType().GetEvent(_eventName);
+            if (evt == null)
                 throw new ArgumentException("No event '" + _eventName + "' on " + _source.GetType().Name);
 
             // The handler takes (object, EventArgs), which binds to any event handler type whose
             // arguments derive from EventArgs.
             MethodInfo onEvent = typeof(EventTrigger).GetMethod("OnEvent", BindingFlags.Instance | BindingFlags.NonPublic);
-            _handler = Delegate.CreateDelegate(_event.EventHandlerType, this, onEvent);
-            _event.AddEventHandler(_source, _handler);
-        }
-
-        internal void Detach()
-        {
-            if (_handler != null)
-            {
-                _event.RemoveEventHandler(_source, _handler);
-            }
-            _source = null;
-            _event = null;
-            _handler = null;
+            _handler = Delegate.CreateDelegate(evt.EventHandlerType, this, onEvent);
+            evt.AddEventHandler(_source, _handler);
         }
 
         private void OnEvent(object sender, EventArgs e)

@@ -125,6 +125,18 @@ namespace garvafen.Tests
             return opened.ContentID;
         }
 
+        /// <summary>
+        /// Logs in to the receiver at that address and shares the screen to it.
+        /// </summary>
+        private ManagedContentID Share(string address)
+        {
+            LogIn(address);
+            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_Out);
+            client.ManagedStartStream(1, id);
+            Next("OnStreamStarted");
+            return id;
+        }
+
         [Fact]
         public void ConnectingWithTheShownCodeLogsIn()
         {
@@ -197,10 +209,7 @@ namespace garvafen.Tests
         [Fact]
         public void MutingTheShareMutesItOnTheReceiver()
         {
-            LogIn("127.0.0.26");
-            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_Out);
-            client.ManagedStartStream(1, id);
-            Next("OnStreamStarted");
+            ManagedContentID id = Share("127.0.0.26");
 
             client.ManagedMuteStream(id);
 
@@ -215,9 +224,7 @@ namespace garvafen.Tests
         public void FullScreenAndBackWhileOthersProject()
         {
             Environment.SetEnvironmentVariable("BEAMOP_STANDIN_SENDERS", "1");
-            LogIn("127.0.0.27");
-            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_Out);
-            client.ManagedStartStream(1, id);
+            ManagedContentID id = Share("127.0.0.27");
             Assert.Equal(2u, Next("OnStreamLayoutChanged").ReturnNumofView);
 
             client.ManagedSetStreamFullScreen(id.cid, id.sid);
@@ -269,10 +276,7 @@ namespace garvafen.Tests
         [Fact]
         public void DisconnectingPutsTheReceiverBackOnStandby()
         {
-            LogIn("127.0.0.25");
-            ManagedContentID id = OpenStream(ManagedStreamDirection.eDirection_Out);
-            client.ManagedStartStream(1, id);
-            Next("OnStreamStarted");
+            ManagedContentID id = Share("127.0.0.25");
 
             Assert.Equal(0, client.ManagedDisconnect(uid, cid));
 

@@ -1,9 +1,9 @@
 /*
  * The app's user settings, saved through Settings.Default: the display name shown to receivers, start
  * projecting once connected, mute the PC's audio while projecting, close to the tray, the audio status
- * that new streams start with and the video quality. bookmarks, iplist, usernamelist and portlist are
- * the legacy favourites (each the XML of a string list) that MainViewModel.RestoreBookmark migrates
- * from the settings file; MainViewModel points the settings at that file with PortableSettingsProvider.
+ * that new streams start with and the video quality. MainViewModel points them at its settings file
+ * with PortableSettingsProvider; the legacy favourites in that file, under this class's name,
+ * RestoreBookmark reads from the XML itself.
  */
 using System.Configuration;
 
@@ -66,38 +66,6 @@ namespace garvafen.Properties
         {
             get { return (int)this["videoquality"]; }
             set { this["videoquality"] = value; }
-        }
-
-        [UserScopedSetting]
-        [DefaultSettingValue("")]
-        public string bookmarks
-        {
-            get { return (string)this["bookmarks"]; }
-            set { this["bookmarks"] = value; }
-        }
-
-        [UserScopedSetting]
-        [DefaultSettingValue("")]
-        public string iplist
-        {
-            get { return (string)this["iplist"]; }
-            set { this["iplist"] = value; }
-        }
-
-        [UserScopedSetting]
-        [DefaultSettingValue("")]
-        public string usernamelist
-        {
-            get { return (string)this["usernamelist"]; }
-            set { this["usernamelist"] = value; }
-        }
-
-        [UserScopedSetting]
-        [DefaultSettingValue("")]
-        public string portlist
-        {
-            get { return (string)this["portlist"]; }
-            set { this["portlist"] = value; }
         }
     }
 }

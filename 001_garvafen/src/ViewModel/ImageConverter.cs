@@ -13,9 +13,6 @@ namespace garvafen.ViewModel
     {
         public static ImageSource Convert(System.Drawing.Image image)
         {
-            if (image == null)
-                return null;
-
             using (MemoryStream stream = new MemoryStream())
             {
                 image.Save(stream, ImageFormat.Png);
