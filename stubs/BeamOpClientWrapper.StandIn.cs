@@ -15,6 +15,10 @@
  *   BEAMOP_STANDIN_SENDERS    how many other senders project on each receiver (default 0); full screen and auto layout
  *                             are offered only while more than one does
  *   BEAMOP_STANDIN_KICK       when set, the receiver kicks the sender out this many milliseconds after its login
+ *   BEAMOP_STANDIN_EVENTS     what the receiver's own user does during a session: "milliseconds action" entries,
+ *                             separated by ';', each that long after the login. Actions: moderator (moderator mode),
+ *                             strict (strict moderator mode), lock and unlock (of the sender's stream), remoteviewoff,
+ *                             rename NAME (the receiver takes that name), lost (the receiver drops off the network)
  * The log is BeamOp.log in the folder that ManagedSetLogPath names.
  * A receiver's MAC is made from its address (02:00 and the address bytes); its UID is that MAC, except for one
  * added by address, whose UID is the address until it is connected to.
@@ -356,12 +360,57 @@ namespace BeamOp
                     // The receiver's own user sends this sender away; the app then disconnects.
                     Later(int.Parse(Setting("KICK")), () => Post(() => OnKickOut(cid, (int)ManagedReasons.eReasonKickOut)));
                 }
+                foreach (string[] e in (Setting("EVENTS") ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Split(new[] { ' ' }, 3)))
+                    Later(int.Parse(e[0]), () => Post(() => Act(r, cid, e[1], e.Length > 2 ? e[2] : null)));
                 Post(List());
                 Post(() => OnRemoteViewEnabled(cid, true));
                 Post(() => onModeratorEnabled(cid, false));
                 Post(() => onModeratorStrictEnabled(cid, false));
                 // 5: the conferencing trial has expired.
                 Post(() => onVCStatusChange(cid, 5));
+            }
+        }
+
+        /// <summary>
+        /// Plays one of the receiver user's actions that BEAMOP_STANDIN_EVENTS lists, while the session lasts.
+        /// </summary>
+        private void Act(Receiver r, uint cid, string action, string name)
+        {
+            string uid, old;
+            lock (gate)
+            {
+                if (r.Cid != cid)
+                    return;
+                uid = r.UID;
+                old = r.Name;
+                if (action == "rename")
+                    r.Name = name;
+            }
+            switch (action)
+            {
+                case "moderator":
+                    onModeratorEnabled(cid, true);
+                    break;
+                case "strict":
+                    onModeratorEnabled(cid, true);
+                    onModeratorStrictEnabled(cid, true);
+                    break;
+                case "lock":
+                    OnLocked(cid);
+                    break;
+                case "unlock":
+                    OnUnlocked(cid);
+                    break;
+                case "remoteviewoff":
+                    OnRemoteViewEnabled(cid, false);
+                    break;
+                case "rename":
+                    OnDeviceNameChanged(uid, old, name);
+                    List()();
+                    break;
+                case "lost":
+                    OnClientError(uid, (int)ManagedErrorCode.eErrorCodeIO);
+                    break;
             }
         }
 

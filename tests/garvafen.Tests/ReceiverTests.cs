@@ -33,6 +33,7 @@ namespace garvafen.Tests
             Environment.SetEnvironmentVariable("BEAMOP_STANDIN_TIMEOUT", null);
             Environment.SetEnvironmentVariable("BEAMOP_STANDIN_SENDERS", null);
             Environment.SetEnvironmentVariable("BEAMOP_STANDIN_KICK", null);
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_EVENTS", null);
         }
 
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -254,6 +255,33 @@ namespace garvafen.Tests
             LogIn("127.0.0.29");
 
             Assert.Equal((int)ManagedReasons.eReasonKickOut, Next("OnKickOut").Reason);
+            Disconnect();
+        }
+
+        [Fact]
+        public void TheReceiversOwnEventsReachTheApp()
+        {
+            Environment.SetEnvironmentVariable("BEAMOP_STANDIN_EVENTS", "200 moderator;300 strict;400 lock;500 unlock;600 remoteviewoff;700 rename Hall;800 lost");
+            LogIn("127.0.0.30");
+            // The plain mode that the receiver announces at login.
+            Next("onModeratorStrictEnabled");
+
+            var expected = new[] { ("onModeratorEnabled", true), ("onModeratorEnabled", true), ("onModeratorStrictEnabled", true), ("OnLocked", true), ("OnUnlocked", false), ("OnRemoteViewEnabled", false) };
+            foreach ((string name, bool value) in expected)
+            {
+                BeamOpProperty p = Next(name);
+                Assert.Equal(cid, p.ClientID);
+                Assert.Equal(value, p.PropertyValue);
+            }
+
+            BeamOpProperty renamed = Next("OnDeviceNameChanged");
+            Assert.Equal(uid, renamed.ClientUID);
+            Assert.Equal("Hall", renamed.ReplaceString);
+            Assert.Equal("Hall", NextList(true, ManagedDeviceState.eDeviceStateConnected).NAME);
+
+            BeamOpProperty lost = Next("OnClientError");
+            Assert.Equal(uid, lost.ClientUID);
+            Assert.Equal((int)ManagedErrorCode.eErrorCodeIO, lost.ErrorCode);
             Disconnect();
         }
 

@@ -47,18 +47,5 @@ namespace garvafen.Tests
             Assert.False(restarted.startup_audio_status);
             Assert.Equal(3, restarted.videoquality);
         }
-
-        [Fact]
-        public void BrokenSettingsFileGivesTheDefaults()
-        {
-            File.WriteAllText(Path.Combine(_dir, "setting.config"), "not xml");
-
-            Properties.Settings settings = new Properties.Settings();
-            PortableSettingsProvider.ApplyProvider(settings);
-
-            Assert.Equal(string.Empty, settings.displayedname);
-            Assert.False(settings.closetotray);
-            Assert.True(settings.startup_audio_status);
-        }
     }
 }

@@ -1,5 +1,6 @@
 /*
- * A bool flag of the client control that converts to and from bool implicitly.
+ * A bool flag of the client control that converts to and from bool implicitly; a view binds
+ * to Inverted to read it the other way round.
  */
 namespace garvafen.ViewModel
 {
@@ -11,6 +12,8 @@ namespace garvafen.ViewModel
         {
             value = b;
         }
+
+        public bool Inverted => !value;
 
         public static implicit operator bool(InvertableBool b)
         {

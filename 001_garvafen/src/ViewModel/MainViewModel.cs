@@ -1035,7 +1035,7 @@ namespace garvafen.ViewModel
         public void WindowClosing_Execute()
         {
             _isClosing = true;
-            _timer.Stop();
+            _timer?.Stop();
 
             if (mybeamopclient != null)
             {
