@@ -1,11 +1,13 @@
 /*
  * The model layer as the app joins it: device-list updates reaching MyBeamOpClient's lists, the
- * favourite list file behind MyBeamOpClient.Bookmark, and the .aqj file reader.
+ * favourite list file behind MyBeamOpClient.Bookmark, the native address layout and the .aqj file
+ * reader.
  */
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using garvafen.Model;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -86,6 +88,24 @@ namespace garvafen.Tests
             DeviceInfo read = Assert.Single(client.Bookmark.BookmarkList);
             Assert.Equal("Room A", read.NAME);
             Assert.Equal("02:00:00:00:00:02", read.MAC);
+        }
+
+        [Fact]
+        public void AddressCrossesToNativeMemoryAndBack()
+        {
+            IntPtr native = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Address)));
+            try
+            {
+                Marshal.StructureToPtr(new Address { ip = "127.0.0.2", port = 8121 }, native, false);
+                Address back = (Address)Marshal.PtrToStructure(native, typeof(Address));
+
+                Assert.Equal("127.0.0.2", back.ip);
+                Assert.Equal(8121, back.port);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(native);
+            }
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace garvafen.Model
     public struct Address
     {
         [FieldOffset(0), MarshalAs(UnmanagedType.ByValTStr, SizeConst = 46)]
-        public StringBuilder ip;
+        public string ip;
         
         /// <summary>
         /// Offset 46 sits right after the ip buffer under the default ANSI character set.

@@ -319,7 +319,7 @@ namespace garvafen.Model
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (PropertyName, PropertyValue).GetHashCode();
         }
     }
 

@@ -69,6 +69,8 @@ namespace garvafen.Model
                     break;
                 }
             }
+            usersManament.Dispose();
+            query.Dispose();
 
             // Covers a matching account whose FullName is empty. When the current user is not a
             // local account, nothing matches and Environment.UserName is returned unchanged.

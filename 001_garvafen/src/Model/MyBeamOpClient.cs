@@ -124,15 +124,12 @@ namespace garvafen.Model
                 return _bookmark;
             }
 
-            // Saving replaces the whole file: the old file is deleted first, then the list is
-            // serialized again in full.
+            // Saving replaces the whole file: the list is serialized again in full and written
+            // over the old file, which stays as it was when the list cannot be serialized or the
+            // file cannot be opened.
             set
             {
                 _bookmark = value;
-
-
-                if (File.Exists(BookmarkListFileFullName))
-                    File.Delete(BookmarkListFileFullName);
 
                 try
                 {

@@ -209,7 +209,7 @@ namespace garvafen.Model
                 if (Files.Length != 0) {
                     // JObject.Parse throws for an array or invalid text, giving eFormatError.
                     // Re-serializing with Formatting.None returns compact JSON.
-                    JObject jObject = JObject.Parse(File.ReadAllText(Files[0].ToString()));
+                    JObject jObject = JObject.Parse(File.ReadAllText(Files[0].FullName));
                     jsonString = jObject.ToString(Formatting.None);
                 }
                 OTAResult = OtaResult.eOK;

@@ -1398,6 +1398,7 @@ namespace garvafen.ViewModel
             {
                 mybeamopclient.PropertyChanged -= new PropertyChangedEventHandler(OnBeamOpModelPropertyChanged);
                 mybeamopclient = null;
+                _WindowHwndTimer.Stop();
 
                 // clear stream dictionary
                 if (StreamMap != null)
@@ -1437,7 +1438,7 @@ namespace garvafen.ViewModel
             {
                 return ret;
             }
-            if (ver_reg.Matches(ProtoVer) != null)
+            if (ver_reg.IsMatch(ProtoVer))
             {
                 remote_ver_major = ProtoVer.Split('.')[0];
             }
@@ -1617,7 +1618,8 @@ namespace garvafen.ViewModel
                     await WaitStreamIsCreated();
                 }
 
-                IsStarting = true;
+                // Nothing starts while the stream is still not created, so a later press may try again.
+                IsStarting = IsCreated;
 
                 if (!IsStarted && IsCreated) 
                 {
@@ -1746,7 +1748,7 @@ namespace garvafen.ViewModel
                         mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_STOP);
                         await Task.FromResult(mybeamopclient.ManagedStopStream(CID));
 
-                        if (!IsHide)
+                        if (IsHide)
                         {
                             // Menu was set to not show, reset to show all menu back
                             mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_AUTO_LAYOUT);
@@ -1979,6 +1981,7 @@ namespace garvafen.ViewModel
             _timer.Tick += delegate (object sender, EventArgs args)
             {
                 _is_remote_view_botton_pressed = false;
+                _timer.Stop();
             };
             _timer.Start();
 
@@ -2054,7 +2057,7 @@ namespace garvafen.ViewModel
                 {
                     if (mybeamopclient != null)
                     {
-                        mybeamopclient.Dispose();
+                        mybeamopclient.PropertyChanged -= new PropertyChangedEventHandler(OnBeamOpModelPropertyChanged);
                         mybeamopclient = null;
                     }
                 }
@@ -2781,7 +2784,7 @@ namespace garvafen.ViewModel
                         do
                         {
                             trytime--;
-                            Task.Delay(10);
+                            Thread.Sleep(10);
                             if (Model.User32.IsIconic(WinHandle))
                             {
                                 // for demo, when From screen mode to game mode (sc2), maximum the game window.
@@ -2972,7 +2975,7 @@ namespace garvafen.ViewModel
                     mybeamopclient.ManagedResumeStream(CID, null);
                     if (bUIChange)
                     {
-                        IsPaused = true;
+                        IsPaused = false;
                     }
                 }
                 else
@@ -2980,7 +2983,7 @@ namespace garvafen.ViewModel
                     mybeamopclient.ManagedPauseStream(CID);
                     if (bUIChange)
                     {
-                        IsPaused = false;
+                        IsPaused = true;
                     }
                 }
             }

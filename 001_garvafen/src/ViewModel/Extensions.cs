@@ -112,6 +112,7 @@ namespace garvafen.ViewModel
                 Color.FromArgb(179, 179, 179)
             );
             g.FillRectangle(b, new Rectangle(8, e.Item.Height / 2, e.Item.Width - 16, 1));
+            b.Dispose();
         }
 
         protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e)
@@ -126,6 +127,7 @@ namespace garvafen.ViewModel
                 var scid = e.Item.Tag as Tuple<int?, string, string>;
                 SolidBrush b = new SolidBrush(Color.FromArgb(226, 226, 226));
                 e.Graphics.FillRectangle(b, r);
+                b.Dispose();
             }
         }
 
@@ -141,12 +143,14 @@ namespace garvafen.ViewModel
                 SolidBrush b = new SolidBrush(Color.White);
                 var rect = new Rectangle(0, 0, e.AffectedBounds.Width, e.AffectedBounds.Height);
                 g.FillRectangle(b, rect);
+                b.Dispose();
             }
             else
             if (toolStrip is ToolStripDropDown) {
                 SolidBrush b = new SolidBrush(Color.White);
                 Rectangle bounds = new Rectangle(0, 0, e.AffectedBounds.Width, e.AffectedBounds.Height);
                 g.FillRectangle(b, bounds);
+                b.Dispose();
             }
             else
             {
@@ -163,6 +167,8 @@ namespace garvafen.ViewModel
             var r = new Rectangle(e.ArrowRectangle.X + i.Width, (e.ArrowRectangle.Height - i.Height + 6) / 2, i.Width, i.Height);
             var src = new Rectangle(0, 0, i.Width, i.Height);
             g.DrawImage(i, r, src, GraphicsUnit.Pixel);
+            i.Dispose();
+            Stream.Dispose();
         }
 
 
@@ -186,7 +192,7 @@ namespace garvafen.ViewModel
         {
             var toolStrip = e.ToolStrip;
             var g = e.Graphics;
-            if ((e.Item is ToolStripMenuItem) || (e.Item is ToolStripDropDownItem))
+            if (e.Item is ToolStripMenuItem)
             {
                 int logoWidth = this.NeedDrawLogo(toolStrip) ? 8 : 0;
                 ToolStripMenuItem m = (ToolStripMenuItem)e.Item;

@@ -1075,21 +1075,17 @@ namespace garvafen.ViewModel
             }
 
             int num = AppSettings.Instance.ConnectList.Count();
-            if (num == 0)
-            {
-                return;
-            }
-            else
+            if (num != 0)
             {
                 // Notify other components to stop all services before Main Window is closing
                 SendNotificationMessage(true, "CloseMainWindow", NotificationMessage.eMsgType.eBoolean);
-
-                // Using Messenger to let other usercontrol to remove handler, else it will cause memory leak
-                Messenger.Default.Unregister(this);
-
-                // Stop the monitor of display inactive and active
-                User32.UnregisterPowerSettingNotification(_hMonitorOn);
             }
+
+            // Using Messenger to let other usercontrol to remove handler, else it will cause memory leak
+            Messenger.Default.Unregister(this);
+
+            // Stop the monitor of display inactive and active
+            User32.UnregisterPowerSettingNotification(_hMonitorOn);
         }
 
         public bool WindowClosing_CanExecute()
@@ -1989,13 +1985,13 @@ namespace garvafen.ViewModel
                 newDeviceControl.Status.Text = TryParseResource(newDeviceControl.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "AddOrUpdateDeviceInBottomList");
                 newDeviceControl.Devicename.Foreground = new SolidColorBrush(Color.FromArgb(255, 15, 94, 152));
 
+                DiscoveryUserControl.Add(newDeviceControl);
+
                 // query index from sorted UI device list
                 var ccIndex = IndexOf(DeviceControlView, newDeviceControl);
 
                 newDeviceControl.SetValue(ClientControl.IndexOfDevProperty, ccIndex);
                 newDeviceControl.SetValue(ClientControl.HasAudioProperty, _hasaudio);
-
-                DiscoveryUserControl.Add(newDeviceControl);
                 
                 bottomControls[device.UID] = newDeviceControl;
 
@@ -2278,12 +2274,12 @@ namespace garvafen.ViewModel
                                         newDeviceControl.Status.Text = TryParseResource(newDeviceControl.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "UpdatedeviceList_Backup");
                                         newDeviceControl.Devicename.Foreground = new SolidColorBrush(Color.FromArgb(255, 15, 94, 152));
 
+                                        DiscoveryUserControl.Add(newDeviceControl);
+
                                         // query index from sorted UI device list
                                         var ccIndex = IndexOf(DeviceControlView, newDeviceControl);
                                         // set IndexOfDevProperty property  
                                         newDeviceControl.SetValue(ClientControl.IndexOfDevProperty, ccIndex);
-
-                                        DiscoveryUserControl.Add(newDeviceControl);
                                         if (MyBeamOpClient.IPandUIDMap != null)
                                         {
                                             if (MyBeamOpClient.IPandUIDMap.ContainsKey(d.IP))
@@ -2664,7 +2660,7 @@ namespace garvafen.ViewModel
                                         // To update bookmarklist
                                         if (cc.IsFavorite)
                                         {
-                                            int index = MyBeamOpClient.Instance.Bookmark.BookmarkList.FindIndex(item => item.MAC == cc.MacAddr);
+                                            int index = MyBeamOpClient.Instance.Bookmark.BookmarkList.FindIndex(item => item.MAC == info[0]);
                                             Bookmark bookmark = MyBeamOpClient.Instance.Bookmark;
                                             bookmark.BookmarkList[index].MAC = info[1];
                                             bookmark.BookmarkList[index].NAME = info[3];
@@ -2682,7 +2678,7 @@ namespace garvafen.ViewModel
                                         // To update bookmarklist
                                         if (cc.IsFavorite)
                                         {
-                                            int index = MyBeamOpClient.Instance.Bookmark.BookmarkList.FindIndex(item => item.MAC == cc.MacAddr);
+                                            int index = MyBeamOpClient.Instance.Bookmark.BookmarkList.FindIndex(item => item.IP == info[0]);
                                             Bookmark bookmark = MyBeamOpClient.Instance.Bookmark;
                                             bookmark.BookmarkList[index].MAC = info[1];
                                             bookmark.BookmarkList[index].NAME = info[3];
@@ -3105,7 +3101,7 @@ namespace garvafen.ViewModel
                 var task = Task<string>.Factory.StartNew(() =>
                 {
                     var addresses = Dns.GetHostAddresses(host);
-                    var address = addresses[0];
+                    var address = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0];
 
                     if (address.AddressFamily == AddressFamily.InterNetwork)
                     {
@@ -3370,7 +3366,7 @@ namespace garvafen.ViewModel
                                         BkgBlurEffectValue = true;
                                     }
 
-                                    ClientControl existingupper = copiedupper.Where(x => string.Equals(x.DeviceName, found_name[0].DeviceName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                                    ClientControl existingupper = copiedupper.Where(x => string.Equals(x.DeviceName, cc.DeviceName, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                                     if (existingupper != null)
                                     {
                                         copiedbottom = ConnectedDeviceUserControl.ToArray();

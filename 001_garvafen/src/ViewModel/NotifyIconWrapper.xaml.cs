@@ -177,6 +177,8 @@ namespace garvafen.ViewModel
         width = Convert.ToInt32(g.MeasureString(_text, font).Width);
         ratio = Convert.ToDouble(maxSizeInPixels) / width; //~1.0
       }
+      g.Dispose();
+      TmpLabel.Dispose();
 
       return _text;
     }
@@ -326,6 +328,7 @@ namespace garvafen.ViewModel
               moderationTag.Image = System.Drawing.Image.FromStream(streamModerationTag);
               firstMenu.DropDownItems.Add(moderationTag);
 
+              streamImage.Dispose();
               streamImage = System.Windows.Application.GetResourceStream(new Uri(moderIconSource)).Stream;
             }
 
@@ -477,7 +480,7 @@ namespace garvafen.ViewModel
           }
         }
       }
-      if (_connected != null && _connected.ConnectedList.Count > 0)
+      if (_connected != null && _connected.ConnectedList?.Count > 0)
       {
         ToolStripSeparator toolSeparator1 = new ToolStripSeparator();
         _notifyIcon.ContextMenuStrip.Items.Add(toolSeparator1);

@@ -28,9 +28,6 @@ namespace garvafen.ViewModel
 
         public bool CanExecute(object parameter)
         {
-            if (parameter == null)
-                return true;
-
             return canExecute == null || canExecute((T)parameter);
         }
 

@@ -65,6 +65,7 @@ namespace garvafen.ViewModel
                     {
                         this.ImageWidth = kpsonImageWidthHeight.Item1;
                         this.ImageHeight = kpsonImageWidthHeight.Item2;
+                        IsBufferSizeChanged = true;
                     }
 
                     kpsonImageWidthHeight = null;
@@ -230,6 +231,7 @@ namespace garvafen.ViewModel
             {
                 mybeamopclient.PropertyChanged -= OnBeamOpModelPropertyChanged;
             }
+            Messenger.Default.Unregister(this);
         }
         internal void Close()
         {

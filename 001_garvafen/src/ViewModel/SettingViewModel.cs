@@ -1161,6 +1161,7 @@ namespace garvafen.ViewModel
                     process.StartInfo.Verb = "runas";
                     process.Start();
                     process.WaitForExit();
+                    process.Dispose();
 
                     File.Delete(filename);
                 }
@@ -1358,7 +1359,7 @@ namespace garvafen.ViewModel
             {
                 IsUpdateStatusVisible = false;
                 bool isChkOTASuccessful = OTAManager.IsOTAAvailable();
-                Task.Delay(500);
+                Thread.Sleep(500);
                 if (isChkOTASuccessful)
                 {
                     IsUpdateStatusVisible = true;
@@ -1447,6 +1448,8 @@ namespace garvafen.ViewModel
                     Console.WriteLine("Network is not available. Cancelling download and stopping timer.");
                     timer.Stop();
                     myWebClient.CancelAsync();
+                    ChkUpdateEnabled = true;
+                    IsOTAProgressBarVisible = false;
                     IsUpdateStatusVisible = true;
                     UpdateMsgTypeImgSource = msg_dlg_warn;
                     UpdateMsgType = WarningMsgWinType.Warning;
@@ -1492,15 +1495,9 @@ namespace garvafen.ViewModel
             MyBeamOpClient ctl = MyBeamOpClient.Instance;
 
             bool isSignatureValid = ctl.ManagedVerifySignature(unmanagedPointer, encryptedData.Length, unmanagedKeyPointer, pubKeyData.Length);
-            if (AppTraceSources.IsOtaTestLocalFileExist())
-            {
-                // To skip corrupted file check
-                isSignatureValid = true;
-            }
 
             Marshal.FreeHGlobal(unmanagedPointer);
             Marshal.FreeHGlobal(unmanagedKeyPointer);
-            ctl.Dispose();
 
             if (isSignatureValid && !CheckWarningWithCancelWindowOpen() && _dialogResult != true)
             {
@@ -1528,12 +1525,15 @@ namespace garvafen.ViewModel
                 }
                 catch (Exception ex)
                 {
+                    IsOTAProgressBarVisible = false;
+                    TriggerUpgradeState();
                 }
             }
         }
 
         private void OTADownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e)
         {
+            timer.Stop();
             try
             {
                 if (e.Cancelled)
@@ -1578,6 +1578,7 @@ namespace garvafen.ViewModel
                         process.StartInfo.Verb = "runas";
                         process.Start();
                         process.WaitForExit();
+                        process.Dispose();
 
                         File.Delete(msiPath);
                     }
@@ -1619,7 +1620,7 @@ namespace garvafen.ViewModel
                 DownloadCompleteVisible = Visibility.Collapsed;
 
                 bool isChkDriverSuccessful = true;
-                Task.Delay(500);
+                Thread.Sleep(500);
                 try
                 {
                     // Network connection test
@@ -1681,7 +1682,7 @@ namespace garvafen.ViewModel
                 myVCClient.CancelAsync();
 
                 Tab_Conferencing_Title = TryParseResource("SETTINGS_TAB_BYOM_TITLE", "DownloadVCAppDriver");
-                Tab_Conferencing_Download_Install = TryParseResource("SETTINGS_TAB_BYOM_DOWNLOADING", "DownloadVCAppDriver");
+                Tab_Conferencing_Download_Install = TryParseResource("SETTINGS_TAB_BYOM_DOWNLOAD", "DownloadVCAppDriver");
 
                 ConferencingInfoVisible = Visibility.Collapsed;
                 DownloadErrorVisible = Visibility.Visible;
@@ -1759,8 +1760,9 @@ namespace garvafen.ViewModel
 
                 byte[] encryptedData = _downloadVCData = e.Result;
 
-                CheckVCDownload(encryptedData);
+                // CheckVCDownload clears this again when it cannot save the file.
                 _downloadVCComplete = true;
+                CheckVCDownload(encryptedData);
 
                 Console.WriteLine("VCDownloadDataCompleted");
             }
@@ -1830,10 +1832,10 @@ namespace garvafen.ViewModel
 
                 if (_dialogResult == false)
                 {
-                    if (_downloadOTAComplete)
+                    if (_downloadVCComplete)
                     {
                         // download has complete
-                        CheckOTADownload(_downloadData);
+                        CheckVCDownload(_downloadVCData);
                     }
                     args.Cancel = true;
                 }

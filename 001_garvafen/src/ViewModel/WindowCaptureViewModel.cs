@@ -130,7 +130,6 @@ namespace garvafen.ViewModel
             }
             set
             {
-                if (value == null) return;
                 _selectedWindowList = value;
                 OnPropertyChanged("SelectedWindowList");
             }
@@ -476,7 +475,7 @@ namespace garvafen.ViewModel
                          {
                              this.IsSelected = false;
                          }
-                         if ((int)e2.NewValue == 1 && (int)e2.NewValue == 0)
+                         if ((int)e2.OldValue == 1 && (int)e2.NewValue == 0)
                          {
                              IsSelected = false;
                          }
@@ -881,7 +880,7 @@ namespace garvafen.ViewModel
                         // Add a new item to the list
                         bool bselected = false;
 
-                        var tmpList = windowlist.Where(o => GetAppProcessName(o) != "TASKMGR").ToList();
+                        var tmpList = windowlist.Where(o => GetAppProcessName(o).ToUpper(System.Globalization.CultureInfo.InvariantCulture) != "TASKMGR").ToList();
 
                         var words = new List<string> { "Start", "Program Manager", "BELVEFEN App","Remote View" };
                         var indexes = new List<int>();
@@ -940,6 +939,7 @@ namespace garvafen.ViewModel
                             {
                                 Image bitmap = CaptureWindow(hwnd);
                                 ImageSource imgsource = (ImageSource)ImageConverter.Convert(bitmap);
+                                bitmap.Dispose();
                                 WindowCaptureProperty tmpwindowproperty = new WindowCaptureProperty()
                                 {
                                     hwnd = hwnd
@@ -1049,7 +1049,7 @@ namespace garvafen.ViewModel
                 return sb.ToString();
             }
 
-            return null;
+            return string.Empty;
         }
 
         public Image CaptureScreen()
@@ -1130,8 +1130,7 @@ namespace garvafen.ViewModel
                        );
                     ico.Dispose();
                 }
-                // Destroy the hIcon handle                
-                User32.DestroyIcon(hIcon);
+                // hIcon belongs to the window, its class or the system, so it is not destroyed here.
 
                 // Create a fitted image of given dimensions.
                 if (icon != null)

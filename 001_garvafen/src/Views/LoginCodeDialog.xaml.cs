@@ -379,7 +379,7 @@ namespace garvafen.Views
             }
             String text = (String)e.DataObject.GetData(typeof(String));
             Regex regex = new Regex("[^0-9]");
-            if (regex.IsMatch(text))
+            if (text.Length == 0 || regex.IsMatch(text))
             {
                 return;
             }

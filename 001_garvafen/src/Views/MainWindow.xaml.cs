@@ -1,5 +1,5 @@
 /*
- * Code-behind for the main application window, which holds only an empty constructor.
+ * Code-behind for the main application window, whose constructor only loads its markup.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -16,6 +16,7 @@ namespace garvafen.Views
   {
     public MainWindow()
     {
+      InitializeComponent();
     }
   }
 }

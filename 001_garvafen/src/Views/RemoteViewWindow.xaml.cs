@@ -311,6 +311,7 @@ namespace garvafen.Views
             KnownFolders.GetPath(KnownFolder.Downloads) + "/" + DeviceName + "_" + timeStamp + ".jpg";
 
             SaveImage.Save(SaveFilePath, myImageCodecInfo, myEncoderParameters);
+            SaveImage.Dispose();
 
             DownloadStatus.Text = TryParseResource("IMAGE_SAVED", "OnDownload");
             DownloadStatus.Visibility = Visibility.Visible;
@@ -488,8 +489,10 @@ namespace garvafen.Views
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapImage));
                 enc.Save(outStream);
-                System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream);
-                return new System.Drawing.Bitmap(bitmap);
+                using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream))
+                {
+                    return new System.Drawing.Bitmap(bitmap);
+                }
             }
         }
 
