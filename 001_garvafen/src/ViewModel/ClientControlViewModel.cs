@@ -2055,11 +2055,7 @@ namespace garvafen.ViewModel
             {
                 if (disposing)
                 {
-                    if (mybeamopclient != null)
-                    {
-                        mybeamopclient.PropertyChanged -= new PropertyChangedEventHandler(OnBeamOpModelPropertyChanged);
-                        mybeamopclient = null;
-                    }
+                    ClientControlClosing_Execute();
                 }
                 this.disposed = true;
             }
