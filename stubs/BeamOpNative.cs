@@ -1,6 +1,6 @@
 /*
  * Stands in for the native side of the BeamOp library (its C++ gateway, callback sink and runtime helpers),
- * which cannot be had here: only the names that 002_BeamOp/src refers to. The managed stand-in that answers
+ * which cannot be had here: only the names that BeamOp refers to. The managed stand-in that answers
  * the app's calls is BeamOpClientWrapper.StandIn.cs.
  */
 using System.Runtime.InteropServices;
