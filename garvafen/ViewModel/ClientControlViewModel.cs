@@ -954,7 +954,7 @@ namespace garvafen.ViewModel
 
             // Load startup set of audio default status
             IsMuted = !Properties.Settings.Default.startup_audio_status;
-            MVVMLight.Messaging.Messenger.Default.Register<Model.NotificationMessage>(this, HandleMessage);
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<Model.NotificationMessage>(this, HandleMessage);
 
             // Set image for start button.
             this.StartButtonActiveImageSource   = PlayButtonActiveSource;
@@ -988,10 +988,10 @@ namespace garvafen.ViewModel
             WinHandle = Model.User32.GetDesktopWindow();
             Model.AppTraceSources.Instance.AppSource.WriteLine("desktop handle {0}", WinHandle.ToInt64());
 
-            MVVMLight.Messaging.Messenger.Default.Register<Model.StateChangedMessage.SettingPageOpenMessage>(this, (msg) => {
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<Model.StateChangedMessage.SettingPageOpenMessage>(this, (msg) => {
                 if (msg.Open && btnVCStatus == Model.VCStatus.StreamStarted)
                 {
-                    MVVMLight.Messaging.Messenger.Default.Send(new Model.StateChangedMessage.APPVCStateChangedMessage(true));
+                    GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(new Model.StateChangedMessage.APPVCStateChangedMessage(true));
                 }
             });
         }
@@ -3933,7 +3933,7 @@ namespace garvafen.ViewModel
 
                         if (btnVCStatus != Model.VCStatus.StreamStarted)
                         {
-                            MVVMLight.Messaging.Messenger.Default.Send(new Model.StateChangedMessage.APPVCStateChangedMessage(false));
+                            GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(new Model.StateChangedMessage.APPVCStateChangedMessage(false));
                         }
 
                         switch (this.btnVCStatus)
@@ -3962,7 +3962,7 @@ namespace garvafen.ViewModel
                                 {
                                     // iphone file share in progress
                                     VCButtonImageSource = VCButtonActiveSource;             // set appvc button as activeted state
-                                    MVVMLight.Messaging.Messenger.Default.Send(new Model.StateChangedMessage.APPVCStateChangedMessage(true));
+                                    GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(new Model.StateChangedMessage.APPVCStateChangedMessage(true));
                                     catchAPPVCMute = true;
                                 }
                                 break;
@@ -4360,7 +4360,7 @@ namespace garvafen.ViewModel
                         _timer.Tick += delegate (object sender, EventArgs args)
                         {
                             mybeamopclient.PropertyChanged -= new PropertyChangedEventHandler(OnBeamOpModelPropertyChanged);
-                            MVVMLight.Messaging.Messenger.Default.Unregister(this);
+                            GalaSoft.MvvmLight.Messaging.Messenger.Default.Unregister(this);
                             _timer.Stop();
                         };
                         _timer.Start();
@@ -4730,7 +4730,7 @@ namespace garvafen.ViewModel
                     MsgContent = handle.Pointer
                 };
 
-                MVVMLight.Messaging.Messenger.Default.Send(msgobj);
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(msgobj);
             }
             catch (Exception ex)
             {

@@ -28,7 +28,7 @@ namespace garvafen.ViewModel
 
         public LoginCodeDialogViewModel()
         {
-            MVVMLight.Messaging.Messenger.Default
+            GalaSoft.MvvmLight.Messaging.Messenger.Default
                     .Register<NotificationMessage>(this, HandleMessage);
 
             Random r = new Random();

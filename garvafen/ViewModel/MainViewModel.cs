@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using garvafen.Views;
 using garvafen.Model;
-using MVVMLight.Messaging;
+using Messenger = GalaSoft.MvvmLight.Messaging.Messenger;
 using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Data;

@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using Forms= System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Media;
-using MVVMLight.Messaging;
+using Messenger = GalaSoft.MvvmLight.Messaging.Messenger;
 using garvafen.Model;
 using System.Drawing.Text;
 using System.Windows.Forms;

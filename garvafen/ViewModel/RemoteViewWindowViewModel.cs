@@ -6,7 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using garvafen.Model;
 using BeamOp;
-using MVVMLight.Messaging;
+using Messenger = GalaSoft.MvvmLight.Messaging.Messenger;
 using Newtonsoft.Json.Linq;
 
 namespace garvafen.ViewModel

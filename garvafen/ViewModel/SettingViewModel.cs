@@ -1,6 +1,6 @@
 using garvafen.Model;
 using garvafen.Views;
-using MVVMLight.Messaging;
+using Messenger = GalaSoft.MvvmLight.Messaging.Messenger;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -400,7 +400,7 @@ namespace garvafen.ViewModel
             TabAppWin = TryParseResource("APP_WINDOW", "WindowCaptureViewModel");
             SelectSrc = TryParseResource("SELECT", "WindowCaptureViewModel");
 
-            MVVMLight.Messaging.Messenger.Default.Register<NotificationMessage>(this, HandleMessage);
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<NotificationMessage>(this, HandleMessage);
 
             Image PrimaryCapImage = CaptureScreen();
             int iActiveMons = GetActiveMonitors();
@@ -1275,7 +1275,7 @@ namespace garvafen.ViewModel
                     // Send a pointer to the GCHandle through the messenger.
                     var msgobj = new NotificationMessage { MsgName = msgName, MsgType = msgType, MsgContent = pinnedTarget.Pointer };
 
-                    MVVMLight.Messaging.Messenger.Default.Send(msgobj);
+                    GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(msgobj);
                 }
             }
             catch (Exception e)

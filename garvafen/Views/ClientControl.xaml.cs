@@ -1,4 +1,4 @@
-using MVVMLight.Messaging;
+using Messenger = GalaSoft.MvvmLight.Messaging.Messenger;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;

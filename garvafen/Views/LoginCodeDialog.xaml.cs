@@ -487,7 +487,7 @@ namespace garvafen.Views
                         MsgContent = handleProvider.Pointer
                     };
 
-                    MVVMLight.Messaging.Messenger.Default.Send<NotificationMessage>(msg);
+                    GalaSoft.MvvmLight.Messaging.Messenger.Default.Send<NotificationMessage>(msg);
                 }
             }
             catch (Exception ex)

@@ -10,7 +10,7 @@
  */
 using garvafen.Model;
 using garvafen.ViewModel;
-using MVVMLight.Messaging;
+using Messenger = GalaSoft.MvvmLight.Messaging.Messenger;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

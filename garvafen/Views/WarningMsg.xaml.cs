@@ -8,7 +8,7 @@
  */
 using System;
 using System.Windows;
-using MVVMLight.Messaging;
+using Messenger = GalaSoft.MvvmLight.Messaging.Messenger;
 using System.Diagnostics;
 using System.ComponentModel;
 using System.Windows.Controls;

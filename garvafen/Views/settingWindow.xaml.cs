@@ -1,6 +1,6 @@
 using garvafen.Model;
 using static garvafen.Model.StateChangedMessage;
-using MVVMLight.Messaging;
+using Messenger = GalaSoft.MvvmLight.Messaging.Messenger;
 using Newtonsoft.Json;
 using System;
 using System.Windows;
