@@ -349,12 +349,11 @@ namespace BeamOp
           uint aUserClientId,
           uint aStreamId,
           byte* aData,
-          uint aDataSze)
+          uint aDataSize)
         {
             if (aData == null)
                 return;
-            IntPtr intPtr = new IntPtr(aData);
-            this.OnReceivedRemoteViewBufferPtr(aUserClientId, aStreamId, intPtr, (int)aDataSze);
+            this.OnReceivedRemoteViewBufferPtr(aUserClientId, aStreamId, new IntPtr(aData), (int)aDataSize);
         }
 
         internal void callonVCStatusChange(uint aUserClientId, uint Status)
@@ -475,8 +474,7 @@ namespace msclr.interop
 
         public unsafe UnicodeStringHandle(char** _to_object, string _from_object)
         {
-            IntPtr hglobalUni = Marshal.StringToHGlobalUni(_from_object);
-            this._ip = hglobalUni;
+            this._ip = Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)this._ip.ToPointer();
         }
 
@@ -512,7 +510,7 @@ namespace msclr.interop
 
 }
 
-namespace c
+namespace CrtImplementationDetails
 {
     internal class ModuleUninitializer : Stack
     {
@@ -522,18 +520,18 @@ namespace c
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
                 this.Push(handler);
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                     Monitor.Exit(ModuleUninitializer.@lock);
             }
         }
@@ -557,12 +555,12 @@ namespace c
         [SecurityCritical]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 IEnumerator enumerator = this.GetEnumerator();
                 try
                 {
@@ -577,7 +575,7 @@ namespace c
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                     Monitor.Exit(ModuleUninitializer.@lock);
             }
         }

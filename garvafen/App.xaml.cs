@@ -116,8 +116,7 @@ namespace garvafen
                             cds.cbData = (aqj_ip.Length + 1) * 2;
                             cds.lpData = KRN32.LocalAlloc(0x0040, cds.cbData);
                             Marshal.Copy(aqj_ip.ToCharArray(), 0, cds.lpData, aqj_ip.Length);
-                            int dwData = 1;
-                            cds.dwData = (IntPtr)dwData;
+                            cds.dwData = (IntPtr)1;
 
                             if (processes.Length >= 1)
                             {
@@ -127,14 +126,14 @@ namespace garvafen
                                     if (proces.Id != current.Id)
                                     {
                                         List<IntPtr> all = GetWindowHwndFromPid(proces.Id);
-                                        // 0x004a is WM_COPYDATA. SendMessage waits until each
-                                        // window has handled it, so the buffer is still valid for
+                                        // SendMessage waits until each window has handled the
+                                        // message, so the buffer is still valid for
                                         // every window and is released only in the finally block,
                                         // even if a send throws.
                                         foreach (IntPtr hwnd in all)
                                         {
                                             //send command line to the windows
-                                            int res = SendMessage(hwnd, 0x004a, 0, ref cds);
+                                            int res = SendMessage(hwnd, KRN32.WM_COPYDATA, 0, ref cds);
                                         }
                                     }
 
@@ -166,9 +165,8 @@ namespace garvafen
                         cds.cbData = (param.Length + 1) * 2;
                         cds.lpData = KRN32.LocalAlloc(0x0040, cds.cbData);
                         Marshal.Copy(param.ToCharArray(), 0, cds.lpData, param.Length);
-                        int dwData = 1;
-                        cds.dwData = (IntPtr)dwData;
-                        int res = SendMessage(hwnd, 0x004a, 0, ref cds);
+                        cds.dwData = (IntPtr)1;
+                        int res = SendMessage(hwnd, KRN32.WM_COPYDATA, 0, ref cds);
                         // Each window gets its own buffer, disposed as soon as its send returns.
                         cds.Dispose();
                     }
@@ -197,8 +195,8 @@ namespace garvafen
             {
                 // The out value of GetWindowThreadProcessId is the owning process id; the return
                 // value is discarded.
-                User32.GetWindowThreadProcessId(child, out uint tid); //get process id from window handle
-                if (tid == pid)
+                User32.GetWindowThreadProcessId(child, out uint processId); //get process id from window handle
+                if (processId == pid)
                 {
                     allHwnds.Add(child);
                 }

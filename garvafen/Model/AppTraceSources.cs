@@ -35,7 +35,7 @@ namespace garvafen.Model
             string logpath = dirpath + @"\BeamOp\logs";
             if (!Directory.Exists(logpath))
             {
-                DirectoryInfo di = Directory.CreateDirectory(logpath);
+                Directory.CreateDirectory(logpath);
             }
             string dateStr = DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss");
             // LogName is static, so GetLogFileName returns null until Instance has been touched

@@ -42,15 +42,15 @@ namespace garvafen.Model
             return s;
         }
 
-        public static string GetFullNameFromEnvironment()
+        public static string GetFullNameFromWmi()
         {
             string strFullName = Environment.UserName;
 
             ManagementObjectSearcher query = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_UserAccount");
-            System.Management.ManagementObjectCollection usersManament = query.Get();
+            System.Management.ManagementObjectCollection users = query.Get();
 
             // "*" query string not working!? Have to cast and traversal
-            System.Collections.Generic.IEnumerable<System.Management.ManagementObject> usersCast = usersManament.Cast<System.Management.ManagementObject>().Where(
+            System.Collections.Generic.IEnumerable<System.Management.ManagementObject> usersCast = users.Cast<System.Management.ManagementObject>().Where(
                 u => (bool)u["LocalAccount"] == true &&
                 (bool)u["Disabled"] == false &&
                 (bool)u["Lockout"] == false &&
@@ -69,7 +69,7 @@ namespace garvafen.Model
                     break;
                 }
             }
-            usersManament.Dispose();
+            users.Dispose();
             query.Dispose();
 
             // Covers a matching account whose FullName is empty. When the current user is not a

@@ -63,7 +63,7 @@ namespace garvafen.Model
     /// </summary>
     public enum ErrorCode
     {
-        eErrMadiNoInput = -(int)ManagedSourceErrorCode.iErrorCodeAudioCaptureNotInitialized,
+        eErrAudioNoInput = -(int)ManagedSourceErrorCode.iErrorCodeAudioCaptureNotInitialized,
         eErrVideoInitFailed = -(int)ManagedSourceErrorCode.iErrorCodeVideoCaptureNotInitialized
     }
 }

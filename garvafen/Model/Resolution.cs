@@ -1,5 +1,5 @@
 /*
- * Two unsigned 16-bit values back to back: width at offset 0 and port at offset 2.
+ * Two unsigned 16-bit values back to back: width at offset 0 and height at offset 2.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -14,6 +14,6 @@ namespace garvafen.Model
         public ushort width;
 
         [FieldOffset(2), MarshalAs(UnmanagedType.U2)]
-        public ushort port;
+        public ushort height;
     }
 }

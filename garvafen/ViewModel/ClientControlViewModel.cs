@@ -120,10 +120,10 @@ namespace garvafen.ViewModel
         // Is strict
         private bool _is_strict = false;
 
-        // Start Button
+        // StartButton Visibility
         private bool _is_start_button_visible = false;
 
-        // StartButton Visibility
+        // Start Button
         private bool _is_start_button_locked = false;
 
         // EnabledStautus of FullScreen Button
@@ -184,7 +184,7 @@ namespace garvafen.ViewModel
         // remote view 
         private bool _is_remote_view_visible = false;
         private bool _is_remote_view_enabled = false;
-        private bool _is_remote_view_botton_pressed = false;
+        private bool _is_remote_view_button_pressed = false;
 
         private string _startButtonActiveImageSource;
         private string _startButtonClickImageSource;
@@ -273,7 +273,7 @@ namespace garvafen.ViewModel
             get => _is_connecting;
             set
             {
-                _is_connecting = (bool)value;
+                _is_connecting = value;
                 OnPropertyChanged("IsConnecting");
             }
         }
@@ -283,7 +283,7 @@ namespace garvafen.ViewModel
             get => _is_starting;
             set
             {
-                _is_starting = (bool)value;
+                _is_starting = value;
                 OnPropertyChanged("IsStarting");
             }
         }
@@ -293,7 +293,7 @@ namespace garvafen.ViewModel
             get => _is_stopping;
             set
             {
-                _is_stopping = (bool)value;
+                _is_stopping = value;
                 OnPropertyChanged("IsStopping");
             }
         }
@@ -303,7 +303,7 @@ namespace garvafen.ViewModel
             get => _is_fullscreening;
             set
             {
-                _is_fullscreening = (bool)value;
+                _is_fullscreening = value;
                 OnPropertyChanged("IsFullScreening");
             }
         }
@@ -313,7 +313,7 @@ namespace garvafen.ViewModel
             get => _is_creating;
             set
             {
-                _is_creating = (bool)value;
+                _is_creating = value;
                 OnPropertyChanged("IsCreating");
             }
         }
@@ -663,7 +663,7 @@ namespace garvafen.ViewModel
             }
             set
             {
-                _is_start_button_locked = (bool)value;
+                _is_start_button_locked = value;
                 OnPropertyChanged("IsStartButtonLocked");
                 OnPropertyChanged("IsBtnMuteEnabled");
             }
@@ -1115,7 +1115,7 @@ namespace garvafen.ViewModel
 
                 System.Windows.Window win_main = Application.Current.Windows.Cast<System.Windows.Window>().FirstOrDefault(window => window is Views.MainWindow);
 
-                Views.LoginCodeDialog win_login_code = new Views.LoginCodeDialog(CallBack, strStatus, win_main, devicename, timeout);
+                Views.LoginCodeDialog win_login_code = new Views.LoginCodeDialog(OnLoginCodeEntered, strStatus, win_main, devicename, timeout);
 
                 Nullable<bool> dialogResult = win_login_code.ShowDialog();
                 if (dialogResult is true)
@@ -1199,7 +1199,7 @@ namespace garvafen.ViewModel
                 }
             });
         }
-        public bool CheckWarningWWindowOpen()
+        public bool CheckWarningWindowOpen()
         {
             object result = null;
             result = Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
@@ -1340,7 +1340,6 @@ namespace garvafen.ViewModel
                     return;
                 }
 
-                string ip_addr = ip;
                 Disconnecting = false;
                 IsShrink = false;
 
@@ -1360,7 +1359,7 @@ namespace garvafen.ViewModel
                 {
                     mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_CONNECT);
                     // ip address
-                    mybeamopclient.ManagedConnect(ip, port, hostname, ip_addr);
+                    mybeamopclient.ManagedConnect(ip, port, hostname, ip);
                 }
             }
         }
@@ -1544,7 +1543,7 @@ namespace garvafen.ViewModel
                     }
                 }
 
-                int iRet = mybeamopclient.ManagedStopSource(CID.sid);
+                mybeamopclient.ManagedStopSource(CID.sid);
                 WinHandle = Model.User32.GetDesktopWindow();
                 mybeamopclient.ManagedChangeTargetWindow(WinHandle, CID.sid);
                 StreamSource = ManagedStreamSourceType.Screen_Sharing;
@@ -1639,7 +1638,7 @@ namespace garvafen.ViewModel
                     mybeamopclient.ManagedStopSource(CID.sid);
                     mybeamopclient.ManagedChangeTargetWindow(WinHandle, CID.sid);
                     mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_PLAY);
-                    int ret = await Task.FromResult(mybeamopclient.ManagedStartStream(1, CID));
+                    await Task.FromResult(mybeamopclient.ManagedStartStream(1, CID));
                 }
                 else if (IsStarted && IsSourceChanged)
                 {
@@ -1650,7 +1649,7 @@ namespace garvafen.ViewModel
                         {
                             // resume action from full screen to full screen
                             mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_RESUME);
-                            await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, 2));
+                            await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, (int)ManagedStreamLayoutPosition.eStreamLayoutPositionFullScreen));
                         }
                         else
                         {
@@ -1685,7 +1684,7 @@ namespace garvafen.ViewModel
                             if (NumofView == 1 || Position == ManagedPresentationPositon.eStreamLayoutPositionFullScreen)
                             {
                                 mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_RESUME);
-                                await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, 2));
+                                await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, (int)ManagedStreamLayoutPosition.eStreamLayoutPositionFullScreen));
                             }
                             else
                             {
@@ -1717,7 +1716,7 @@ namespace garvafen.ViewModel
                                 {
                                     // resume action from full screen to full screen
                                     mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_RESUME);
-                                    await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, 2));
+                                    await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, (int)ManagedStreamLayoutPosition.eStreamLayoutPositionFullScreen));
                                 }
                                 else
                                 {
@@ -1918,10 +1917,10 @@ namespace garvafen.ViewModel
                             StreamSource = ManagedStreamSourceType.Window_Sharing;
                             WindowCaptureProperty winprop = new WindowCaptureProperty();
                             winprop.hwnd = WinHandle;
-                            WindowCaptureProperty winprop2 = new WindowCaptureProperty();
-                            winprop2.hwnd = WinHandle;
+                            WindowCaptureProperty captureProp = new WindowCaptureProperty();
+                            captureProp.hwnd = WinHandle;
 
-                            bool bRet = mybeamopclient.ManagedGetCaptureWindowProperty(WinHandle, winprop, winprop2);
+                            bool bRet = mybeamopclient.ManagedGetCaptureWindowProperty(WinHandle, winprop, captureProp);
                             if (bRet)
                             {
                                 await Task.FromResult(CreateWindowSharingStream("WINDOW", winprop, false));
@@ -1969,7 +1968,7 @@ namespace garvafen.ViewModel
             if ((IsCreating || BlurStatus == true))
                 return;
 
-            if (_is_remote_view_botton_pressed)
+            if (_is_remote_view_button_pressed)
             {
                 return;
             }
@@ -1980,12 +1979,12 @@ namespace garvafen.ViewModel
             };
             _timer.Tick += delegate (object sender, EventArgs args)
             {
-                _is_remote_view_botton_pressed = false;
+                _is_remote_view_button_pressed = false;
                 _timer.Stop();
             };
             _timer.Start();
 
-            _is_remote_view_botton_pressed = true;
+            _is_remote_view_button_pressed = true;
 
             IsCreating = true;
             if (Model.AppSettings.Instance.RemoteViewContentID.cid == ClientID && Model.AppSettings.Instance.RemoteViewContentID.sid != 0 && FindRemoteViewWindow())
@@ -2076,14 +2075,14 @@ namespace garvafen.ViewModel
             return Convert.ToUInt32(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
         }
 
-        private void CallBack(string logincode)
+        private void OnLoginCodeEntered(string logincode)
         {
             LoginCode = logincode;
 
             if (LoginCode == "@")
             {
                 this.ClientStatus = "Standby";
-                this.StatusUpdate = TryParseResource(this.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "CallBack");
+                this.StatusUpdate = TryParseResource(this.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "OnLoginCodeEntered");
 
                 this.ConnectResult = 0;
                 this.IsConnecting = false;
@@ -2151,8 +2150,8 @@ namespace garvafen.ViewModel
 
         private void ShowKickMsg()
         {
-            string showName = TryParseResource("KICK_OUT", "ShowKickMsg");
-            var kickOutMsg = string.Format(showName, this.DeviceName);
+            string kickOutFormat = TryParseResource("KICK_OUT", "ShowKickMsg");
+            var kickOutMsg = string.Format(kickOutFormat, this.DeviceName);
             ShowWarningWindow(Model.WarningMsgWinType.Warning, kickOutMsg);
         }
 
@@ -2182,9 +2181,9 @@ namespace garvafen.ViewModel
 
                 if (StreamMap != null)
                 {
-                    if (StreamMap.ContainsKey((uint)CID.sid))
+                    if (StreamMap.ContainsKey(CID.sid))
                     {
-                        StreamMap.Remove((uint)CID.sid);
+                        StreamMap.Remove(CID.sid);
                     }
                 }
             });
@@ -2616,8 +2615,7 @@ namespace garvafen.ViewModel
 
         private int CreateWindowSharingStream(string name, WindowCaptureProperty prop, bool IsScreen)
         {
-            int iRet = mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_Out, WinHandle, prop.widthInPixels, prop.heightInPixels);
-            return iRet;
+            return mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_Out, WinHandle, prop.widthInPixels, prop.heightInPixels);
         }
 
         private int CreateStream(string name, bool IsScreen)
@@ -2628,23 +2626,20 @@ namespace garvafen.ViewModel
                 direction = ManagedStreamDirection.eDirection_Out;
             }
 
-            int iRet = mybeamopclient.ManagedCreateStream(ClientID, name, direction, WinHandle, null, null);
-            return iRet;
+            return mybeamopclient.ManagedCreateStream(ClientID, name, direction, WinHandle, null, null);
         }
 
         private int ManagedCreateRemoteStream(string name)
         {
             IntPtr hwnd = new IntPtr(0);
-            int iRet = mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_In, hwnd, 1920, 1080);
-            return iRet;
+            return mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_In, hwnd, 1920, 1080);
         }
 
         private async Task<int> WaitManagedCreateRemoteStream(string name)
         {
             IntPtr hwnd = new IntPtr(0);
 
-            int iRet = await Task.FromResult((mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_In, hwnd, null, null)));
-            return iRet;
+            return await Task.FromResult((mybeamopclient.ManagedCreateStream(ClientID, name, ManagedStreamDirection.eDirection_In, hwnd, null, null)));
         }
 
         private async Task<int> WaitManagedConnect(string ip, ushort port, string macaddr)
@@ -2654,14 +2649,13 @@ namespace garvafen.ViewModel
             {
                 hostname = Model.GetAccountFullName.GetUserNameFromWTS();
             }
-            int rtn = await Task.FromResult(mybeamopclient.ManagedConnect(ip, port, hostname, macaddr, Boolean.FalseString));
-            return rtn;
+            return await Task.FromResult(mybeamopclient.ManagedConnect(ip, port, hostname, macaddr, Boolean.FalseString));
         }
 
         private async Task<int> WaitManagedDisconnect()
         {
             await Task.Delay(5);
-            int rtn = await Task.FromResult(mybeamopclient.ManagedDisconnect((UInt64)ClientID));
+            int rtn = await Task.FromResult(mybeamopclient.ManagedDisconnect(ClientID));
             bool succeeded = false;
             while (succeeded == false)
             {
@@ -2690,8 +2684,7 @@ namespace garvafen.ViewModel
         private async Task<int> WaitManagedStartStream(ManagedContentID cid)
         {
             await Task.Delay(5);
-            int rtn = await Task.FromResult(mybeamopclient.ManagedStartStream(1, cid));
-            return rtn;
+            return await Task.FromResult(mybeamopclient.ManagedStartStream(1, cid));
         }
 
         private async Task<int> WaitLoginCodeWindowEnable()
@@ -2792,7 +2785,7 @@ namespace garvafen.ViewModel
                         mybeamopclient.ManagedStopSource(CID.sid);
                         mybeamopclient.ManagedChangeTargetWindow(WinHandle, CID.sid);
                         int ret = mybeamopclient.ManagedPlaySource(CID.sid);
-                        if (ret != 0 && ret != -1093)
+                        if (ret != 0 && ret != (int)ManagedSourceErrorCode.iErrorCodeContentSharingNotInitialized)
                         {
                             //if previous bronDlg is closed unexpectedly. 
                             mybeamopclient.ManagedStopSource(CID.sid);
@@ -2814,7 +2807,7 @@ namespace garvafen.ViewModel
                 {
                     Model.AppTraceSources.Instance.AppSource.WriteLine("MonitorWindowHandle, hwnd {0} destory !", WinHandle);
                     WinHandle = Model.User32.GetDesktopWindow();
-                    int in1 = mybeamopclient.ManagedStopSource(CID.sid);
+                    mybeamopclient.ManagedStopSource(CID.sid);
 
                     mybeamopclient.ManagedChangeTargetWindow(WinHandle, CID.sid);
                     if (IsStarted)
@@ -2836,7 +2829,7 @@ namespace garvafen.ViewModel
                         Model.AppTraceSources.Instance.AppSource.WriteLine("MonitorWindowHandle, hwnd {0} to Icon !", WinHandle);
                         if (mybeamopclient != null)
                         {
-                            int in1 = mybeamopclient.ManagedStopSource(CID.sid);
+                            mybeamopclient.ManagedStopSource(CID.sid);
                         }
                         _isWindowIconic = true;
                     }
@@ -2857,10 +2850,10 @@ namespace garvafen.ViewModel
                             catch(Exception)
                             {
                             }
-                            int in1 = mybeamopclient.ManagedPlaySource(CID.sid);
+                            int playResult = mybeamopclient.ManagedPlaySource(CID.sid);
 
                             Task.Delay(30);
-                            if (in1 != 0 && in1 != -1093)
+                            if (playResult != 0 && playResult != (int)ManagedSourceErrorCode.iErrorCodeContentSharingNotInitialized)
                             {
                                 //if previous bronDlg is closed unexpectedly. 
                                 mybeamopclient.ManagedStopSource(CID.sid);
@@ -2875,7 +2868,7 @@ namespace garvafen.ViewModel
                                 gfullScrnHandle = IntPtr.Zero;
                                 Task.Factory.StartNew(() =>
                                 {
-                                    ShowWarningWindow(Model.WarningMsgWinType.Warning,  string.Format(TryParseResource("START_STREAM_FAILED", "MonitorWindowHandle"), in1));
+                                    ShowWarningWindow(Model.WarningMsgWinType.Warning,  string.Format(TryParseResource("START_STREAM_FAILED", "MonitorWindowHandle"), playResult));
                                 });
                             }
 
@@ -3055,7 +3048,7 @@ namespace garvafen.ViewModel
         {
             if (mybeamopclient != null)
             {
-                mybeamopclient.ManagedReleaseClientResource((UInt64)ClientID);
+                mybeamopclient.ManagedReleaseClientResource(ClientID);
             }
         }
 
@@ -3111,7 +3104,7 @@ namespace garvafen.ViewModel
                         }
 
                         SendBlurMsg(false);
-                        if (tmp.ErrorCode == -991)
+                        if (tmp.ErrorCode == (int)ManagedErrorCode.eErrorCodeEof)
                         {
                             if (this.BlurStatus)
                             {
@@ -3128,12 +3121,12 @@ namespace garvafen.ViewModel
                             Properties.Settings.Default.Save();
                             ShowWarningWindow(Model.WarningMsgWinType.Error, TryParseResource("CONNECT_TO_DEVICE_FAILED", "OnBeamOpModelPropertyChanged"));
                         }
-                        else if (tmp.ErrorCode == -998)
+                        else if (tmp.ErrorCode == (int)ManagedErrorCode.eErrorCodeInvalid)
                         {
                             // correct login, continue connecting, incorrect login code window for remains?????
                             _loginCodeWinStatus = TryParseResource("WRONG_LOGIN_CODE", "OnBeamOpModelPropertyChanged");
                         }
-                        else if (tmp.ErrorCode == -992)
+                        else if (tmp.ErrorCode == (int)ManagedErrorCode.eErrorCodeTimeout)
                         {
                             if (this.IsConnecting)
                             {
@@ -3166,7 +3159,7 @@ namespace garvafen.ViewModel
                                 }
                             }
                         }
-                        else if (tmp.ErrorCode == -986)
+                        else if (tmp.ErrorCode == (int)ManagedErrorCode.eErrorCodeExist)
                         {
                             // Another login procedure is already creating session, re-login to get session status
                             this._isCancelConnect = true;
@@ -3202,7 +3195,7 @@ namespace garvafen.ViewModel
 
                         if (this.State > (byte)ManagedDeviceState.eDeviceStateConnecting)
                         {
-                            mybeamopclient.ManagedLog((int)Model.LogMsgHandler.Error, "OnWillConnectTo: State > eDeviceStateConnecting");
+                            mybeamopclient.ManagedLog(Model.LogMsgHandler.Error, "OnWillConnectTo: State > eDeviceStateConnecting");
                             break;
                         }
 
@@ -3367,7 +3360,7 @@ namespace garvafen.ViewModel
                             {
                                 DateTime expireTime = DateTime.Parse(jObject["APP_VC_END"], CultureInfo.InvariantCulture, DateTimeStyles.None).AddDays(1);
                                 IsVCExpired = DateTime.Now > expireTime;
-                                mybeamopclient.ManagedLog((int)Model.LogMsgHandler.Command, string.Format("3 Now:{0}\tExpire:{1}",
+                                mybeamopclient.ManagedLog(Model.LogMsgHandler.Command, string.Format("3 Now:{0}\tExpire:{1}",
                                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                                     expireTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
                                 Console.WriteLine("3. Now:{0}\tExpire:{1}",
@@ -3395,8 +3388,8 @@ namespace garvafen.ViewModel
                         }
                         if (this._is_repeated)
                         {
-                            mybeamopclient.ManagedLog((int)Model.LogMsgHandler.Error, "OnSetPinCodeConfig: _is_repeated");
-                            mybeamopclient.ManagedDisconnect((UInt64)this.ClientID);
+                            mybeamopclient.ManagedLog(Model.LogMsgHandler.Error, "OnSetPinCodeConfig: _is_repeated");
+                            mybeamopclient.ManagedDisconnect(this.ClientID);
 
                             mybeamopclient.ManagedRemoveDevice(this.DeviceName, this.IpAddrv4, "", this.ClientControlUID);
                             ShowWarningWindow(Model.WarningMsgWinType.Warning, TryParseResource("ALREADY_CONNECTED_ERROR", "OnBeamOpModelPropertyChanged"));
@@ -3411,7 +3404,7 @@ namespace garvafen.ViewModel
                                 hostname = Model.GetAccountFullName.GetUserNameFromWTS();
                             }
                         
-                            mybeamopclient.ManagedLogIn(this.ClientControlUID, hostname, string.Empty, (ushort)0);
+                            mybeamopclient.ManagedLogIn(this.ClientControlUID, hostname, string.Empty, 0);
                         }
                         else
                         {
@@ -3495,7 +3488,7 @@ namespace garvafen.ViewModel
                         }
 
                         /// 1: others, 2: maximum connection
-                        if (tmp.Reason == 2)
+                        if (tmp.Reason == (int)ManagedReasons.eReasonReachMaximumConnections)
                         {
                             if (this.BlurStatus)
                             {
@@ -3515,7 +3508,7 @@ namespace garvafen.ViewModel
                             }
                             ShowWarningWindow(Model.WarningMsgWinType.Warning, TryParseResource("MAXIMUM_CONNECTION_REACHED", "OnBeamOpModelPropertyChanged"));
                         }
-                        else if (tmp.Reason == 1) // Kick from resource
+                        else if (tmp.Reason == (int)ManagedReasons.eReasonKickOut) // Kick from resource
                         {
                             Task.Factory.StartNew(() =>
                             {
@@ -3874,11 +3867,11 @@ namespace garvafen.ViewModel
                             IsMaximumDeviceReached = true;
                             string strError = string.Empty;
                             bool close_stream = false;
-                            if (tmp.ErrorCode == -978)
+                            if (tmp.ErrorCode == (int)ManagedErrorCode.eErrorCodeNoResources)
                             {
                                 strError = TryParseResource("AIRPLAY_IS_STREAMING", "OnBeamOpModelPropertyChanged");
                             }
-                            else if (tmp.ErrorCode == -974)
+                            else if (tmp.ErrorCode == (int)ManagedErrorCode.eErrorCodeIsFull)
                             {
                                 strError = TryParseResource("MAXIMUM_PROJECTION_REACHED", "OnBeamOpModelPropertyChanged");
                             }
@@ -3928,7 +3921,7 @@ namespace garvafen.ViewModel
                             break;
                         }
 
-                        IsAppVcVisible = tmp.PropertyValueUint != 2;
+                        IsAppVcVisible = tmp.PropertyValueUint != (uint)Model.VCStatus.UnSupportVC;
                         btnVCStatus = (Model.VCStatus)tmp.PropertyValueUint;
 
                         if (btnVCStatus != Model.VCStatus.StreamStarted)
@@ -4043,10 +4036,10 @@ namespace garvafen.ViewModel
                 BringWindowToFront(HWND);
                 WindowCaptureProperty winprop = new WindowCaptureProperty();
                 winprop.hwnd = HWND;
-                WindowCaptureProperty winprop2 = new WindowCaptureProperty();
-                winprop2.hwnd = HWND;
+                WindowCaptureProperty captureProp = new WindowCaptureProperty();
+                captureProp.hwnd = HWND;
 
-                bool bRet = mybeamopclient.ManagedGetCaptureWindowProperty(HWND, winprop, winprop2);
+                bool bRet = mybeamopclient.ManagedGetCaptureWindowProperty(HWND, winprop, captureProp);
                 if (bRet)
                 {
                     if (IsStarted)
@@ -4056,13 +4049,13 @@ namespace garvafen.ViewModel
                             if (mybeamopclient != null)
                             {
                                 //if previous source is fullscreen/desktop or window capture is different.
-                                int iRet = mybeamopclient.ManagedStopSource(CID.sid);
-                                iRet = mybeamopclient.ManagedChangeTargetWindow(HWND, CID.sid);
-                                mybeamopclient.ManagedLog((int) Model.LogMsgHandler.Command,
+                                mybeamopclient.ManagedStopSource(CID.sid);
+                                int iRet = mybeamopclient.ManagedChangeTargetWindow(HWND, CID.sid);
+                                mybeamopclient.ManagedLog(Model.LogMsgHandler.Command,
                                     string.Format("ManagedChangeTargetWindow ({0}, {1}) : {2}", HWND.ToInt64(),
                                         CID.sid, iRet));
                                 iRet = mybeamopclient.ManagedPlaySource(CID.sid);
-                                mybeamopclient.ManagedLog((int) Model.LogMsgHandler.Command,
+                                mybeamopclient.ManagedLog(Model.LogMsgHandler.Command,
                                     string.Format("ManagedPlaySource ({0}) : {1}", CID.sid, iRet));
                                 if (iRet != 0)
                                 {
@@ -4091,9 +4084,9 @@ namespace garvafen.ViewModel
                         {
                             if (mybeamopclient != null)
                             {
-                                int iRet = mybeamopclient.ManagedStopSource(CID.sid);
-                                iRet = mybeamopclient.ManagedChangeTargetWindow(HWND, CID.sid);
-                                mybeamopclient.ManagedLog((int)Model.LogMsgHandler.Command, string.Format("ManagedChangeTargetWindow ({0}, {1}) : {2}", HWND.ToInt64(), CID.sid, iRet));
+                                mybeamopclient.ManagedStopSource(CID.sid);
+                                int iRet = mybeamopclient.ManagedChangeTargetWindow(HWND, CID.sid);
+                                mybeamopclient.ManagedLog(Model.LogMsgHandler.Command, string.Format("ManagedChangeTargetWindow ({0}, {1}) : {2}", HWND.ToInt64(), CID.sid, iRet));
                                 if (iRet != 0)
                                 {
                                     //if previous source is fullscreen/desktop or window capture is different, but replayed failed
@@ -4146,11 +4139,11 @@ namespace garvafen.ViewModel
                         if (mybeamopclient != null)
                         {
                             //if previous source is fullscreen/desktop or window capture is different.
-                            int iRet = mybeamopclient.ManagedStopSource(CID.sid);
-                            iRet = mybeamopclient.ManagedChangeTargetWindow(HWND, CID.sid);
-                            mybeamopclient.ManagedLog((int)Model.LogMsgHandler.Command, string.Format("ManagedChangeTargetWindow ({0}, {1}) : {2}", HWND.ToInt64(), CID.sid, iRet));
+                            mybeamopclient.ManagedStopSource(CID.sid);
+                            int iRet = mybeamopclient.ManagedChangeTargetWindow(HWND, CID.sid);
+                            mybeamopclient.ManagedLog(Model.LogMsgHandler.Command, string.Format("ManagedChangeTargetWindow ({0}, {1}) : {2}", HWND.ToInt64(), CID.sid, iRet));
                             iRet = mybeamopclient.ManagedPlaySource(CID.sid);
-                            mybeamopclient.ManagedLog((int)Model.LogMsgHandler.Command, string.Format("ManagedPlaySource ({0}) : {1}", CID.sid, iRet));
+                            mybeamopclient.ManagedLog(Model.LogMsgHandler.Command, string.Format("ManagedPlaySource ({0}) : {1}", CID.sid, iRet));
                             if (iRet != 0)
                             {
                                 //if previous source is fullscreen/desktop or window capture is different, but replayed failed
@@ -4180,13 +4173,13 @@ namespace garvafen.ViewModel
                     {
                         if (mybeamopclient != null)
                         {
-                            int iRet = mybeamopclient.ManagedStopSource(CID.sid);
-                            iRet = mybeamopclient.ManagedChangeTargetWindow(HWND, CID.sid);
-                            mybeamopclient.ManagedLog((int) Model.LogMsgHandler.Command,
+                            mybeamopclient.ManagedStopSource(CID.sid);
+                            int iRet = mybeamopclient.ManagedChangeTargetWindow(HWND, CID.sid);
+                            mybeamopclient.ManagedLog(Model.LogMsgHandler.Command,
                                 string.Format("ManagedChangeTargetWindow ({0}, {1}) : {2}", HWND.ToInt64(), CID.sid,
                                     iRet));
                             iRet = mybeamopclient.ManagedPlaySource(CID.sid);
-                            mybeamopclient.ManagedLog((int) Model.LogMsgHandler.Command,
+                            mybeamopclient.ManagedLog(Model.LogMsgHandler.Command,
                                 string.Format("ManagedPlaySource ({0}) : {1}", CID.sid, iRet));
                             if (iRet != 0)
                             {
@@ -4260,7 +4253,7 @@ namespace garvafen.ViewModel
                     {
                         // resume action from full screen to full screen
                         mybeamopclient.ManagedLogOp(Model.LogMsgHandler.OP_STREAM_RESUME);
-                        await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, 2));
+                        await Task.FromResult(mybeamopclient.ManagedResumeStream(CID, (int)ManagedStreamLayoutPosition.eStreamLayoutPositionFullScreen));
                     }
                     else
                     {
@@ -4753,7 +4746,7 @@ namespace garvafen.ViewModel
             }
             catch (System.Exception e)
             {
-                mybeamopclient.ManagedLog((int)Model.LogMsgHandler.Error, "[" + sClass + "][TryParseResource]" + e.Message + "\r\n" + e.StackTrace);
+                mybeamopclient.ManagedLog(Model.LogMsgHandler.Error, "[" + sClass + "][TryParseResource]" + e.Message + "\r\n" + e.StackTrace);
             }
             return rscString;
         }

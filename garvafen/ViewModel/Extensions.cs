@@ -95,10 +95,9 @@ namespace garvafen.ViewModel
         internal bool NeedDrawLogo(ToolStrip toolStrip)
         {
             ToolStripDropDown toolStripDropDown = toolStrip as ToolStripDropDown;
-            bool lret = (toolStripDropDown?.OwnerItem != null && toolStripDropDown.OwnerItem.Owner is MenuStrip) ||
+            return (toolStripDropDown?.OwnerItem != null && toolStripDropDown.OwnerItem.Owner is MenuStrip) ||
                         (toolStrip is ContextMenuStrip ||
                         toolStrip is ToolStripDropDown);
-            return lret;
         }
 
 

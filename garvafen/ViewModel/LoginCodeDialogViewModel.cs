@@ -91,7 +91,7 @@ namespace garvafen.ViewModel
             catch (Exception e)
             {
                 MyBeamOpClient mc = MyBeamOpClient.Instance;
-                mc.ManagedLog(4, "[" + sClass + "][TryParseResource]" + e.Message + "\r\n" + e.StackTrace);
+                mc.ManagedLog(LogMsgHandler.Error, "[" + sClass + "][TryParseResource]" + e.Message + "\r\n" + e.StackTrace);
             }
             return str;
         }

@@ -120,7 +120,7 @@ namespace garvafen.ViewModel
             FileInfo[] broadcastOnly = beampath.GetFiles("broadcast.only");
             FileInfo[] dumpFile = beampath.GetFiles("discovery.dump");
 
-            // 1. Initialize beamop client
+            // Initialize beamop client
             bool isDebugMode = false;
             bool useMulticastOnly = multicastOnly.Length != 0;
             bool useBroadcastOnly = broadcastOnly.Length != 0;
@@ -129,13 +129,13 @@ namespace garvafen.ViewModel
             mybeamopclient.PropertyChanged += OnBeamOpModelPropertyChanged;
             PropertyChanged += OnMainViewModelPropertyChanged;
 
-            // 2. Register UserControlCollection event handler
+            // Register UserControlCollection event handler
             DiscoveryUserControl.CollectionChanged += this.OnDiscoveryUserControl_CollectionChanged;
 
-            // 3. Register SessionSwitch event handler
+            // Register SessionSwitch event handler
             SystemEvents.SessionSwitch += new SessionSwitchEventHandler(this.SystemEvents_SessionSwitch);
 
-            // 6. Init beamop client log path
+            // Init beamop client log path
             string logsPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\BeamOp\logs\";
             if (!System.IO.Directory.Exists(logsPath))
             {
@@ -171,7 +171,7 @@ namespace garvafen.ViewModel
                     DirectoryInfo di = Directory.CreateDirectory(pathSettingFile);
                 }
 
-                // 4. Load Setting Config
+                // Load Setting Config
                 PortableSettingsProviderBase.SettingsDirectory = pathSettingFile;
                 PortableSettingsProvider.SettingsFileName = strNewSysCfgName;
                 PortableSettingsProvider.ApplyProvider(Properties.Settings.Default);
@@ -186,7 +186,7 @@ namespace garvafen.ViewModel
 
                 TextWaterMark = TryParseResource("SEARCH_WATERMARK", "MainViewModel");
 
-                // 5. Startup timer to clean up device list
+                // Startup timer to clean up device list
                 _timer = new DispatcherTimer();
                 _timer.Interval = TimeSpan.FromMilliseconds(10);
                 _timer.Tick += new EventHandler(delegate (object sender, EventArgs args)
@@ -229,7 +229,7 @@ namespace garvafen.ViewModel
                         {
                             mybeamopclient.ManagedLog((int)Channel.INFO, string.Format("OpenSource failed {0}", result));
                             // check if the open source is failed due to no audio device available
-                            if(result == -(int)ErrorCode.eErrMadiNoInput)
+                            if(result == -(int)ErrorCode.eErrAudioNoInput)
                             {
                                 _hasaudio = false;
                                 SendNotificationMessage(_hasaudio, "HasAudio", NotificationMessage.eMsgType.eBoolean);
@@ -243,9 +243,9 @@ namespace garvafen.ViewModel
                             mybeamopclient.ManagedMutePCVolume();
                         }
                             
-                        // 8. Set Max Num of Connection
+                        // Set Max Num of Connection
                         mybeamopclient.ManagedSetMaxNumOfSource(AppSettings.MaxConnectCount);
-                        // 9. Set Video Max Quality
+                        // Set Video Max Quality
                         mybeamopclient.ManagedSetVideoQuality((int)Properties.Settings.Default.videoquality);
                     }
 
@@ -699,12 +699,12 @@ namespace garvafen.ViewModel
             if (ipAdressBytes.Length != subnetMaskBytes.Length)
                 throw new ArgumentException("Lengths of IP address and subnet mask do not match.");
 
-            byte[] broadcastAddress = new byte[ipAdressBytes.Length];
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            byte[] networkAddressBytes = new byte[ipAdressBytes.Length];
+            for (int i = 0; i < networkAddressBytes.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+                networkAddressBytes[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
             }
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(networkAddressBytes);
         }
 
 
@@ -729,10 +729,10 @@ namespace garvafen.ViewModel
 
                     IPAddress searchIpAddress = IPAddress.Parse(ip);
 
-                    IPAddress address1 = GetNetworkAddress(searchIpAddress, subnetMask);
-                    IPAddress address2 = GetNetworkAddress(address, subnetMask);
+                    IPAddress searchNetwork = GetNetworkAddress(searchIpAddress, subnetMask);
+                    IPAddress localNetwork = GetNetworkAddress(address, subnetMask);
 
-                    if (address1.Equals(address2))
+                    if (searchNetwork.Equals(localNetwork))
                     {
                         return true;
                     }
@@ -1042,11 +1042,11 @@ namespace garvafen.ViewModel
                 mybeamopclient.PropertyChanged -= OnBeamOpModelPropertyChanged;
 
                 // Save the device list changed
-                var alist = ((ConnectedDeviceUserControl.ToList()).FindAll(delegate (ClientControl device) { return device.IsFavorite; })).ToList().Concat((DiscoveryUserControl.ToList()).FindAll(delegate (ClientControl device) { return device.IsFavorite; }).ToList()).ToList();
+                var favoriteControls = ((ConnectedDeviceUserControl.ToList()).FindAll(delegate (ClientControl device) { return device.IsFavorite; })).ToList().Concat((DiscoveryUserControl.ToList()).FindAll(delegate (ClientControl device) { return device.IsFavorite; }).ToList()).ToList();
                 Bookmark savedBookmark = mybeamopclient.Bookmark;
                 foreach (DeviceInfo deviceInfo in savedBookmark.BookmarkList)
                 {
-                    ClientControl findItem = alist.Find(delegate (ClientControl device) { return device.MacAddr == deviceInfo.MAC; });
+                    ClientControl findItem = favoriteControls.Find(delegate (ClientControl device) { return device.MacAddr == deviceInfo.MAC; });
                     if (findItem != null)
                     {
                         if (deviceInfo.NAME != findItem.DeviceName)
@@ -1074,8 +1074,7 @@ namespace garvafen.ViewModel
                 }
             }
 
-            int num = AppSettings.Instance.ConnectList.Count();
-            if (num != 0)
+            if (AppSettings.Instance.ConnectList.Count() != 0)
             {
                 // Notify other components to stop all services before Main Window is closing
                 SendNotificationMessage(true, "CloseMainWindow", NotificationMessage.eMsgType.eBoolean);
@@ -1374,7 +1373,7 @@ namespace garvafen.ViewModel
                 if (args[1].EndsWith(".aqj"))
                 {
                     // Processing *.aqj file name with full path
-                    string strAQJfullpath = (string)args[1];
+                    string strAQJfullpath = args[1];
 
                     if (isFileAQJValid(strAQJfullpath))
                     {
@@ -1476,7 +1475,7 @@ namespace garvafen.ViewModel
                         ClientControl[] copiedBottomDevice = ConnectedDeviceUserControl.ToArray();
                         foreach (ClientControl device in copiedUpperDevice)
                         {
-                            string status = (string)device.ClientStatus;
+                            string status = device.ClientStatus;
                             if (status == "Connecting")
                             {
                                 SendNotificationMessage(device.IpAddrv4, "ForceStopConnect", NotificationMessage.eMsgType.eString);
@@ -1484,7 +1483,7 @@ namespace garvafen.ViewModel
                         }
                         foreach (ClientControl device in copiedBottomDevice)
                         {
-                            string status = (string)device.ClientStatus;
+                            string status = device.ClientStatus;
                             if (status == "Disconnecting")
                             {
                                 SendNotificationMessage(device.IpAddrv4, "ForceStopDisConnect", NotificationMessage.eMsgType.eString);
@@ -1562,7 +1561,7 @@ namespace garvafen.ViewModel
                             ClientControl[] copiedDevice = DiscoveryUserControl.ToArray();
                             bool isIPv4 = Regex.IsMatch(ip, @"^((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)$");
 
-                            string str_ipOutPos_1 = ip.Substring(0, ip.LastIndexOf(".") + 1);
+                            string searchIpPrefix = ip.Substring(0, ip.LastIndexOf(".") + 1);
                             if (copiedDevice.Count() > 0)
                             {
                                 foreach (ClientControl cc in copiedDevice)
@@ -1599,9 +1598,9 @@ namespace garvafen.ViewModel
                                         {
                                             if (isCCIPv4 && cc.MacAddr.Length == 10)
                                             {
-                                                string str_ipOutPos_0 = cc.IpAddrv4.Substring(0, cc.IpAddrv4.LastIndexOf(".") + 1);
+                                                string controlIpPrefix = cc.IpAddrv4.Substring(0, cc.IpAddrv4.LastIndexOf(".") + 1);
                                                 bool IsManualCreated = (bool)cc.GetValue(ClientControl.ManualCreatedProperty);
-                                                if (str_ipOutPos_1.IndexOf(str_ipOutPos_0) == 0)
+                                                if (searchIpPrefix.IndexOf(controlIpPrefix) == 0)
                                                 {
                                                     if (IsManualCreated && !connectlist.Exists(x => x == cc.MacAddr))
                                                     {
@@ -1655,9 +1654,8 @@ namespace garvafen.ViewModel
                                         cc.RemovedLater = true;
                                         cc.Status.Text = TryParseResource(cc.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "RemoveDeviceByUID");
                                         var unselected = cc.Devicename.Text;
-                                        var unselectedpart = unselected.Substring(0, (unselected.Length));
                                         cc.Devicename.Inlines.Clear();
-                                        cc.Devicename.Inlines.Add(new Run(unselectedpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
+                                        cc.Devicename.Inlines.Add(new Run(unselected) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
                                     }
                                 }
                             }
@@ -1674,9 +1672,8 @@ namespace garvafen.ViewModel
                                         cc.RemovedLater = true;
                                         cc.Status.Text = TryParseResource(cc.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "RemoveDeviceByUID");
                                         var unselected = cc.Devicename.Text;
-                                        var unselectedpart = unselected.Substring(0, (unselected.Length));
                                         cc.Devicename.Inlines.Clear();
-                                        cc.Devicename.Inlines.Add(new Run(unselectedpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
+                                        cc.Devicename.Inlines.Add(new Run(unselected) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
                                     }
                                     else
                                     {
@@ -2129,9 +2126,8 @@ namespace garvafen.ViewModel
                                     {
                                         existingControl.SetValue(ClientControl.DeviceNameProperty, d.NAME);
                                         var unselected = existingControl.Devicename.Text;
-                                        var unselectedpart = unselected.Substring(0, (unselected.Length));
                                         existingControl.Devicename.Inlines.Clear();
-                                        existingControl.Devicename.Inlines.Add(new Run(unselectedpart) { Foreground = new SolidColorBrush(Colors.White) });
+                                        existingControl.Devicename.Inlines.Add(new Run(unselected) { Foreground = new SolidColorBrush(Colors.White) });
                                     }
                                     existingControl.SetValue(ClientControl.IpAddrv4Property, d.IP);
                                     existingControl.SetValue(ClientControl.PortProperty, d.PORT);
@@ -2151,9 +2147,8 @@ namespace garvafen.ViewModel
                                     {
                                         upperControl().SetValue(ClientControl.DeviceNameProperty, d.NAME);
                                         var _unselected = upperControl().Devicename.Text;
-                                        var _unselectedpart = _unselected.Substring(0, (_unselected.Length));
                                         upperControl().Devicename.Inlines.Clear();
-                                        upperControl().Devicename.Inlines.Add(new Run(_unselectedpart) { Foreground = new SolidColorBrush(Colors.White) });
+                                        upperControl().Devicename.Inlines.Add(new Run(_unselected) { Foreground = new SolidColorBrush(Colors.White) });
                                     }
                                     upperControl().SetValue(ClientControl.IpAddrv4Property, d.IP);
                                     upperControl().SetValue(ClientControl.PortProperty, d.PORT);
@@ -2203,9 +2198,8 @@ namespace garvafen.ViewModel
 
                                             // Change Device Name Foreground color to "#FF005E98"
                                             var _unselected = existingControl.Devicename.Text;
-                                            var _unselectedpart = _unselected.Substring(0, (_unselected.Length));
                                             existingControl.Devicename.Inlines.Clear();
-                                            existingControl.Devicename.Inlines.Add(new Run(_unselectedpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });
+                                            existingControl.Devicename.Inlines.Add(new Run(_unselected) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });
                                         }
                                     }
 
@@ -2230,7 +2224,7 @@ namespace garvafen.ViewModel
                                 else
                                 {
                                     existingControl = copiedupper.Where(i => i.IpAddrv4 == d.IP).FirstOrDefault();
-                                    ClientControl existingUseerControl = copiedbottom.Where(i => i.IpAddrv4 == d.IP).FirstOrDefault();
+                                    ClientControl existingUserControl = copiedbottom.Where(i => i.IpAddrv4 == d.IP).FirstOrDefault();
                                     if (existingControl != null)
                                     {
                                         var cc_name = (string)existingControl.GetValue(ClientControl.DeviceNameProperty);
@@ -2246,7 +2240,7 @@ namespace garvafen.ViewModel
                                         existingControl.SetValue(ClientControl.ManualCreatedProperty, d.MANUAL);
                                         existingControl.SetValue(ClientControl.StateProperty, d.STATE);
                                     }
-                                    else if (existingControl == null && existingUseerControl == null)
+                                    else if (existingControl == null && existingUserControl == null)
                                     {
                                         ClientControl newDeviceControl = new ClientControl();
 
@@ -2431,17 +2425,15 @@ namespace garvafen.ViewModel
                                 if ((isExactMatchedName) && (cc.IpAddrv4 == TextFilter))
                                 {
                                     var selected = device.Devicename.Text;
-                                    var selectedpart1 = selected.Substring(0, (selected.Length));
                                     device.Devicename.Inlines.Clear();
-                                    device.Devicename.Inlines.Add(new Run(selectedpart1) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });
+                                    device.Devicename.Inlines.Add(new Run(selected) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });
                                     return true;
                                 }
                                 else if ((isExactMatchedName && cc.IpAddrv4.Contains(TextFilter)))
                                 {
                                     var selected = device.Devicename.Text;
-                                    var selectedpart1 = selected.Substring(0, (selected.Length));
                                     device.Devicename.Inlines.Clear();
-                                    device.Devicename.Inlines.Add(new Run(selectedpart1) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });
+                                    device.Devicename.Inlines.Add(new Run(selected) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });
                                     return true;
                                 }
                                 else if (isExactMatchedName)
@@ -2578,24 +2570,22 @@ namespace garvafen.ViewModel
                             foreach (ClientControl cc in copiedupper)
                             {
                                 var unselected = cc.Devicename.Text;
-                                var unselectedpart = unselected.Substring(0, (unselected.Length));
                                 cc.Devicename.Inlines.Clear();
                                 if (!cc.IsDeviceVisible)
                                 {
-                                    cc.Devicename.Inlines.Add(new Run(unselectedpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
+                                    cc.Devicename.Inlines.Add(new Run(unselected) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
                                 }
                                 else
                                 {
-                                    cc.Devicename.Inlines.Add(new Run(unselectedpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 15, 94, 152)) });
+                                    cc.Devicename.Inlines.Add(new Run(unselected) { Foreground = new SolidColorBrush(Color.FromArgb(255, 15, 94, 152)) });
                                 }
                             }
 
                             foreach (ClientControl cc in copiedbottom)
                             {
                                 var unselected = cc.Devicename.Text;
-                                var unselectedpart = unselected.Substring(0, (unselected.Length));
                                 cc.Devicename.Inlines.Clear();
-                                cc.Devicename.Inlines.Add(new Run(unselectedpart) { Foreground = new SolidColorBrush(Colors.White) });
+                                cc.Devicename.Inlines.Add(new Run(unselected) { Foreground = new SolidColorBrush(Colors.White) });
                             }
                         }
                     }
@@ -2745,9 +2735,8 @@ namespace garvafen.ViewModel
                                         DiscoveryUserControl.Add(cc);
                                         cc.TabColor = ConnectTabColor.off;
                                         var unselected = cc.Devicename.Text;
-                                        var unselectedpart = unselected.Substring(0, (unselected.Length));
                                         cc.Devicename.Inlines.Clear();
-                                        cc.Devicename.Inlines.Add(new Run(unselectedpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });
+                                        cc.Devicename.Inlines.Add(new Run(unselected) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });
                                         if (existConnectedDevice != null)
                                         {
                                             cc.ClientControlUID = existConnectedDevice.UID;
@@ -2763,18 +2752,16 @@ namespace garvafen.ViewModel
                                                     cc.ClientStatus = "Offline";
                                                     cc.Status.Text = TryParseResource(cc.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "MoveClientControlToBottom");
                                                     var label = cc.Devicename.Text;
-                                                    var labelpart = label.Substring(0, (label.Length));
                                                     cc.Devicename.Inlines.Clear();
-                                                    cc.Devicename.Inlines.Add(new Run(labelpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
+                                                    cc.Devicename.Inlines.Add(new Run(label) { Foreground = new SolidColorBrush(Color.FromArgb(255, 185, 184, 184)) });
                                                 }
                                                 else if (existStandbyDevice.STATE == (byte)ManagedDeviceState.eDeviceStateStandby)
                                                 {
                                                     cc.ClientStatus = "Standby"; //update status text to standby
                                                     cc.Status.Text = TryParseResource(cc.ClientStatus.ToUpper(CultureInfo.InvariantCulture), "MoveClientControlToBottom");
                                                     var label = cc.Devicename.Text;
-                                                    var labelpart = label.Substring(0, (label.Length));
                                                     cc.Devicename.Inlines.Clear();
-                                                    cc.Devicename.Inlines.Add(new Run(labelpart) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });//if on the bottom and state == standby -> make text color-> blue
+                                                    cc.Devicename.Inlines.Add(new Run(label) { Foreground = new SolidColorBrush(Color.FromArgb(255, 0, 94, 152)) });//if on the bottom and state == standby -> make text color-> blue
                                                 }
                                             }
                                             cc.ClientControlUID = existStandbyDevice.UID;
@@ -3049,9 +3036,9 @@ namespace garvafen.ViewModel
                         {
                             if (propertyChangedExtended.OldValue != null && propertyChangedExtended.NewValue != null)
                             {
-                                int? oldParseValue = oldValue?.Length;
-                                int newParseValue = newValue.Length;
-                                if (oldParseValue > newParseValue)
+                                int? oldLength = oldValue?.Length;
+                                int newLength = newValue.Length;
+                                if (oldLength > newLength)
                                 {
                                     RemoveManualDevice(oldValue);
                                 }
@@ -3179,10 +3166,6 @@ namespace garvafen.ViewModel
                             }
                         }
 
-                        // Get the ip address
-                        string macaddr = string.Empty;
-                        macaddr = ipaddress;
-
                         // Check if it's already existed by finding the IpAddrv4 address equals to ip address
                         ClientControl existingcontrol = ConnectedDeviceUserControl.FirstOrDefault(x => x.IpAddrv4 == ipaddress);
                         if (existingcontrol != null && (existingcontrol.ClientStatus != "Standby" && existingcontrol.ClientStatus != "Offline"))
@@ -3225,7 +3208,7 @@ namespace garvafen.ViewModel
                                     }
                                 }
                                 else
-                                    CreateManualDevice(ipaddress, ipaddress, macaddr);
+                                    CreateManualDevice(ipaddress, ipaddress, ipaddress);
                             }
                         }
                     }
@@ -3327,7 +3310,7 @@ namespace garvafen.ViewModel
                         }                            
 
                         ClientControl[] copiedupper = DiscoveryUserControl.ToArray();
-                        IEnumerable<ClientControl> found_nameOrIp = copiedupper.Where(i => i.DeviceName.ToLower().Contains(filter.ToLower()));
+                        IEnumerable<ClientControl> foundByName = copiedupper.Where(i => i.DeviceName.ToLower().Contains(filter.ToLower()));
                         IEnumerable<ClientControl> found_ip = copiedupper.Where(i => i.IpAddrv4.Contains(filter));
 
                         List<string> connectlist = AppSettings.Instance.ConnectList;
@@ -3345,10 +3328,10 @@ namespace garvafen.ViewModel
                             }
                         }
 
-                        List<ClientControl> found_name = found_nameOrIp.ToList();
+                        List<ClientControl> found_name = foundByName.ToList();
                         if (found_name.Count() >= 1)
                         {
-                            foreach (ClientControl cc in found_nameOrIp.ToArray())
+                            foreach (ClientControl cc in foundByName.ToArray())
                             {
                                 // to check whether they are exactly matching with device name or not
                                 bool isExactMatchedName = filter.Equals(cc.DeviceName, StringComparison.InvariantCultureIgnoreCase);

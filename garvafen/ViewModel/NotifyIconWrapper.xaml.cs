@@ -364,7 +364,7 @@ namespace garvafen.ViewModel
             moderationNext.Click += OnItemNextStatusClick;
             firstMenu.DropDownItems.Add(moderationNext);
 
-            if (item.STATE != 4)
+            if (item.STATE != (int)ManagedDeviceState.eDeviceStateConnected)
             {
               Forms.ToolStripMenuItem moderationStop = new ToolStripMenuItem();
               moderationStop.Font = tmpSmallFont;
@@ -412,7 +412,7 @@ namespace garvafen.ViewModel
             }
             firstMenu.DropDownItems.Add(moderationMute);
 
-            if (item.STATE > 4)
+            if (item.STATE > (int)ManagedDeviceState.eDeviceStateConnected)
             {
               if (item.NUM_OF_PROJECTINGS > 1)
               {
@@ -420,7 +420,7 @@ namespace garvafen.ViewModel
                 Tuple<int?, string, string> moderationScreenSplitTag = Tuple.Create<int?, string, string>(null, "", "");
                 moderationScreenSplit.Font = tmpSmallFont;
                 moderationScreenSplit.ImageScaling = Forms.ToolStripItemImageScaling.None;
-                if (item.STREAM_LAYOUT_POSITION == 2)
+                if (item.STREAM_LAYOUT_POSITION == (int)ManagedStreamLayoutPosition.eStreamLayoutPositionFullScreen)
                 {
                   moderationScreenSplit.Text = (string)System.Windows.Application.Current.FindResource("TRAY_MENU_SPLITSCREEN");
                   System.IO.Stream streamModerationScreenSplit = System.Windows.Application.GetResourceStream(new Uri(ufscreenIconSource)).Stream;
@@ -449,24 +449,24 @@ namespace garvafen.ViewModel
             toolSeparator.Padding = new System.Windows.Forms.Padding(-10, 0, 0, 0);
             firstMenu.DropDownItems.Add(toolSeparator);
 
-            string tmpIpText = (string)System.Windows.Application.Current.FindResource("TRAY_MENU_IPADDR");
-            Forms.ToolStripLabel tmpIPLabel = new Forms.ToolStripLabel(tmpIpText);
-            Tuple<int?, string, string> tmpIPLabelTag = new Tuple<int?, string, string>(0, "", "");
-            tmpIPLabel.Font = tmpSmallFont;
-            tmpIPLabel.Tag = tmpIPLabelTag;
-            tmpIPLabel.TextAlign = ContentAlignment.MiddleLeft;
-            tmpIPLabel.Size = new System.Drawing.Size(180, 30);
-            tmpIPLabel.AutoSize = false;
-            firstMenu.DropDownItems.Add(tmpIPLabel);
+            string ipCaptionText = (string)System.Windows.Application.Current.FindResource("TRAY_MENU_IPADDR");
+            Forms.ToolStripLabel ipCaptionLabel = new Forms.ToolStripLabel(ipCaptionText);
+            Tuple<int?, string, string> ipCaptionLabelTag = new Tuple<int?, string, string>(0, "", "");
+            ipCaptionLabel.Font = tmpSmallFont;
+            ipCaptionLabel.Tag = ipCaptionLabelTag;
+            ipCaptionLabel.TextAlign = ContentAlignment.MiddleLeft;
+            ipCaptionLabel.Size = new System.Drawing.Size(180, 30);
+            ipCaptionLabel.AutoSize = false;
+            firstMenu.DropDownItems.Add(ipCaptionLabel);
 
-            Forms.ToolStripLabel moderationStatus = new Forms.ToolStripLabel(item.IP);
-            moderationStatus.Size = new System.Drawing.Size(180, 30);
-            moderationStatus.AutoSize = false;
-            Tuple<int?, string, string> moderationStatusTag = new Tuple<int?, string, string>(0, "", "");
-            moderationStatus.Font = tmpSmallFont;
-            moderationStatus.Tag = moderationStatusTag;
-            moderationStatus.TextAlign = ContentAlignment.MiddleLeft;
-            firstMenu.DropDownItems.Add(moderationStatus);
+            Forms.ToolStripLabel ipAddressLabel = new Forms.ToolStripLabel(item.IP);
+            ipAddressLabel.Size = new System.Drawing.Size(180, 30);
+            ipAddressLabel.AutoSize = false;
+            Tuple<int?, string, string> ipAddressLabelTag = new Tuple<int?, string, string>(0, "", "");
+            ipAddressLabel.Font = tmpSmallFont;
+            ipAddressLabel.Tag = ipAddressLabelTag;
+            ipAddressLabel.TextAlign = ContentAlignment.MiddleLeft;
+            firstMenu.DropDownItems.Add(ipAddressLabel);
 
 
 
@@ -475,7 +475,7 @@ namespace garvafen.ViewModel
             firstMenu.ImageScaling = Forms.ToolStripItemImageScaling.None;
 
 
-            if (item.STATE > 1) _notifyIcon.ContextMenuStrip.Items.Add(firstMenu);
+            if (item.STATE > (int)ManagedDeviceState.eDeviceStateDisconnecting) _notifyIcon.ContextMenuStrip.Items.Add(firstMenu);
 
           }
         }
@@ -485,8 +485,8 @@ namespace garvafen.ViewModel
         ToolStripSeparator toolSeparator1 = new ToolStripSeparator();
         _notifyIcon.ContextMenuStrip.Items.Add(toolSeparator1);
       }
-      string openAppItemTag = (string)System.Windows.Application.Current.FindResource("TRAY_MENU_OPENAPP");
-      Forms.ToolStripMenuItem openAppItem = new Forms.ToolStripMenuItem(openAppItemTag);
+      string openAppText = (string)System.Windows.Application.Current.FindResource("TRAY_MENU_OPENAPP");
+      Forms.ToolStripMenuItem openAppItem = new Forms.ToolStripMenuItem(openAppText);
       Tuple<int?, string, string> tmpTag1 = Tuple.Create<int?, string, string>(tmpHeight, "", "");
       openAppItem.Tag = tmpTag1;
       openAppItem.Font = tmpFont;
@@ -496,8 +496,8 @@ namespace garvafen.ViewModel
       openAppItem.Click += OpenItemOnClick;
       _notifyIcon.ContextMenuStrip.Items.Add(openAppItem);
 
-      string quitAppTag = (string)System.Windows.Application.Current.FindResource("TRAY_MENU_QUITAPP");
-      Forms.ToolStripMenuItem quitAppItem = new Forms.ToolStripMenuItem(quitAppTag);
+      string quitAppText = (string)System.Windows.Application.Current.FindResource("TRAY_MENU_QUITAPP");
+      Forms.ToolStripMenuItem quitAppItem = new Forms.ToolStripMenuItem(quitAppText);
       Tuple<int?, string, string> tmpTag = Tuple.Create<int?, string, string>(tmpHeight, "", "");
       quitAppItem.Tag = tmpTag;
       quitAppItem.Font = tmpFont;
@@ -607,7 +607,7 @@ namespace garvafen.ViewModel
         if (tmpTarget != null)
         {
 
-          if (tmpTarget.STREAM_LAYOUT_POSITION != 2)
+          if (tmpTarget.STREAM_LAYOUT_POSITION != (int)ManagedStreamLayoutPosition.eStreamLayoutPositionFullScreen)
           {
             SendNotificationMessage(tmpTarget.UID, "TrayFScreen", NotificationMessage.eMsgType.eString);
           }
@@ -656,8 +656,7 @@ namespace garvafen.ViewModel
           }
           break;
         case "HasAudio":
-          bool hasAudio = (bool)gc.Target;
-          _hasAudio = hasAudio;
+          _hasAudio = (bool)gc.Target;
           break;
         default:
           break;

@@ -58,17 +58,17 @@ namespace garvafen.ViewModel
             switch (msgobj.MsgName)
             {
                 case "UpdateRViewWidthHeight":
-                    Tuple<int, int> kpsonImageWidthHeight = (Tuple<int, int>)gch.Target;
+                    Tuple<int, int> imageSize = (Tuple<int, int>)gch.Target;
 
-                    if (ImageWidth != kpsonImageWidthHeight.Item1
-                        || ImageHeight != kpsonImageWidthHeight.Item2)
+                    if (ImageWidth != imageSize.Item1
+                        || ImageHeight != imageSize.Item2)
                     {
-                        this.ImageWidth = kpsonImageWidthHeight.Item1;
-                        this.ImageHeight = kpsonImageWidthHeight.Item2;
+                        this.ImageWidth = imageSize.Item1;
+                        this.ImageHeight = imageSize.Item2;
                         IsBufferSizeChanged = true;
                     }
 
-                    kpsonImageWidthHeight = null;
+                    imageSize = null;
                     if (gch.IsAllocated)
                     {
                         gch.Target = null;

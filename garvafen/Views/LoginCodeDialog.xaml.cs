@@ -18,10 +18,10 @@ namespace garvafen.Views
 
         void StartCloseTimer(uint timeout)
         {
-            var dueTime = new DispatcherTimer();
-            dueTime.Interval = TimeSpan.FromMilliseconds(timeout);
-            dueTime.Tick += new EventHandler(TimerTick);
-            dueTime.Start();
+            var closeTimer = new DispatcherTimer();
+            closeTimer.Interval = TimeSpan.FromMilliseconds(timeout);
+            closeTimer.Tick += new EventHandler(TimerTick);
+            closeTimer.Start();
         }
         void TimerTick(object sender, EventArgs e)
         {
@@ -347,9 +347,7 @@ namespace garvafen.Views
             get
             {
 
-                byte[] bytes = GetByteArray();
-                string strByte = ToHexString(bytes);
-                return strByte;
+                return ToHexString(GetByteArray());
 
             }
         }

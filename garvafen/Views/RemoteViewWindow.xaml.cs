@@ -117,10 +117,9 @@ namespace garvafen.Views
             this.DataContext = remoteViewWindowViewModel;
 
             //Binding Property
-            string propertyPath = "title";
             // With no Source set, the path "title" is resolved on the DataContext, that is, on the
             // view model.
-            Binding binding = new Binding(propertyPath) { Mode = BindingMode.OneWay };
+            Binding binding = new Binding("title") { Mode = BindingMode.OneWay };
             SetBinding(TitleNameProperty, binding);
 
             mybeamopclient = MyBeamOpClient.Instance;
@@ -128,7 +127,7 @@ namespace garvafen.Views
             Closing += RVClosing;
             Loaded += RVLoaded;
 
-            StateChanged += MainWindow_StateChanged;
+            StateChanged += RemoteViewWindow_StateChanged;
 
             SourceInitialized += Window_SourceInitialized;
 
@@ -174,11 +173,11 @@ namespace garvafen.Views
                     switch (dpi)
                     {
                     case 120:
-                        dpiRatio = Convert.ToDouble(120) / Convert.ToDouble(96);
+                        dpiRatio = 120.0 / 96;
                         ErrorBarSize = 60;
                         break;
                     case 144:
-                        dpiRatio = Convert.ToDouble(144) / Convert.ToDouble(96);
+                        dpiRatio = 144.0 / 96;
                         ErrorBarSize = 72;
                         break;
                     default:
@@ -196,10 +195,8 @@ namespace garvafen.Views
                     int ratio = Image_Canvases_Height / 72;
 
                     //16:9
-                    int MinHeight = ratio * 9 * 8 + 60;
-                    int MinWidth = ratio * 16 * 8;
-                    this.MinHeight = MinHeight;
-                    this.MinWidth = MinWidth;
+                    this.MinHeight = ratio * 9 * 8 + 60;
+                    this.MinWidth = ratio * 16 * 8;
                     this.Height = this.MinHeight;
                     this.Width = this.MinWidth;
                     this.Left = 0;
@@ -366,7 +363,7 @@ namespace garvafen.Views
 
         }
 
-        void MainWindow_StateChanged(object sender, EventArgs e)
+        void RemoteViewWindow_StateChanged(object sender, EventArgs e)
         {
         }
 
@@ -438,7 +435,7 @@ namespace garvafen.Views
             timerDownload.Tick -= CheckDownloadStatusVisibility;
             timerCopy.Tick -= CheckCopyStatusVisibility;
 
-            StateChanged -= MainWindow_StateChanged;
+            StateChanged -= RemoteViewWindow_StateChanged;
             // RVClosing is detached before Close is called below, so that call does not run the
             // cancel-and-hide sequence again.
             Closing -= RVClosing;
@@ -544,7 +541,7 @@ namespace garvafen.Views
                         }
                         else
                         {
-                            System.Console.WriteLine("Key:{0}", (System.Windows.Forms.Keys)(int)wParam);
+                            System.Console.WriteLine("Key:{0}", key);
                         }
                     }
                     break;
@@ -672,21 +669,21 @@ namespace garvafen.Views
 
         private string TryParseResource(string resourceName, string sClass)
         {
-            string curLanguageCode = string.Empty;
+            string result = string.Empty;
 
             try
             {
                 // FindResource throws when the key is missing. The catch then logs with the
                 // caller's name in sClass, and the method returns an empty string, so callers
                 // always get a non-exception result.
-                curLanguageCode = (string)Application.Current.FindResource(resourceName);
+                result = (string)Application.Current.FindResource(resourceName);
             }
             catch (Exception ex)
             {
                 mybeamopclient.ManagedLog((int)ULogSeverity.LOG_ERROR, "[" + sClass + "][TryParseResource]" + ex.Message + "\r\n" + ex.StackTrace);
             }
 
-            return curLanguageCode;
+            return result;
         }
     }
 }

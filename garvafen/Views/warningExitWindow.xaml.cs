@@ -103,8 +103,8 @@ namespace garvafen.Views
             }
             catch (Exception ex)
             {
-                MyBeamOpClient btp = MyBeamOpClient.Instance;
-                btp.ManagedLog(4, string.Format("[{0}][TryParseResource]{1}\r\n{2}", sClass, ex.Message, ex.StackTrace));
+                MyBeamOpClient client = MyBeamOpClient.Instance;
+                client.ManagedLog(LogMsgHandler.Error, string.Format("[{0}][TryParseResource]{1}\r\n{2}", sClass, ex.Message, ex.StackTrace));
             }
             return result;
         }
