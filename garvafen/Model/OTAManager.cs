@@ -175,7 +175,7 @@ namespace garvafen.Model
                 try
                 {
                     // The parsed token is discarded; only whether parsing throws matters.
-                    JToken obj = JToken.Parse(strInput);
+                    JToken.Parse(strInput);
                     return true;
                 }
                 catch (JsonReaderException)

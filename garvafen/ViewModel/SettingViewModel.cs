@@ -137,7 +137,7 @@ namespace garvafen.ViewModel
                 UpdateMsgTypeImgSource = msg_dlg_warn;
                 UpdateMsgType = WarningMsgWinType.Warning;
 
-                SelectedIndex = 2;
+                SelectedIndex = (int)SettingTabColor.Tab_About;
 
                 string sNewVersionAvailable = TryParseResource("SETTINGS_TAB_ABOUT_NEW_VERSION_AVAILABLE", "SettingViewModel");
 
@@ -157,8 +157,7 @@ namespace garvafen.ViewModel
                         IsUpdateStatusVisible = true;
                         UpdateMsgTypeImgSource = msg_dlg_ok;
                         UpdateMsgType = WarningMsgWinType.OK;              
-                        string AppLatestStr = TryParseResource("SETTINGS_TAB_ABOUT_UP_TO_DATE", "SettingViewModel");
-                        UpdateStatusString = AppLatestStr;
+                        UpdateStatusString = TryParseResource("SETTINGS_TAB_ABOUT_UP_TO_DATE", "SettingViewModel");
                         CheckUpdate = TryParseResource("SETTINGS_TAB_ABOUT_CHECK_UPDATE", "SettingViewModel");
                         break;
                     case OTAManager.OtaResult.eNetworkError:
@@ -168,8 +167,7 @@ namespace garvafen.ViewModel
                         UpdateMsgTypeImgSource = msg_dlg_warn;
                         UpdateMsgType = WarningMsgWinType.Warning;
 
-                        string AppExceptionStr = TryParseResource("UPGRADE_CONNECT_FAILED", "SettingViewModel");
-                        UpdateStatusString = AppExceptionStr;
+                        UpdateStatusString = TryParseResource("UPGRADE_CONNECT_FAILED", "SettingViewModel");
                         CheckUpdate = TryParseResource("SETTINGS_TAB_ABOUT_CHECK_UPDATE", "SettingViewModel");
                         IsOTAAvilible = false;
                         break;
@@ -1018,7 +1016,7 @@ namespace garvafen.ViewModel
             }
             else
             {
-                bool isChkOTASuccessful = OTAManager.IsOTAAvailable();
+                OTAManager.IsOTAAvailable();
                 if (OTAManager.OTAResult != OTAManager.OtaResult.eOK)
                 {
                     CheckOTA();
@@ -1044,8 +1042,7 @@ namespace garvafen.ViewModel
                             IsUpdateStatusVisible = true;
                             UpdateMsgTypeImgSource = msg_dlg_ok;
                             UpdateMsgType = WarningMsgWinType.OK;
-                            string uptodate = TryParseResource("SETTINGS_TAB_ABOUT_UP_TO_DATE", "ChkUpdate_Execute");
-                            UpdateStatusString = uptodate;
+                            UpdateStatusString = TryParseResource("SETTINGS_TAB_ABOUT_UP_TO_DATE", "ChkUpdate_Execute");
                             CheckUpdate = TryParseResource("SETTINGS_TAB_ABOUT_CHECK_UPDATE", "ChkUpdate_Execute");
                             break;
                         case OTAManager.OtaResult.eNetworkError:
@@ -1055,8 +1052,7 @@ namespace garvafen.ViewModel
                             UpdateMsgTypeImgSource = msg_dlg_warn;
                             UpdateMsgType = WarningMsgWinType.Warning;
 
-                            string strOTARetAppPacErr = TryParseResource("UPGRADE_CONNECT_FAILED", "ChkUpdate_Execute");
-                            UpdateStatusString = strOTARetAppPacErr;
+                            UpdateStatusString = TryParseResource("UPGRADE_CONNECT_FAILED", "ChkUpdate_Execute");
                             CheckUpdate = TryParseResource("SETTINGS_TAB_ABOUT_CHECK_UPDATE", "ChkUpdate_Execute");
                             IsOTAAvilible = false;
                             break;
@@ -1084,7 +1080,7 @@ namespace garvafen.ViewModel
         {
             return true;
         }
-        public bool CheckDriverDonloaded()
+        public bool CheckDriverDownloaded()
         {
             return File.Exists(KnownFolders.GetPath(Model.KnownFolder.Downloads) + downloadVCFileName);
         }
@@ -1115,12 +1111,12 @@ namespace garvafen.ViewModel
             else if (Tab_Conferencing_Download_Install == TryParseResource("SETTINGS_TAB_BYOM_INSTALL", "DownloadAndInstall_Execute"))
             {
                 string downloadsPath = KnownFolders.GetPath(Model.KnownFolder.Downloads);
-                string uploadFileName = downloadsPath + downloadVCFileName;
+                string downloadedFilePath = downloadsPath + downloadVCFileName;
 
                 // Check before install
-                if (CheckDriverDonloaded())
+                if (CheckDriverDownloaded())
                 {
-                    BYOMDriverInstallMsi(uploadFileName);
+                    BYOMDriverInstallMsi(downloadedFilePath);
 
                     Application.Current.Shutdown();
                 }
@@ -1168,8 +1164,7 @@ namespace garvafen.ViewModel
             }
             catch( Exception e)
             {
-                MyBeamOpClient beamctl = MyBeamOpClient.Instance;
-                beamctl.ManagedLog(4, "[SettingViewModel][BYOMDriverInstallMsi]" + e.Message + "\r\n" + e.StackTrace);
+                MyBeamOpClient.Instance.ManagedLog(LogMsgHandler.Error, "[SettingViewModel][BYOMDriverInstallMsi]" + e.Message + "\r\n" + e.StackTrace);
             }
             finally
             {
@@ -1304,7 +1299,7 @@ namespace garvafen.ViewModel
                     switch (newValue)
                     {
                         case 1:
-                            if (_downloadVCComplete && CheckDriverDonloaded())
+                            if (_downloadVCComplete && CheckDriverDownloaded())
                             {
                                 Tab_Conferencing_Title = TryParseResource("SETTINGS_TAB_BYOM_TITLE_DOWNLOAD_COMPLETE", "OnSettingViewModelPropertyChanged");
                                 Tab_Conferencing_Title_Complete = TryParseResource("SETTINGS_TAB_BYOM_INSTALL_TIP", "OnSettingViewModelPropertyChanged");
@@ -1373,8 +1368,7 @@ namespace garvafen.ViewModel
                             IsUpdateStatusVisible = true;
                             UpdateMsgTypeImgSource = msg_dlg_ok;
                             UpdateMsgType = WarningMsgWinType.OK;
-                            string uptodate = TryParseResource("SETTINGS_TAB_ABOUT_UP_TO_DATE", "CheckOTA");
-                            UpdateStatusString = uptodate;
+                            UpdateStatusString = TryParseResource("SETTINGS_TAB_ABOUT_UP_TO_DATE", "CheckOTA");
                             CheckUpdate = TryParseResource("SETTINGS_TAB_ABOUT_CHECK_UPDATE", "CheckOTA");
                             IsOTAAvilible = true;
                             break;
@@ -1385,8 +1379,7 @@ namespace garvafen.ViewModel
                             UpdateMsgTypeImgSource = msg_dlg_warn;
                             UpdateMsgType = WarningMsgWinType.Warning;
 
-                            string strOTARetAppPacErr = TryParseResource("UPGRADE_CONNECT_FAILED", "CheckOTA");
-                            UpdateStatusString = strOTARetAppPacErr;
+                            UpdateStatusString = TryParseResource("UPGRADE_CONNECT_FAILED", "CheckOTA");
                             CheckUpdate = TryParseResource("SETTINGS_TAB_ABOUT_CHECK_UPDATE", "CheckOTA");
                             IsOTAAvilible = false;
                             break;
@@ -1478,8 +1471,7 @@ namespace garvafen.ViewModel
 
         private void OTADownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            double progress = e.ProgressPercentage;
-            DownloadProgressValue = int.Parse(Math.Truncate(progress).ToString());
+            DownloadProgressValue = e.ProgressPercentage;
             return;
         }
 
@@ -1553,8 +1545,7 @@ namespace garvafen.ViewModel
                 IsUpdateStatusVisible = true;
                 UpdateMsgTypeImgSource = msg_dlg_warn;
                 UpdateMsgType = WarningMsgWinType.Warning;
-                string strOTARetAppPacErr = TryParseResource("UPGRADE_CONNECT_FAILED", "OTADownloadDataCompleted");
-                UpdateStatusString = strOTARetAppPacErr;
+                UpdateStatusString = TryParseResource("UPGRADE_CONNECT_FAILED", "OTADownloadDataCompleted");
                 CheckUpdate = TryParseResource("SETTINGS_TAB_ABOUT_CHECK_UPDATE", "OTADownloadDataCompleted");
                 ChkUpdateEnabled = true;
             }
@@ -1563,12 +1554,12 @@ namespace garvafen.ViewModel
         private void OTASilentUpgrade()
         {
             string downloadsPath = KnownFolders.GetPath(Model.KnownFolder.Downloads);
-            string uploadFileName = downloadsPath + @"\" + OTAManager.OTADownloadFileName;
+            string downloadedFilePath = downloadsPath + @"\" + OTAManager.OTADownloadFileName;
             try
             {
-                if (File.Exists(uploadFileName))
+                if (File.Exists(downloadedFilePath))
                 {
-                    string msiPath = uploadFileName.Replace(".zip", "");
+                    string msiPath = downloadedFilePath.Replace(".zip", "");
                     if (File.Exists(msiPath))
                     {
                         Process process = new Process();
@@ -1582,7 +1573,7 @@ namespace garvafen.ViewModel
 
                         File.Delete(msiPath);
                     }
-                    File.Delete(uploadFileName);
+                    File.Delete(downloadedFilePath);
                 }
             }
             catch (Exception ex)
@@ -1693,33 +1684,32 @@ namespace garvafen.ViewModel
 
         private void VCDownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            double progress = e.ProgressPercentage;
-            VCAppDriverDownloadProgressValue = int.Parse(Math.Truncate(progress).ToString());
+            VCAppDriverDownloadProgressValue = e.ProgressPercentage;
             return;
         }
 
         private void CheckVCDownload(byte[] data)
         {
-            byte[] encryptedData = _downloadVCData = data;
-            IntPtr unmanagedPointer = Marshal.AllocHGlobal(encryptedData.Length);
-            Marshal.Copy(encryptedData, 0, unmanagedPointer, encryptedData.Length);
+            byte[] fileData = _downloadVCData = data;
+            IntPtr unmanagedPointer = Marshal.AllocHGlobal(fileData.Length);
+            Marshal.Copy(fileData, 0, unmanagedPointer, fileData.Length);
 
             Marshal.FreeHGlobal(unmanagedPointer);
             try
             {
                 ChkVCUpdateEnabled = true;
                 string downloadsPath = KnownFolders.GetPath(Model.KnownFolder.Downloads);
-                string uploadFileName = downloadsPath + downloadVCFileName;
+                string downloadedFilePath = downloadsPath + downloadVCFileName;
 
                 // When exist need to clear
-                if (File.Exists(uploadFileName))
+                if (File.Exists(downloadedFilePath))
                 {
-                    File.Delete(uploadFileName);
+                    File.Delete(downloadedFilePath);
                 }
 
-                using (FileStream stream = new FileStream(uploadFileName, FileMode.Create))
+                using (FileStream stream = new FileStream(downloadedFilePath, FileMode.Create))
                 {
-                    stream.Write(encryptedData, 0, encryptedData.Length);
+                    stream.Write(fileData, 0, fileData.Length);
                 }
 
 
@@ -1758,11 +1748,11 @@ namespace garvafen.ViewModel
                     return;
                 }
 
-                byte[] encryptedData = _downloadVCData = e.Result;
+                byte[] fileData = _downloadVCData = e.Result;
 
                 // CheckVCDownload clears this again when it cannot save the file.
                 _downloadVCComplete = true;
-                CheckVCDownload(encryptedData);
+                CheckVCDownload(fileData);
 
                 Console.WriteLine("VCDownloadDataCompleted");
             }
@@ -1802,12 +1792,12 @@ namespace garvafen.ViewModel
                 {
                     //cancel download
                     myWebClient.CancelAsync();
-                    string uploadFileName = downloadsPath + @"\" + OTAManager.OTADownloadFileName;
+                    string downloadedFilePath = downloadsPath + @"\" + OTAManager.OTADownloadFileName;
                     try
                     {
-                        if (File.Exists(uploadFileName))
+                        if (File.Exists(downloadedFilePath))
                         {
-                            File.Delete(uploadFileName);
+                            File.Delete(downloadedFilePath);
                         }
                     }
                     catch (IOException ex)
@@ -1816,7 +1806,7 @@ namespace garvafen.ViewModel
                     finally
                     {
                         args.Cancel = false;
-                        SendNotificationMessage(uploadFileName, "DeleteDownloadedFile", NotificationMessage.eMsgType.eString);
+                        SendNotificationMessage(downloadedFilePath, "DeleteDownloadedFile", NotificationMessage.eMsgType.eString);
                     }
                 }
             }
@@ -1843,12 +1833,12 @@ namespace garvafen.ViewModel
                 {
                     //cancel download
                     myVCClient.CancelAsync();
-                    string uploadFileName = downloadsPath + downloadVCFileName;
+                    string downloadedFilePath = downloadsPath + downloadVCFileName;
                     try
                     {
-                        if (File.Exists(uploadFileName))
+                        if (File.Exists(downloadedFilePath))
                         {
-                            File.Delete(uploadFileName);
+                            File.Delete(downloadedFilePath);
                         }
                     }
                     catch (IOException ex)
@@ -1857,7 +1847,7 @@ namespace garvafen.ViewModel
                     finally
                     {
                         args.Cancel = false;
-                        SendNotificationMessage(uploadFileName, "DeleteDownloadedFile", NotificationMessage.eMsgType.eString);
+                        SendNotificationMessage(downloadedFilePath, "DeleteDownloadedFile", NotificationMessage.eMsgType.eString);
                     }
                 }
             }
@@ -1898,8 +1888,7 @@ namespace garvafen.ViewModel
             }
             catch (Exception ex)
             {
-                MyBeamOpClient beamctl = MyBeamOpClient.Instance;
-                beamctl.ManagedLog(4, "[" + sClass + "][TryParseResource]" + ex.Message + "\r\n" + ex.StackTrace);
+                MyBeamOpClient.Instance.ManagedLog(LogMsgHandler.Error, "[" + sClass + "][TryParseResource]" + ex.Message + "\r\n" + ex.StackTrace);
             }
             return resource;
         }
@@ -1913,8 +1902,7 @@ namespace garvafen.ViewModel
             }
             catch (Exception ex)
             {
-                MyBeamOpClient beamctl = MyBeamOpClient.Instance;
-                beamctl.ManagedLog(4, "[" + sClass + "][TryParseResource]" + ex.Message + "\r\n" + ex.StackTrace);
+                MyBeamOpClient.Instance.ManagedLog(LogMsgHandler.Error, "[" + sClass + "][TryParseResource]" + ex.Message + "\r\n" + ex.StackTrace);
             }
             return resource;
         }

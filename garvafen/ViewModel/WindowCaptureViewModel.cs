@@ -405,19 +405,18 @@ namespace garvafen.ViewModel
             Image PrimaryCapImage = CaptureScreen();
             int iActiveMons = GetActiveMonitors();
 
-            ImageSource PrimaryScreenImage = (ImageSource)ImageConverter.Convert(PrimaryCapImage);
+            ImageSource PrimaryScreenImage = ImageConverter.Convert(PrimaryCapImage);
 
-            string screenname = "Screen 1";
-            var cmdselectitem = new ScreenList
+            var primaryScreenItem = new ScreenList
             {
                 ScreenThumb = PrimaryScreenImage,
-                ScreenName = screenname,
+                ScreenName = "Screen 1",
                 ScreenHWND = User32.GetDesktopWindow()
             };
-            ScreenListUpdate.Add(cmdselectitem);
+            ScreenListUpdate.Add(primaryScreenItem);
 
             GetPageValue();
-            SelectedScreenList = cmdselectitem;
+            SelectedScreenList = primaryScreenItem;
         }
 
         private void GetPageValue()
@@ -489,7 +488,7 @@ namespace garvafen.ViewModel
                              {
                                  IsSelected = false;
                              }
-                             else if (((IntPtr)this.SelectedScreenList.ScreenHWND).ToInt64() == ((IntPtr)_defaultHandle).ToInt64())
+                             else if (this.SelectedScreenList.ScreenHWND.ToInt64() == ((IntPtr)_defaultHandle).ToInt64())
                              {
                                  IsSelected = true;
                              }
@@ -673,7 +672,7 @@ namespace garvafen.ViewModel
             System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Background,
             new ThreadStart(delegate
             {
-                User32.ShowWindowAsync(new HandleRef(null, SelectedWindowList.WindowProp.hwnd), 9);
+                User32.ShowWindowAsync(new HandleRef(null, SelectedWindowList.WindowProp.hwnd), User32.SW_RESTORE);
             }));
         }
 
@@ -731,9 +730,9 @@ namespace garvafen.ViewModel
                         foreach (IntPtr hwnd in windowlist)
                         {
                             Image bitmap = CaptureWindow(hwnd);
-                            ImageSource imgsource = (ImageSource)ImageConverter.Convert(bitmap);
+                            ImageSource imgsource = ImageConverter.Convert(bitmap);
                             string windowtitle = GetWindowTitle(hwnd);
-                            string installedpath = GetAppProcessName(hwnd);
+                            string processName = GetAppProcessName(hwnd);
                             WindowCaptureProperty tmpwindowproperty = new WindowCaptureProperty()
                             {
                                 hwnd = hwnd
@@ -742,7 +741,7 @@ namespace garvafen.ViewModel
                             {
                                 hwnd = hwnd
                             };
-                            if (installedpath.ToUpper(System.Globalization.CultureInfo.InvariantCulture) == "TASKMGR")
+                            if (processName.ToUpper(System.Globalization.CultureInfo.InvariantCulture) == "TASKMGR")
                             {
                                 continue;
                             }
@@ -763,7 +762,7 @@ namespace garvafen.ViewModel
                             };
                             _tmp_windowlist.Add(windowlistitem);
 
-                            if (((IntPtr)_defaultHandle).ToInt64() == ((IntPtr)hwnd).ToInt64())
+                            if (((IntPtr)_defaultHandle).ToInt64() == hwnd.ToInt64())
                             {
                                 int index = _tmp_windowlist.IndexOf(windowlistitem);
                                 _tmp_windowlist.Move(index, 0);
@@ -807,7 +806,7 @@ namespace garvafen.ViewModel
                     foreach (IntPtr hwnd in windowlist)
                     {
                         Image bitmap = CaptureWindow(hwnd);
-                        ImageSource imgsource = (ImageSource)ImageConverter.Convert(bitmap);
+                        ImageSource imgsource = ImageConverter.Convert(bitmap);
                         string windowtitle = GetWindowTitle(hwnd);
                         WindowCaptureProperty tmpwindowproperty = new WindowCaptureProperty()
                         {
@@ -938,7 +937,7 @@ namespace garvafen.ViewModel
                             if (!(String.IsNullOrEmpty(windowtitle)))
                             {
                                 Image bitmap = CaptureWindow(hwnd);
-                                ImageSource imgsource = (ImageSource)ImageConverter.Convert(bitmap);
+                                ImageSource imgsource = ImageConverter.Convert(bitmap);
                                 bitmap.Dispose();
                                 WindowCaptureProperty tmpwindowproperty = new WindowCaptureProperty()
                                 {
@@ -992,7 +991,7 @@ namespace garvafen.ViewModel
 
                                 }
 
-                                if (((IntPtr)_defaultHandle).ToInt64() == ((IntPtr)hwnd).ToInt64())
+                                if (((IntPtr)_defaultHandle).ToInt64() == hwnd.ToInt64())
                                 {
                                     int index = _tmp_windowlist.IndexOf(windowlistitem);
                                     _tmp_windowlist.Move(index, 0);
@@ -1023,8 +1022,7 @@ namespace garvafen.ViewModel
             {
                 case "BkgBrush":
                     {
-                        Object value = TabColorConverter.Convert(data.Target);
-                        BkgColor = (System.Windows.Media.Color)value;
+                        BkgColor = (System.Windows.Media.Color)TabColorConverter.Convert(data.Target);
                         BkgBrush = new SolidColorBrush(BkgColor);
                     }
                     break;
@@ -1041,11 +1039,11 @@ namespace garvafen.ViewModel
 
         public string GetWindowTitle(IntPtr hwnd)
         {
-            // Allocate correct string length first
+            // Fixed 256-character buffer for the title
             StringBuilder sb = new StringBuilder(256);
             if (User32.GetWindowText(hwnd, sb, 256) > 0)
             {
-                // Pass 2: Get text data
+                // Title was read into the buffer
                 return sb.ToString();
             }
 

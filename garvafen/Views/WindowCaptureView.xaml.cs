@@ -28,7 +28,7 @@ namespace garvafen.Views
     public static readonly DependencyProperty ClientIDProperty =
       DependencyProperty.Register("CID", typeof(uint), typeof(WindowCaptureView), new PropertyMetadata((uint)0));
 
-    public WindowCaptureView(Window owner, uint cid, string strConnectStatue)
+    public WindowCaptureView(Window owner, uint cid, string connectStatus)
     {
       Owner = owner;
       try
@@ -51,7 +51,7 @@ namespace garvafen.Views
         const string propConnectStatus = "ConnectStatus";
         var statusBinding = new Binding(propConnectStatus) { Mode = BindingMode.TwoWay };
         this.SetBinding(ClientConnectStatusProperty, statusBinding);
-        ConnectStatus = strConnectStatue;
+        ConnectStatus = connectStatus;
       }
       catch (Exception)
       {
