@@ -108,13 +108,13 @@ namespace garvafen
                         Process[] processes = Process.GetProcessesByName(current.ProcessName);
 
                         if (processes.Length == 0) return;
-                        KRN32.CopyDataStruct cds = new KRN32.CopyDataStruct();
+                        Kernel32.CopyDataStruct cds = new Kernel32.CopyDataStruct();
 
                         //get all windows handles by pid
                         try
                         {
                             cds.cbData = (aqj_ip.Length + 1) * 2;
-                            cds.lpData = KRN32.LocalAlloc(0x0040, cds.cbData);
+                            cds.lpData = Kernel32.LocalAlloc(0x0040, cds.cbData);
                             Marshal.Copy(aqj_ip.ToCharArray(), 0, cds.lpData, aqj_ip.Length);
                             cds.dwData = (IntPtr)1;
 
@@ -133,7 +133,7 @@ namespace garvafen
                                         foreach (IntPtr hwnd in all)
                                         {
                                             //send command line to the windows
-                                            int res = SendMessage(hwnd, KRN32.WM_COPYDATA, 0, ref cds);
+                                            int res = SendMessage(hwnd, Kernel32.WM_COPYDATA, 0, ref cds);
                                         }
                                     }
 
@@ -160,13 +160,13 @@ namespace garvafen
                     foreach (IntPtr hwnd in all)
                     {
                         //send command line to the windows
-                        KRN32.CopyDataStruct cds = new KRN32.CopyDataStruct();
+                        Kernel32.CopyDataStruct cds = new Kernel32.CopyDataStruct();
                         string param = "127.0.0.1";
                         cds.cbData = (param.Length + 1) * 2;
-                        cds.lpData = KRN32.LocalAlloc(0x0040, cds.cbData);
+                        cds.lpData = Kernel32.LocalAlloc(0x0040, cds.cbData);
                         Marshal.Copy(param.ToCharArray(), 0, cds.lpData, param.Length);
                         cds.dwData = (IntPtr)1;
-                        int res = SendMessage(hwnd, KRN32.WM_COPYDATA, 0, ref cds);
+                        int res = SendMessage(hwnd, Kernel32.WM_COPYDATA, 0, ref cds);
                         // Each window gets its own buffer, disposed as soon as its send returns.
                         cds.Dispose();
                     }

@@ -79,7 +79,7 @@ namespace garvafen.Model
         public static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        public static extern int SendMessage(IntPtr hWnd, int Msg, int wParam, ref KRN32.CopyDataStruct lParam);
+        public static extern int SendMessage(IntPtr hWnd, int Msg, int wParam, ref Kernel32.CopyDataStruct lParam);
 
         [DllImport("user32.dll")]
         public static extern bool SetForegroundWindow(IntPtr hWnd);

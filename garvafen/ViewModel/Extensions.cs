@@ -84,10 +84,10 @@ namespace garvafen.ViewModel
     }
 
 
-    public class renderer : ToolStripProfessionalRenderer
+    public class TrayMenuRenderer : ToolStripProfessionalRenderer
     {
 
-        public renderer() : base(new CustomColorTable())
+        public TrayMenuRenderer() : base(new CustomColorTable())
         {
 
         }

@@ -25,7 +25,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Text.RegularExpressions;
-using static garvafen.Model.KRN32;
+using static garvafen.Model.Kernel32;
 using Newtonsoft.Json;
 using static garvafen.Model.AppSettings;
 using static garvafen.Model.MyBeamOpClient;
@@ -1290,8 +1290,8 @@ namespace garvafen.ViewModel
 
             switch (message.Msg)
             {
-                case KRN32.WM_COPYDATA:
-                    KRN32.CopyDataStruct cds = (KRN32.CopyDataStruct)Marshal.PtrToStructure(message.LParam, typeof(KRN32.CopyDataStruct)); // Retrieves the data being passed from another processes
+                case Kernel32.WM_COPYDATA:
+                    Kernel32.CopyDataStruct cds = (Kernel32.CopyDataStruct)Marshal.PtrToStructure(message.LParam, typeof(Kernel32.CopyDataStruct)); // Retrieves the data being passed from another processes
                     string lpData = Marshal.PtrToStringUni(cds.lpData); // Gives access to data allocated by another processes which is an IPAddess of client
 
                     if (lpData != string.Empty)
@@ -1316,12 +1316,12 @@ namespace garvafen.ViewModel
 
             switch (message.Msg)
             {
-                case KRN32.WM_POWERBROADCAST:
-                    if (message.WParam.ToInt32() == KRN32.PBT_POWERSETTINGCHANGE)
+                case Kernel32.WM_POWERBROADCAST:
+                    if (message.WParam.ToInt32() == Kernel32.PBT_POWERSETTINGCHANGE)
                     {
-                        KRN32.POWERBROADCAST_SETTING settings = (KRN32.POWERBROADCAST_SETTING)Marshal.PtrToStructure(message.LParam, typeof(KRN32.POWERBROADCAST_SETTING));
+                        Kernel32.POWERBROADCAST_SETTING settings = (Kernel32.POWERBROADCAST_SETTING)Marshal.PtrToStructure(message.LParam, typeof(Kernel32.POWERBROADCAST_SETTING));
 
-                        if (settings.PowerSetting == KRN32.GUID_CONSOLE_DISPLAY_STATE)
+                        if (settings.PowerSetting == Kernel32.GUID_CONSOLE_DISPLAY_STATE)
                         {
                             if (settings.Data == 0) // Display Inactive
                             {
@@ -1408,7 +1408,7 @@ namespace garvafen.ViewModel
             {
                 _hMonitorOn = User32.RegisterPowerSettingNotification(
                                 _sponge.Handle,
-                                ref KRN32.GUID_CONSOLE_DISPLAY_STATE,
+                                ref Kernel32.GUID_CONSOLE_DISPLAY_STATE,
                                 0x00000000/*DEVICE_NOTIFY_WINDOW_HANDLE*/);
             }
         }

@@ -74,7 +74,7 @@ namespace garvafen.ViewModel
       _notifyIcon.DoubleClick += OpenItemOnClick;
 
       _notifyIcon.ContextMenuStrip.RenderMode = Forms.ToolStripRenderMode.ManagerRenderMode;
-      _notifyIcon.ContextMenuStrip.Renderer = new renderer();
+      _notifyIcon.ContextMenuStrip.Renderer = new TrayMenuRenderer();
       _notifyIcon.MouseClick += this.OpenMenuClick;
       _notifyIcon.ContextMenuStrip.Opening += OnContextMenuOpening;
 

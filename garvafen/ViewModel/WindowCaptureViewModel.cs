@@ -70,14 +70,14 @@ namespace garvafen.ViewModel
             }
         }
 
-        private ObservableCollection<ScreenList> _screenlistupdate;
-        public ObservableCollection<ScreenList> ScreenListUpdate
+        private ObservableCollection<ScreenItem> _screenlistupdate;
+        public ObservableCollection<ScreenItem> ScreenListUpdate
         {
             get
             {
                 if (_screenlistupdate == null)
                 {
-                    _screenlistupdate = new ObservableCollection<ScreenList>();
+                    _screenlistupdate = new ObservableCollection<ScreenItem>();
                 }
                 return _screenlistupdate;
             }
@@ -88,8 +88,8 @@ namespace garvafen.ViewModel
             }
         }
 
-        private ScreenList _selectedScreenList;
-        public ScreenList SelectedScreenList
+        private ScreenItem _selectedScreenList;
+        public ScreenItem SelectedScreenList
         {
             get
             {
@@ -103,14 +103,14 @@ namespace garvafen.ViewModel
             }
         }
 
-        private ObservableCollection<WindowList> _windowlistupdate;
-        public ObservableCollection<WindowList> WindowListUpdate
+        private ObservableCollection<WindowItem> _windowlistupdate;
+        public ObservableCollection<WindowItem> WindowListUpdate
         {
             get
             {
                 if (_windowlistupdate == null)
                 {
-                    _windowlistupdate = new ObservableCollection<WindowList>();
+                    _windowlistupdate = new ObservableCollection<WindowItem>();
                 }
                 return _windowlistupdate;
             }
@@ -121,8 +121,8 @@ namespace garvafen.ViewModel
             }
         }
 
-        private WindowList _selectedWindowList;
-        public WindowList SelectedWindowList
+        private WindowItem _selectedWindowList;
+        public WindowItem SelectedWindowList
         {
             get
             {
@@ -241,7 +241,7 @@ namespace garvafen.ViewModel
             }
         }
 
-        private ObservableCollection<WindowList> _tmp_windowlist = new ObservableCollection<WindowList>();
+        private ObservableCollection<WindowItem> _tmp_windowlist = new ObservableCollection<WindowItem>();
 
         private int _index = 0;
         public int SelectedIndex
@@ -407,7 +407,7 @@ namespace garvafen.ViewModel
 
             ImageSource PrimaryScreenImage = ImageConverter.Convert(PrimaryCapImage);
 
-            var primaryScreenItem = new ScreenList
+            var primaryScreenItem = new ScreenItem
             {
                 ScreenThumb = PrimaryScreenImage,
                 ScreenName = "Screen 1",
@@ -754,7 +754,7 @@ namespace garvafen.ViewModel
                             {
                                 imgsource = CaptureWindowIcon(hwnd);
                             }
-                            WindowList windowlistitem = new WindowList()
+                            WindowItem windowlistitem = new WindowItem()
                             {
                                 WindowThumb = imgsource,
                                 WindowName = windowtitle,
@@ -825,7 +825,7 @@ namespace garvafen.ViewModel
                         {
                             continue;
                         }
-                        WindowList windowlistitem = new WindowList()
+                        WindowItem windowlistitem = new WindowItem()
                         {
                             WindowThumb = imgsource,
                             WindowName = windowtitle,
@@ -953,7 +953,7 @@ namespace garvafen.ViewModel
                                     imgsource = CaptureWindowIcon(hwnd);
                                 }
 
-                                WindowList windowlistitem = new WindowList()
+                                WindowItem windowlistitem = new WindowItem()
                                 {
                                     WindowThumb = imgsource,
                                     WindowName = windowtitle,
@@ -1093,7 +1093,7 @@ namespace garvafen.ViewModel
         public BitmapSource PngFromIcon(IntPtr hwnd)
         {
             // Use SendMessage with ICON_BIG to request the icon from the window
-            KRN32.CopyDataStruct dummy = new KRN32.CopyDataStruct();
+            Kernel32.CopyDataStruct dummy = new Kernel32.CopyDataStruct();
             IntPtr hIcon = (IntPtr)User32.SendMessage(hwnd, 0x007F, 1, ref dummy);
 
             // If the window didn't return an icon, use the window class icon instead

@@ -26,7 +26,7 @@ namespace garvafen.Tests
             using (Graphics g = Graphics.FromImage(canvas))
             using (ToolStripDropDownButton button = new ToolStripDropDownButton("Room", new Bitmap(8, 8)))
             {
-                new renderer().DrawItemImage(new ToolStripItemImageRenderEventArgs(g, button, button.Image, new Rectangle(0, 0, 8, 8)));
+                new TrayMenuRenderer().DrawItemImage(new ToolStripItemImageRenderEventArgs(g, button, button.Image, new Rectangle(0, 0, 8, 8)));
             }
         }
     }

@@ -3,7 +3,7 @@ using System.Windows.Media;
 
 namespace garvafen.ViewModel
 {
-    public class ScreenList
+    public class ScreenItem
     {
         public ImageSource ScreenThumb { get; set; }
         public string ScreenName { get; set; }

@@ -3,7 +3,7 @@ using garvafen.Model;
 
 namespace garvafen.ViewModel
 {
-    public class WindowList
+    public class WindowItem
     {
         public ImageSource WindowThumb { get; set; }
         public string WindowName { get; set; }

@@ -10,7 +10,7 @@ using System.Windows.Media;
 namespace garvafen.Views
 {
     /// <summary>
-    /// warningExitWindow.xaml에 대한 상호 작용 논리
+    /// WarningExitWindow.xaml에 대한 상호 작용 논리
     /// </summary>
     public partial class WarningExitWindow : Window
     {

@@ -12,7 +12,7 @@ using System.Windows.Data;
 namespace garvafen.Views
 {
     /// <summary>
-    /// settingWindow.xaml에 대한 상호 작용 논리
+    /// SettingWindow.xaml에 대한 상호 작용 논리
     /// </summary>
     public partial class SettingWindow : Window
     {

@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 
 namespace garvafen.Model
 {
-    public static class KRN32
+    public static class Kernel32
     {
         public const int WM_COPYDATA = 0x004A;
         public const int WM_POWERBROADCAST = 0x0218;
