@@ -1152,7 +1152,6 @@ namespace garvafen.ViewModel
         public bool ShowWindowCaptureWindow()
         {
             bool result = false;
-            object temp = TabColorConverter.Convert(TabColor);
             Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, (ThreadStart)delegate ()
             {
                 System.Windows.Window win_main = Application.Current.Windows.Cast<System.Windows.Window>().FirstOrDefault(window => window is Views.MainWindow);
@@ -3060,9 +3059,6 @@ namespace garvafen.ViewModel
                 return;
             }
             object propertyValue = sender.GetType().GetProperty(e.PropertyName).GetValue(sender);
-            StackTrace stackTrace = new StackTrace();
-            StackFrame stackFrame = stackTrace.GetFrame(0);
-            System.Reflection.MethodBase funcClassMethodBase = stackFrame.GetMethod();
             if (e.PropertyName == "NotifyBeamOpPropertyChange")
             {
                 // Comment: 
@@ -3070,7 +3066,6 @@ namespace garvafen.ViewModel
                 // 2. ClientUID has no action. Setting ClientID and CID is important.
 
                 var tmp = propertyValue as Model.BeamOpProperty;
-                ManagedResults NotifyResult = tmp.ReturnResult;
                 string NotifyName = tmp.PropertyName;
 
                 switch (NotifyName)
